@@ -1,0 +1,12 @@
+/*
+ * The three plans; AccountWindow handles Pro and Trial and treats anything else as Free.
+ */
+namespace RalreTec.Licensing
+{
+    public enum Plan
+    {
+        Free,
+        Trial,
+        Pro,
+    }
+}

@@ -494,6 +494,46 @@ namespace RalreTec
             return created;
         }
 
+        /// <summary>The existing wall takes the exterior layer; every further layer becomes a new wall
+        /// on the same line, moved sideways to where that layer stood in the original wall.</summary>
+        internal static int WallLayers(Document doc, Wall w, List<Lay> L, List<ElementId> types, ref int changed, List<string> notes)
+        {
+            var lc = (LocationCurve)w.Location;
+            var n = w.Orientation;
+            double width = L.Sum(l => l.T * MM);
+            // The distance from the location line to the exterior face depends on the location line:
+            // wall centerline (0), exterior finish face (2) or interior finish face (3).
+            var keyP = w.get_Parameter(BuiltInParameter.WALL_KEY_REF_PARAM);
+            int key = keyP?.AsInteger() ?? 0;
+            double ext = key == 2 ? 0 : key == 3 ? width : width / 2;
+            double height = w.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM)?.AsDouble() ?? 10;
+            double baseOff = w.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)?.AsDouble() ?? 0;
+            var curve = lc.Curve;
+            int created = 0;
+            bool first = true;
+            double before = 0;
+            for (int i = 0; i < L.Count; i++)
+            {
+                double t = L[i].T * MM;
+                // Air layers are skipped but keep their place, so the gap stays between the walls.
+                if (L[i].Air) { before += t; continue; }
+                var c = curve.CreateTransformed(Transform.CreateTranslation(n * (ext - before - t / 2)));
+                if (first)
+                {
+                    w.ChangeTypeId(types[i]); changed++; first = false;
+                    if (keyP != null && !keyP.IsReadOnly) keyP.Set(0);
+                    lc.Curve = c;
+                }
+                else
+                {
+                    Wall.Create(doc, c, types[i], w.LevelId, height, baseOff, w.Flipped, false);
+                    created++;
+                }
+                before += t;
+            }
+            return created;
+        }
+
         // ---------------------------------------------------------------- helpers
         static double Dbl(Element e, params BuiltInParameter[] bps)
         {

@@ -24,7 +24,7 @@ namespace RalreTec.Licensing
         [System.ThreadStatic] private static ControlTemplate btnTpl;
 
         /// Own a child window to Revit (so it stays above and follows Revit). Falls back to a caller's owner, then center screen — never inherits a Revit that isn't actually displayed.
-        public static void Own(Window w, Window owner)
+        public static void Own(Window w, Window owner = null)
         {
             // A WPF owner is used only when it is visible and on the same dispatcher, because
             // setting Owner across threads throws; any exception here falls through to the

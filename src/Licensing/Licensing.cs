@@ -555,7 +555,7 @@ namespace RalreTec.Licensing
         /// <summary>
         /// True for Trial as well as Pro.
         /// </summary>
-        public bool IsPaid { get { return Plan != Plan.None; } }
+        public bool IsPaid { get { return Plan != Plan.Free; } }
 
         public JObject ToJson()
         {

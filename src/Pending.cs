@@ -1,0 +1,64 @@
+/*
+ * Placeholders for the classes that Tools, Library and App call and that later work fills
+ * (README, "To do"). Each answers that its tool is not built yet; a class's piece is deleted here
+ * when its own file lands.
+ */
+using System;
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Newtonsoft.Json.Linq;
+
+namespace RalreTec
+{
+    static class Pending
+    {
+        internal static bool No(string tool, out string msg, out JToken data)
+        {
+            msg = tool + " is not built yet."; data = null;
+            return false;
+        }
+    }
+
+    public static class FamLib
+    {
+        public static readonly string[] BackgroundOps = { "famThumbs", "famReveal", "famIndex", "famCloudIndex", "famCloudSync", "famCloudThumbs", "famCloudGet" };
+        public static byte[] Preview(string path) => null;
+        public static bool Run(UIApplication app, string op, JObject j, out string msg, out JToken data) => Pending.No("The Family Library", out msg, out data);
+        public static JToken RunBackground(string op, JObject j, out bool ok, out string msg) { JToken d; ok = Pending.No("The Family Library", out msg, out d); return d; }
+    }
+
+    public static class Tags
+    {
+        public static bool Run(UIApplication app, string op, JObject j, out string msg, out JToken data) => Pending.No("The Tag Library", out msg, out data);
+        public static JToken Scan(JArray dirs) => new JArray();
+        public static JToken Thumbs(JArray paths) => new JObject();
+    }
+
+    public static class TagEdit
+    {
+        public static class Rules { public static JObject Read(Document doc) => new JObject(); }
+        public static void Fill(Document doc, List<ElementId> ids, JObject rules) { }
+    }
+
+    public static class InPlace
+    {
+        public static bool Run(UIApplication app, string op, JObject j, out string msg, out JToken data) => Pending.No("In-Place to Family", out msg, out data);
+    }
+
+    public static class Openings
+    {
+        public static bool Run(UIApplication app, string op, JObject j, out string msg, out JToken data) => Pending.No("Openings", out msg, out data);
+        public static void OnChanged(Document doc, ICollection<ElementId> ids) { }
+    }
+
+    public static class Panels
+    {
+        public static bool Run(UIApplication app, string op, JObject j, out string msg, out JToken data) => Pending.No("Facade Patterns", out msg, out data);
+    }
+
+    public static class Drawings
+    {
+        public static bool Run(UIApplication app, string op, JObject j, out string msg, out JToken data) => Pending.No("The Sheet Maker", out msg, out data);
+    }
+}

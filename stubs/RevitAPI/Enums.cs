@@ -1,0 +1,152 @@
+// Stand-in for the Revit API's enumerations (Revit is a CAD host that can't be had here): the
+// members the add-in names, with numbers of the stand-in's own.
+namespace Autodesk.Revit.DB
+{
+    public enum BuiltInCategory : long
+    {
+        INVALID = -1,
+        OST_Analytical = -2000001,
+        OST_AreaSchemeLines = -2000002,
+        OST_Areas = -2000003,
+        OST_CLines = -2000004,
+        OST_Cameras = -2000005,
+        OST_Ceilings = -2000006,
+        OST_Columns = -2000007,
+        OST_DoorTags = -2000008,
+        OST_Doors = -2000009,
+        OST_DuctCurves = -2000010,
+        OST_FlexDuctCurves = -2000011,
+        OST_Floors = -2000012,
+        OST_FurnitureSystems = -2000013,
+        OST_Grids = -2000014,
+        OST_Levels = -2000015,
+        OST_LightingFixtures = -2000016,
+        OST_Lines = -2000017,
+        OST_MEPSpaces = -2000018,
+        OST_Mass = -2000019,
+        OST_PatternGrid = -2000020,
+        OST_PipeCurves = -2000021,
+        OST_ProjectBasePoint = -2000022,
+        OST_RoomSeparationLines = -2000023,
+        OST_RoomTags = -2000024,
+        OST_Rooms = -2000025,
+        OST_RvtLinks = -2000026,
+        OST_SectionBox = -2000027,
+        OST_Sheets = -2000028,
+        OST_Stairs = -2000029,
+        OST_StructuralColumnTags = -2000030,
+        OST_TitleBlocks = -2000031,
+        OST_Viewports = -2000032,
+        OST_Views = -2000033,
+        OST_Walls = -2000034,
+        OST_WindowTags = -2000035,
+        OST_Windows = -2000036,
+        OST_Dimensions = -2000037,
+        OST_TextNotes = -2000038,
+        OST_DetailComponents = -2000039,
+        OST_SpotElevations = -2000040,
+        OST_GenericAnnotation = -2000041,
+        OST_FilledRegion = -2000042,
+        OST_ProjectInformation = -2000043,
+        OST_GenericModel = -2000044,
+        OST_Furniture = -2000045,
+        OST_Roofs = -2000046,
+        OST_StructuralFraming = -2000047,
+        OST_StructuralColumns = -2000048,
+        OST_CableTray = -2000049,
+        OST_Materials = -2000050,
+        OST_WallTags = -2000051,
+        OST_FloorTags = -2000052,
+        OST_CeilingTags = -2000053,
+        OST_FurnitureTags = -2000054,
+        OST_GenericModelTags = -2000055,
+        OST_MultiCategoryTags = -2000056,
+        OST_Schedules = -2000057,
+        OST_Site = -2000058,
+        OST_Topography = -2000059,
+        OST_Parking = -2000060,
+        OST_Planting = -2000061,
+        OST_Entourage = -2000062,
+        OST_CurtainWallPanels = -2000063,
+        OST_CurtainWallMullions = -2000064,
+        OST_Railings = -2000065,
+        OST_Casework = -2000066,
+        OST_PlumbingFixtures = -2000067,
+        OST_MechanicalEquipment = -2000068,
+        OST_ElectricalFixtures = -2000069,
+        OST_ElectricalEquipment = -2000070,
+        OST_SpecialityEquipment = -2000071,
+        OST_Parts = -2000072,
+        OST_ReferencePoints = -2000073,
+        OST_MassForm = -2000074,
+        OST_Elev = -2000075,
+        OST_Sections = -2000076,
+        OST_Tags = -2000077,
+        OST_ScheduleGraphics = -2000078,
+        OST_MaterialTags = -2000079,
+    }
+
+    public enum BuiltInParameter : long
+    {
+        INVALID = -1,
+        ALL_MODEL_DESCRIPTION = -1001000, ALL_MODEL_INSTANCE_COMMENTS, ALL_MODEL_TYPE_MARK, ALL_MODEL_MARK, ALL_MODEL_TYPE_NAME,
+        CEILING_HEIGHTABOVELEVEL_PARAM, DOOR_WIDTH, WINDOW_WIDTH, FAMILY_ALWAYS_VERTICAL, FLOOR_PARAM_STRUCTURE_THICKNESS,
+        KEYNOTE_PARAM, LEADER_ARROWHEAD, LEADER_LINE_WEIGHT, LEADER_OFFSET_SHEET, MATERIAL_ID_PARAM, REF_PLANE_PARAM_OFFSET,
+        SHEET_CURRENT_REVISION, SHEET_HEIGHT, SHEET_WIDTH, TEXT_SIZE, VIEWER_BOUND_OFFSET_FAR, VIEW_SCALE,
+        ELEM_TYPE_PARAM, ELEM_FAMILY_AND_TYPE_PARAM, ELEM_FAMILY_PARAM, ELEM_CATEGORY_PARAM, SYMBOL_ID_PARAM, SYMBOL_NAME_PARAM,
+        WALL_USER_HEIGHT_PARAM = -1001001,
+        WALL_BASE_OFFSET = -1001002,
+        SHEET_NUMBER = -1001003,
+        ROOM_NUMBER = -1001004,
+        LEVEL_PARAM = -1001005,
+        FLOOR_PARAM_IS_STRUCTURAL = -1001006,
+        WALL_STRUCTURAL_SIGNIFICANT = -1001007,
+        WALL_KEY_REF_PARAM = -1001008,
+        WALL_BASE_CONSTRAINT = -1001009,
+        ROOF_SLOPE = -1001010,
+        RBS_PIPING_SYSTEM_TYPE_PARAM = -1001011,
+        INSTANCE_SILL_HEIGHT_PARAM = -1001012,
+        FLOOR_HEIGHTABOVELEVEL_PARAM = -1001013,
+    }
+
+    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report, DraftingView, Legend, SystemBrowser, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport, PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, Internal }
+    public enum ViewFamily { Invalid, ThreeDimensional, Walkthrough, ImageView, Schedule, CostReport, LoadsReport, PressureLossReport, PanelSchedule, GraphicalColumnSchedule, StructuralPlan, Elevation, Section, Detail, FloorPlan, CeilingPlan, AreaPlan, Drafting, Sheet, Legend }
+    public enum MaterialFunctionAssignment { None, Structure, Substrate, Insulation, Finish1, Finish2, Membrane, StructuralDeck }
+    public enum ShellLayerType { Exterior, Interior }
+    public enum WallKind { Unknown = -1, Basic, Curtain, Stacked }
+    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors, RealisticWithEdges }
+    public enum FillPatternTarget { Drafting, Model }
+    public enum HorizontalTextAlignment { Left, Center, Right }
+    public enum VerticalTextAlignment { Top, Middle, Bottom }
+    public enum TagMode { TM_ADDBY_CATEGORY, TM_ADDBY_MULTICATEGORY, TM_ADDBY_MATERIAL }
+    public enum TagOrientation { Horizontal, Vertical, AnyModelDirection }
+    public enum ViewDuplicateOption { Duplicate, AsDependent, WithDetailing }
+    public enum SpatialElementBoundaryLocation { Finish, Center, CoreBoundary, CoreCenter }
+    public enum ImageFileType { BMP, JPEGLossless, JPEGMedium, JPEGSmallest, PNG, TARGA, TIFF }
+    public enum ImageResolution { DPI_72, DPI_150, DPI_300, DPI_600 }
+    public enum ExportRange { VisibleRegionOfCurrentView, CurrentView, SetOfViews }
+    public enum ZoomFitType { FitToPage, Zoom }
+    public enum ZoomType { FitToPage, Zoom }
+    public enum ColorDepthType { BlackLine, GrayScale, Color }
+    public enum PageOrientationType { Portrait, Landscape, Auto }
+    public enum PaperPlacementType { Center, LowerLeft, Margins }
+    public enum RasterQualityType { Low, Medium, High, Presentation }
+    public enum PrintRange { Current, Visible, Select }
+    public enum ChangePriority { Annotations, DetailComponents, FloorsRoofsStructuralWalls, FreeStandingComponents, GridsLevelsReferencePlanes, MEPAccessoriesFittingsSegmentsWires, MEPFixtures, MEPSystems, Massing, Rebar, RoomsSpacesZones, Structure, Views }
+    public enum RenderNodeAction { Proceed, Skip }
+}
+
+namespace Autodesk.Revit.DB.Structure
+{
+    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
+}
+
+namespace Autodesk.Revit.DB.ExtensibleStorage
+{
+    public enum AccessLevel { Public, Vendor, Application }
+}
+
+namespace Autodesk.Revit.DB.Visual
+{
+    public enum AssetType { Appearance = 4, Structural, Thermal, Content }
+}

@@ -1,0 +1,108 @@
+// Stand-in for the Revit API (Revit is a CAD host that can't be had here): reads and writes the
+// model file that plays the part of a project (.rvt). Written with the host program.
+// The file is JSON: levels, materials, wall/floor/ceiling types with their layers, walls, floors,
+// ceilings, drafting and plan views, sheets and the active view; lengths in feet.
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public static partial class ModelFile
+    {
+        public static Document Load(ApplicationServices.Application app, string path)
+        {
+            var j = JObject.Parse(File.ReadAllText(path));
+            var d = new Document(app) { PathName = path, Title = (string)j["title"] ?? Path.GetFileNameWithoutExtension(path) };
+            ElementId Id(JToken t) => t == null ? ElementId.InvalidElementId : new ElementId((long)t);
+            XYZ P(JToken t) => new XYZ((double)t[0], (double)t[1], t.Count() > 2 ? (double)t[2] : 0);
+            List<CurveLoop> Loop(JToken pts)
+            {
+                var ps = pts.Select(P).ToList();
+                return new List<CurveLoop> { CurveLoop.Create(ps.Select((p, i) => (Curve)Line.CreateBound(p, ps[(i + 1) % ps.Count])).ToList()) };
+            }
+            foreach (var t in Items(j, "levels")) d.Add(new Level { Elevation = (double?)t["elevation"] ?? 0, Name = (string)t["name"] }, (long)t["id"]);
+            foreach (var t in Items(j, "materials"))
+            {
+                var m = d.Add(new Material { Name = (string)t["name"], MaterialClass = (string)t["class"] ?? "" }, (long)t["id"]);
+                if (t["color"] is JArray c) m.Color = new Color((byte)c[0], (byte)c[1], (byte)c[2]);
+            }
+            void Types<T>(string key) where T : HostObjAttributes, new()
+            {
+                foreach (var t in Items(j, key))
+                {
+                    var h = d.Add(new T { Name = (string)t["name"] }, (long)t["id"]);
+                    h.Structure = CompoundStructure.CreateSimpleCompoundStructure(Items(t, "layers").Select(l => new CompoundStructureLayer((double)l["width"],
+                        (MaterialFunctionAssignment)System.Enum.Parse(typeof(MaterialFunctionAssignment), (string)l["function"] ?? "Structure"), Id(l["material"]))).ToList());
+                }
+            }
+            Types<WallType>("wallTypes"); Types<FloorType>("floorTypes"); Types<CeilingType>("ceilingTypes");
+            foreach (var t in Items(j, "walls"))
+            {
+                var w = Wall.Create(d, Line.CreateBound(P(t["from"]), P(t["to"])), Id(t["type"]), Id(t["level"]), (double?)t["height"] ?? 10, 0, false, false);
+                Reid(d, w, t);
+            }
+            foreach (var t in Items(j, "floors")) Reid(d, Floor.Create(d, Loop(t["points"]), Id(t["type"]), Id(t["level"])), t);
+            foreach (var t in Items(j, "ceilings")) Reid(d, Ceiling.Create(d, Loop(t["points"]), Id(t["type"]), Id(t["level"])), t);
+            foreach (var t in Items(j, "views"))
+            {
+                View v = (string)t["kind"] == "plan" ? ViewPlan.Create(d, ElementId.InvalidElementId, Id(t["level"])) : ViewDrafting.Create(d, ElementId.InvalidElementId);
+                if (t["name"] != null) v.Name = (string)t["name"];
+                Reid(d, v, t);
+            }
+            foreach (var t in Items(j, "sheets"))
+            {
+                var s = ViewSheet.Create(d, ElementId.InvalidElementId);
+                if (t["number"] != null) s.SheetNumber = (string)t["number"];
+                if (t["name"] != null) s.Name = (string)t["name"];
+                Reid(d, s, t);
+            }
+            d.ActiveView = d.GetElement(Id(j["activeView"])) as View ?? d.Elements.OfType<View>().FirstOrDefault();
+            d.IsModified = false;
+            return d;
+        }
+
+        public static void Save(Document d, string path)
+        {
+            JArray Xy(XYZ p) => new JArray(p.X, p.Y, p.Z);
+            JArray Pts(SlabBase s) => new JArray(s.Loops.SelectMany(l => l.Items).Select(c => Xy(c.GetEndPoint(0))));
+            JArray Types<T>() where T : HostObjAttributes => new JArray(d.Elements.OfType<T>().Select(h => new JObject
+            {
+                ["id"] = h.Id.Value, ["name"] = h.Name,
+                ["layers"] = new JArray((h.Structure?.GetLayers() ?? new List<CompoundStructureLayer>()).Select(l => new JObject
+                { ["width"] = l.Width, ["function"] = l.Function.ToString(), ["material"] = l.MaterialId.Value }))
+            }));
+            var j = new JObject
+            {
+                ["title"] = d.Title,
+                ["levels"] = new JArray(d.Elements.OfType<Level>().Select(l => new JObject { ["id"] = l.Id.Value, ["name"] = l.Name, ["elevation"] = l.Elevation })),
+                ["materials"] = new JArray(d.Elements.OfType<Material>().Select(m => new JObject
+                { ["id"] = m.Id.Value, ["name"] = m.Name, ["class"] = m.MaterialClass, ["color"] = new JArray(m.Color.Red, m.Color.Green, m.Color.Blue) })),
+                ["wallTypes"] = Types<WallType>(), ["floorTypes"] = Types<FloorType>(), ["ceilingTypes"] = Types<CeilingType>(),
+                ["walls"] = new JArray(d.Elements.OfType<Wall>().Where(w => w.Location is LocationCurve).Select(w => new JObject
+                {
+                    ["id"] = w.Id.Value, ["type"] = w.TypeId.Value, ["level"] = w.LevelId.Value, ["height"] = w.Height,
+                    ["from"] = Xy(((LocationCurve)w.Location).Curve.GetEndPoint(0)), ["to"] = Xy(((LocationCurve)w.Location).Curve.GetEndPoint(1))
+                })),
+                ["floors"] = new JArray(d.Elements.OfType<Floor>().Select(f => new JObject { ["id"] = f.Id.Value, ["type"] = f.TypeId.Value, ["level"] = f.LevelId.Value, ["points"] = Pts(f) })),
+                ["ceilings"] = new JArray(d.Elements.OfType<Ceiling>().Select(f => new JObject { ["id"] = f.Id.Value, ["type"] = f.TypeId.Value, ["level"] = f.LevelId.Value, ["points"] = Pts(f) })),
+                ["views"] = new JArray(d.Elements.OfType<View>().Where(v => v is ViewPlan || v is ViewDrafting).Select(v => new JObject
+                { ["id"] = v.Id.Value, ["name"] = v.Name, ["kind"] = v is ViewPlan ? "plan" : "drafting", ["level"] = v.GenLevelId?.Value ?? -1 })),
+                ["sheets"] = new JArray(d.Elements.OfType<ViewSheet>().Select(s => new JObject { ["id"] = s.Id.Value, ["number"] = s.SheetNumber, ["name"] = s.Name })),
+                ["activeView"] = d.ActiveView?.Id.Value ?? -1
+            };
+            File.WriteAllText(path, j.ToString());
+        }
+
+        static IEnumerable<JToken> Items(JToken j, string key) => j[key] as JArray ?? new JArray();
+
+        /// <summary>Gives an element created with a fresh id the id the file names.</summary>
+        static void Reid(Document d, Element e, JToken t)
+        {
+            if (t["id"] == null) return;
+            d.Elements.Remove(e); d.Forget(e);
+            d.Add(e, (long)t["id"]);
+        }
+    }
+}

@@ -22,6 +22,10 @@ namespace Autodesk.Revit.DB
                 var ps = pts.Select(P).ToList();
                 return new List<CurveLoop> { CurveLoop.Create(ps.Select((p, i) => (Curve)Line.CreateBound(p, ps[(i + 1) % ps.Count])).ToList()) };
             }
+            // What every project holds: a view type per family the jobs create views of, and a filled region type.
+            foreach (var f in new[] { ViewFamily.FloorPlan, ViewFamily.CeilingPlan, ViewFamily.Drafting, ViewFamily.ThreeDimensional, ViewFamily.Sheet })
+                d.Add(new ViewFamilyType { ViewFamily = f, Name = f.ToString() });
+            d.Add(new FilledRegionType { Name = "Solid Black" });
             foreach (var t in Items(j, "levels")) d.Add(new Level { Elevation = (double?)t["elevation"] ?? 0, Name = (string)t["name"] }, (long)t["id"]);
             foreach (var t in Items(j, "materials"))
             {
@@ -47,7 +51,7 @@ namespace Autodesk.Revit.DB
             foreach (var t in Items(j, "ceilings")) Reid(d, Ceiling.Create(d, Loop(t["points"]), Id(t["type"]), Id(t["level"])), t);
             foreach (var t in Items(j, "views"))
             {
-                View v = (string)t["kind"] == "plan" ? ViewPlan.Create(d, ElementId.InvalidElementId, Id(t["level"])) : ViewDrafting.Create(d, ElementId.InvalidElementId);
+                View v = (string)t["kind"] == "plan" ? ViewPlan.Create(d, d.Elements.OfType<ViewFamilyType>().First(x => x.ViewFamily == ViewFamily.FloorPlan).Id, Id(t["level"])) : ViewDrafting.Create(d, d.Elements.OfType<ViewFamilyType>().First(x => x.ViewFamily == ViewFamily.Drafting).Id);
                 if (t["name"] != null) v.Name = (string)t["name"];
                 Reid(d, v, t);
             }

@@ -1,0 +1,93 @@
+// Stand-in for Revit (a CAD host that can't be had here) and for the tool page: opens a model file,
+// answers one JSON request a line from standard input as FdWindow and FdHandler would, prints one
+// JSON reply a line, and can run Split Layers and Paste Detail as Revit runs a ribbon command.
+//   mono stubs/Host/bin/Debug/net48/Host.exe model.json [saved.json] < requests
+// Host lines: {"host":"select","ids":[…]}, {"host":"split"}, {"host":"paste","file":"…"},
+// {"host":"save","path":"…"}; every other line is a page request.
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using RalreTec;
+using RalreTec.Licensing;
+
+static class Program
+{
+    static int Main(string[] args)
+    {
+        if (args.Length < 1) { Console.Error.WriteLine("usage: Host.exe model.json [saved.json] < requests"); return 2; }
+        var app = new UIApplication(new Application());
+        var doc = ModelFile.Load(app.Application, args[0]);
+        app.ActiveUIDocument = new UIDocument(doc);
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            if (string.IsNullOrWhiteSpace(line)) continue;
+            Console.WriteLine(Answer(app, line).ToString(Formatting.None));
+        }
+        if (args.Length > 1) ModelFile.Save(doc, args[1]);
+        return 0;
+    }
+
+    internal static JObject Answer(UIApplication app, string json)
+    {
+        JObject j = null;
+        try { j = JObject.Parse(json); } catch { }
+        if (j?["host"] != null) return Host(app, j);
+        // The licence gate, as FdWindow.Gate applies it; the prompt that could unlock it is a
+        // dialog, so here a locked request is refused at once.
+        string need = null;
+        try { if (j != null) need = Features.ForRequest(j); } catch { }
+        if (need != null && !(need == "materials" ? LicenseManager.MaterialsLeft() > 0 : LicenseManager.IsPaid()))
+            return Locked(j, need == "materials" ? "materials.unlimited" : need);
+        string op = (string)j?["op"];
+        if (op != null && Library.IsBackground(op)) return Library.RunBackground(json) ?? new JObject { ["ok"] = false };
+        JObject reply;
+        try { reply = Router.Reply(app, json); }
+        catch (Exception ex) { reply = new JObject { ["ok"] = false, ["text"] = ex.Message }; }
+        // A material is counted only once the call created one, as FdHandler counts it.
+        if ((string)reply["op"] == "texCreate" && (bool?)reply["ok"] == true) LicenseManager.CountMaterial();
+        return reply;
+    }
+
+    /// <summary>The refusal FdWindow sends a page for a blocked request.</summary>
+    static JObject Locked(JObject j, string feature)
+    {
+        var o = new JObject
+        {
+            ["ok"] = false,
+            ["locked"] = feature,
+            ["text"] = "🔒 " + Features.NameOf(feature) + " is a Pro feature. Start the 14-day free trial or enter a license key (RALRETEC › Account).",
+        };
+        if (j?["rid"] != null) o["rid"] = j["rid"];
+        if (j?["op"] != null) o["op"] = j["op"];
+        return o;
+    }
+
+    /// <summary>What the user does in Revit itself: select, run a ribbon command, save.</summary>
+    static JObject Host(UIApplication app, JObject j)
+    {
+        var doc = app.ActiveUIDocument.Document;
+        string m = "";
+        switch ((string)j["host"])
+        {
+            case "select":
+                app.ActiveUIDocument.Selection.SetElementIds(j["ids"].Select(t => new ElementId((long)t)).ToList());
+                return new JObject { ["ok"] = true };
+            case "split":
+                var r = new SplitLayersCommand().Execute(new ExternalCommandData(app), ref m, new ElementSet());
+                return new JObject { ["ok"] = r == Result.Succeeded, ["result"] = r.ToString() };
+            case "paste":
+                // PasteDetailCommand reads the system clipboard, which needs WPF; the clipboard here
+                // is the file, handed on to Router.Run behind the same licence check.
+                if (!LicenseManager.IsPaid()) return Locked(j, "detail.paste");
+                bool ok = Router.Run(app, File.ReadAllText((string)j["file"]), out string msg);
+                return new JObject { ["ok"] = ok, ["text"] = msg };
+            case "save":
+                ModelFile.Save(doc, (string)j["path"]);
+                return new JObject { ["ok"] = true };
+        }
+        return new JObject { ["ok"] = false, ["text"] = "Unknown host command." };
+    }
+}

@@ -258,23 +258,6 @@ namespace RalreTec
         private void SendPlan() { if (!failed) Send(new JObject { ["evt"] = "plan", ["plan"] = PlanInfo() }.ToString(Formatting.None)); }
 
         /// <summary>
-        /// Builds the refusal a page gets for a blocked request, copying rid and op from the
-        /// request when present so the page can match it to its call.
-        /// </summary>
-        static JObject Locked(JObject j, string feature)
-        {
-            JObject o = new JObject
-            {
-                ["ok"] = false,
-                ["locked"] = feature,
-                ["text"] = "🔒 " + Features.NameOf(feature) + " is a Pro feature. Start the 14-day free trial or enter a license key (RALRETEC › Account).",
-            };
-            if (j?["rid"] != null) o["rid"] = j["rid"];
-            if (j?["op"] != null) o["op"] = j["op"];
-            return o;
-        }
-
-        /// <summary>
         /// The licence chokepoint. Every request a page sends arrives here first. Returns false
         /// when the call has been intercepted.
         /// </summary>
@@ -334,7 +317,7 @@ namespace RalreTec
             Dispatcher.BeginInvoke((Action)(() =>
             {
                 if (License.Require(shown, this)) proceed();
-                else Send(Locked(j, shown).ToString(Formatting.None));
+                else Send(Features.Locked(j, shown).ToString(Formatting.None));
             }));
             return false;
         }

@@ -46,6 +46,23 @@ namespace RalreTec.Licensing
             ["families.pro"] = "Family Library › Pro families"
         };
 
+        /// <summary>
+        /// Builds the refusal a page gets for a blocked request, copying rid and op from the
+        /// request when present so the page can match it to its call.
+        /// </summary>
+        public static JObject Locked(JObject j, string feature)
+        {
+            JObject o = new JObject
+            {
+                ["ok"] = false,
+                ["locked"] = feature,
+                ["text"] = "🔒 " + Features.NameOf(feature) + " is a Pro feature. Start the 14-day free trial or enter a license key (RALRETEC › Account).",
+            };
+            if (j?["rid"] != null) o["rid"] = j["rid"];
+            if (j?["op"] != null) o["op"] = j["op"];
+            return o;
+        }
+
         /// <summary>功能 id 的显示名;未知 id 原样返回,null 返回 "This tool"。</summary>
         public static string NameOf(string id)
         {

@@ -40,7 +40,7 @@ static class Program
         string need = null;
         try { if (j != null) need = Features.ForRequest(j); } catch { }
         if (need != null && !(need == "materials" ? LicenseManager.MaterialsLeft() > 0 : LicenseManager.IsPaid()))
-            return Locked(j, need == "materials" ? "materials.unlimited" : need);
+            return Features.Locked(j, need == "materials" ? "materials.unlimited" : need);
         string op = (string)j?["op"];
         if (op != null && Library.IsBackground(op)) return Library.RunBackground(json) ?? new JObject { ["ok"] = false };
         JObject reply;
@@ -49,20 +49,6 @@ static class Program
         // A material is counted only once the call created one, as FdHandler counts it.
         if ((string)reply["op"] == "texCreate" && (bool?)reply["ok"] == true) LicenseManager.CountMaterial();
         return reply;
-    }
-
-    /// <summary>The refusal FdWindow sends a page for a blocked request.</summary>
-    static JObject Locked(JObject j, string feature)
-    {
-        var o = new JObject
-        {
-            ["ok"] = false,
-            ["locked"] = feature,
-            ["text"] = "🔒 " + Features.NameOf(feature) + " is a Pro feature. Start the 14-day free trial or enter a license key (RALRETEC › Account).",
-        };
-        if (j?["rid"] != null) o["rid"] = j["rid"];
-        if (j?["op"] != null) o["op"] = j["op"];
-        return o;
     }
 
     /// <summary>What the user does in Revit itself: select, run a ribbon command, save.</summary>
@@ -81,7 +67,7 @@ static class Program
             case "paste":
                 // PasteDetailCommand reads the system clipboard, which needs WPF; the clipboard here
                 // is the file, handed on to Router.Run behind the same licence check.
-                if (!LicenseManager.IsPaid()) return Locked(j, "detail.paste");
+                if (!LicenseManager.IsPaid()) return Features.Locked(j, "detail.paste");
                 bool ok = Router.Run(app, File.ReadAllText((string)j["file"]), out string msg);
                 return new JObject { ["ok"] = ok, ["text"] = msg };
             case "save":

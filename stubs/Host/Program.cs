@@ -2,7 +2,8 @@
 // answers one JSON request a line from standard input as FdWindow and FdHandler would, prints one
 // JSON reply a line, and can run Split Layers and Paste Detail as Revit runs a ribbon command.
 //   mono stubs/Host/bin/Debug/net48/Host.exe model.json [saved.json] < requests
-// Host lines: {"host":"select","ids":[…]}, {"host":"split"}, {"host":"paste","file":"…"},
+// Host lines: {"host":"select","ids":[…]}, {"host":"pick","ids":[…]} (what a pick prompt answers),
+// {"host":"split"}, {"host":"paste","file":"…"},
 // {"host":"save","path":"…"}; every other line is a page request.
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
@@ -60,6 +61,9 @@ static class Program
         {
             case "select":
                 app.ActiveUIDocument.Selection.SetElementIds(j["ids"].Select(t => new ElementId((long)t)).ToList());
+                return new JObject { ["ok"] = true };
+            case "pick":
+                app.ActiveUIDocument.Selection.Picks = j["ids"].Select(t => new ElementId((long)t)).ToList();
                 return new JObject { ["ok"] = true };
             case "split":
                 var r = new SplitLayersCommand().Execute(new ExternalCommandData(app), ref m, new ElementSet());

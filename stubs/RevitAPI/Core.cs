@@ -96,7 +96,7 @@ namespace Autodesk.Revit.DB
         static readonly HashSet<BuiltInCategory> Internal = new HashSet<BuiltInCategory>
         {
             BuiltInCategory.OST_RvtLinks, BuiltInCategory.OST_ProjectBasePoint, BuiltInCategory.OST_PatternGrid,
-            BuiltInCategory.OST_CLines,
+            BuiltInCategory.OST_CLines, BuiltInCategory.OST_Materials,
         };
     }
 
@@ -247,7 +247,8 @@ namespace Autodesk.Revit.DB
         public Document Document { get; internal set; }
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public string UniqueId { get; internal set; } = Guid.NewGuid().ToString();
-        public virtual string Name { get => name; set => name = value ?? ""; }
+        // An instance without a name of its own answers with its type's, as Revit's do.
+        public virtual string Name { get => name == "" && !(this is ElementType) && Document?.GetElement(TypeId) is Element t ? t.Name : name; set => name = value ?? ""; }
         public Category Category { get; set; }
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
@@ -355,6 +356,17 @@ namespace Autodesk.Revit.DB
     public class ElementType : Element
     {
         public string FamilyName { get; set; } = "";
+        // Two types of one family can't share a name.
+        public override string Name
+        {
+            get => base.Name;
+            set
+            {
+                if (Document != null && value != base.Name && Document.Elements.Any(e => e != this && e is ElementType t && t.GetType() == GetType() && t.FamilyName == FamilyName && t.Name == value))
+                    throw new Exceptions.ArgumentException("The name \"" + value + "\" is already in use.");
+                base.Name = value;
+            }
+        }
         public virtual bool CanBeRenamed => true;
         public virtual bool CanBeDeleted => true;
         public virtual bool CanBeCopied => true;

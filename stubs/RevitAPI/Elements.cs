@@ -232,6 +232,15 @@ namespace Autodesk.Revit.DB
         public SketchEditScope GetSketch() => null;
         public ElementId SketchId => ElementId.InvalidElementId;
         internal IList<CurveLoop> Profile() => Loops.Select(CurveLoop.CreateViaCopy).ToList();
+        // A slab moves up and down through its offset from the level, sideways through its sketch.
+        internal override void Move(XYZ v)
+        {
+            var p = get_Parameter(OffsetParam); p?.Set(p.AsDouble() + v.Z);
+            Loops = Loops.Select(l => CurveLoop.CreateViaTransform(l, Transform.CreateTranslation(new XYZ(v.X, v.Y, 0)))).ToList();
+            Document?.Touch(this);
+        }
+        protected override Parameter Computed(BuiltInParameter b) => b == BuiltInParameter.FLOOR_PARAM_STRUCTURE_THICKNESS
+            ? new Parameter(this, new InternalDefinition { Name = "Thickness", BuiltInParameter = b }, StorageType.Double, Thick) { IsReadOnly = true } : base.Computed(b);
     }
 
     public class SketchEditScope { }
@@ -380,7 +389,7 @@ namespace Autodesk.Revit.DB
 
     public class FillPatternElement : Element
     {
-        FillPattern pattern;
+        internal FillPattern pattern;
         public FillPattern GetFillPattern() => pattern;
         public void SetFillPattern(FillPattern p) { pattern = p; Name = p.Name; Document?.Touch(this); }
         public static FillPatternElement Create(Document d, FillPattern p)

@@ -322,9 +322,11 @@ namespace Autodesk.Revit.UI.Selection
         internal Selection(Document d) { doc = d; }
         public ICollection<ElementId> GetElementIds() => ids.ToList();
         public void SetElementIds(ICollection<ElementId> s) { ids = s.ToList(); }
+        /// <summary>What the user would pick when prompted, handed in by the host; none answers as Esc.</summary>
+        public List<ElementId> Picks = new List<ElementId>();
         public IList<Reference> PickObjects(ObjectType t, ISelectionFilter f, string prompt)
         {
-            var r = ids.Select(doc.GetElement).Where(e => e != null && (f == null || f.AllowElement(e))).Select(e => new Reference(e)).ToList();
+            var r = Picks.Select(doc.GetElement).Where(e => e != null && (f == null || f.AllowElement(e))).Select(e => new Reference(e)).ToList();
             if (r.Count == 0) throw new Exceptions.OperationCanceledException();
             return r;
         }

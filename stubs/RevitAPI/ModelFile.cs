@@ -1,7 +1,8 @@
 // Stand-in for the Revit API (Revit is a CAD host that can't be had here): reads and writes the
 // model file that plays the part of a project (.rvt). Written with the host program.
-// The file is JSON: levels, materials, wall/floor/ceiling types with their layers, walls, floors,
-// ceilings, drafting and plan views, sheets and the active view; lengths in feet.
+// The file is JSON: levels, fill patterns, materials, wall/floor/ceiling types with their layers,
+// walls, floors, ceilings, drafting and plan views, filled region types, detail lines, filled
+// regions and text notes, sheets, geometry joins and the active view; lengths in feet.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -25,12 +26,23 @@ namespace Autodesk.Revit.DB
             // What every project holds: a view type per family the jobs create views of, and a filled region type.
             foreach (var f in new[] { ViewFamily.FloorPlan, ViewFamily.CeilingPlan, ViewFamily.Drafting, ViewFamily.ThreeDimensional, ViewFamily.Sheet })
                 d.Add(new ViewFamilyType { ViewFamily = f, Name = f.ToString() });
-            d.Add(new FilledRegionType { Name = "Solid Black" });
+            foreach (var t in Items(j, "patterns"))
+            {
+                var fp = new FillPattern((string)t["name"], (string)t["target"] == "Model" ? FillPatternTarget.Model : FillPatternTarget.Drafting, FillPatternHostOrientation.ToHost) { solid = (bool?)t["solid"] ?? false };
+                fp.SetFillGrids(Items(t, "grids").Select(g => { var x = new FillGrid { Angle = (double)g["angle"], Origin = new UV((double)g["ox"], (double)g["oy"]), Shift = (double)g["shift"], Offset = (double)g["offset"] }; x.SetSegments(g["segments"].Select(v => (double)v).ToList()); return x; }).ToList());
+                d.Add(new FillPatternElement { pattern = fp, Name = fp.Name }, (long)t["id"]);
+            }
+            // Every project holds the solid fill.
+            if (!d.Elements.OfType<FillPatternElement>().Any(f => f.GetFillPattern().IsSolidFill))
+                d.Add(new FillPatternElement { pattern = FillPattern.CreateSolidFill(FillPatternTarget.Drafting), Name = "<Solid fill>" });
+            if (!Items(j, "regionTypes").Any()) d.Add(new FilledRegionType { Name = "Solid Black" });
+            foreach (var t in Items(j, "regionTypes")) d.Add(new FilledRegionType { Name = (string)t["name"], ForegroundPatternId = Id(t["pattern"]) }, (long)t["id"]);
             foreach (var t in Items(j, "levels")) d.Add(new Level { Elevation = (double?)t["elevation"] ?? 0, Name = (string)t["name"] }, (long)t["id"]);
             foreach (var t in Items(j, "materials"))
             {
                 var m = d.Add(new Material { Name = (string)t["name"], MaterialClass = (string)t["class"] ?? "" }, (long)t["id"]);
                 if (t["color"] is JArray c) m.Color = new Color((byte)c[0], (byte)c[1], (byte)c[2]);
+                m.SurfaceForegroundPatternId = Id(t["pattern"]);
             }
             void Types<T>(string key) where T : HostObjAttributes, new()
             {
@@ -47,14 +59,24 @@ namespace Autodesk.Revit.DB
                 var w = Wall.Create(d, Line.CreateBound(P(t["from"]), P(t["to"])), Id(t["type"]), Id(t["level"]), (double?)t["height"] ?? 10, 0, false, false);
                 Reid(d, w, t);
             }
-            foreach (var t in Items(j, "floors")) Reid(d, Floor.Create(d, Loop(t["points"]), Id(t["type"]), Id(t["level"])), t);
-            foreach (var t in Items(j, "ceilings")) Reid(d, Ceiling.Create(d, Loop(t["points"]), Id(t["type"]), Id(t["level"])), t);
+            void Slab(SlabBase s, JToken t) { s.get_Parameter(s.OffsetParam).Set((double?)t["offset"] ?? 0); Reid(d, s, t); }
+            foreach (var t in Items(j, "floors")) Slab(Floor.Create(d, Loop(t["points"]), Id(t["type"]), Id(t["level"])), t);
+            foreach (var t in Items(j, "ceilings")) Slab(Ceiling.Create(d, Loop(t["points"]), Id(t["type"]), Id(t["level"])), t);
             foreach (var t in Items(j, "views"))
             {
                 View v = (string)t["kind"] == "plan" ? ViewPlan.Create(d, d.Elements.OfType<ViewFamilyType>().First(x => x.ViewFamily == ViewFamily.FloorPlan).Id, Id(t["level"])) : ViewDrafting.Create(d, d.Elements.OfType<ViewFamilyType>().First(x => x.ViewFamily == ViewFamily.Drafting).Id);
                 if (t["name"] != null) v.Name = (string)t["name"];
                 Reid(d, v, t);
             }
+            foreach (var t in Items(j, "details"))
+            {
+                Element e = (string)t["kind"] == "line" ? new DetailLine { GeometryCurve = Line.CreateBound(P(t["points"][0]), P(t["points"][1])) }
+                    : (string)t["kind"] == "region" ? new FilledRegion { Boundaries = Loop(t["points"]) }
+                    : new TextNote { Text = (string)t["text"], Coord = P(t["points"][0]) };
+                e.OwnerViewId = Id(t["view"]); e.TypeId = Id(t["type"]);
+                d.Add(e, (long)t["id"]);
+            }
+            foreach (var t in Items(j, "joins")) JoinGeometryUtils.JoinGeometry(d, d.GetElement(Id(t[0])), d.GetElement(Id(t[1])));
             foreach (var t in Items(j, "sheets"))
             {
                 var s = ViewSheet.Create(d, ElementId.InvalidElementId);
@@ -71,28 +93,46 @@ namespace Autodesk.Revit.DB
         {
             JArray Xy(XYZ p) => new JArray(p.X, p.Y, p.Z);
             JArray Pts(SlabBase s) => new JArray(s.Loops.SelectMany(l => l.Items).Select(c => Xy(c.GetEndPoint(0))));
+            JObject Slab(SlabBase f) => new JObject
+            { ["id"] = f.Id.Value, ["type"] = f.TypeId.Value, ["level"] = f.LevelId.Value, ["offset"] = f.get_Parameter(f.OffsetParam)?.AsDouble() ?? 0, ["points"] = Pts(f) };
             JArray Types<T>() where T : HostObjAttributes => new JArray(d.Elements.OfType<T>().Select(h => new JObject
             {
                 ["id"] = h.Id.Value, ["name"] = h.Name,
                 ["layers"] = new JArray((h.Structure?.GetLayers() ?? new List<CompoundStructureLayer>()).Select(l => new JObject
                 { ["width"] = l.Width, ["function"] = l.Function.ToString(), ["material"] = l.MaterialId.Value }))
             }));
+            JObject Detail(Element e, string kind, IEnumerable<XYZ> pts) => new JObject
+            { ["id"] = e.Id.Value, ["view"] = e.OwnerViewId.Value, ["kind"] = kind, ["type"] = e.TypeId.Value, ["points"] = new JArray(pts.Select(Xy)) };
             var j = new JObject
             {
                 ["title"] = d.Title,
                 ["levels"] = new JArray(d.Elements.OfType<Level>().Select(l => new JObject { ["id"] = l.Id.Value, ["name"] = l.Name, ["elevation"] = l.Elevation })),
+                ["patterns"] = new JArray(d.Elements.OfType<FillPatternElement>().Select(f => new JObject
+                {
+                    ["id"] = f.Id.Value, ["name"] = f.Name, ["target"] = f.GetFillPattern().Target.ToString(), ["solid"] = f.GetFillPattern().IsSolidFill,
+                    ["grids"] = new JArray(f.GetFillPattern().GetFillGrids().Select(g => new JObject
+                    { ["angle"] = g.Angle, ["ox"] = g.Origin.U, ["oy"] = g.Origin.V, ["shift"] = g.Shift, ["offset"] = g.Offset, ["segments"] = new JArray(g.GetSegments()) }))
+                })),
                 ["materials"] = new JArray(d.Elements.OfType<Material>().Select(m => new JObject
-                { ["id"] = m.Id.Value, ["name"] = m.Name, ["class"] = m.MaterialClass, ["color"] = new JArray(m.Color.Red, m.Color.Green, m.Color.Blue) })),
+                {
+                    ["id"] = m.Id.Value, ["name"] = m.Name, ["class"] = m.MaterialClass, ["color"] = new JArray(m.Color.Red, m.Color.Green, m.Color.Blue),
+                    ["pattern"] = m.SurfaceForegroundPatternId.Value
+                })),
                 ["wallTypes"] = Types<WallType>(), ["floorTypes"] = Types<FloorType>(), ["ceilingTypes"] = Types<CeilingType>(),
                 ["walls"] = new JArray(d.Elements.OfType<Wall>().Where(w => w.Location is LocationCurve).Select(w => new JObject
                 {
                     ["id"] = w.Id.Value, ["type"] = w.TypeId.Value, ["level"] = w.LevelId.Value, ["height"] = w.Height,
                     ["from"] = Xy(((LocationCurve)w.Location).Curve.GetEndPoint(0)), ["to"] = Xy(((LocationCurve)w.Location).Curve.GetEndPoint(1))
                 })),
-                ["floors"] = new JArray(d.Elements.OfType<Floor>().Select(f => new JObject { ["id"] = f.Id.Value, ["type"] = f.TypeId.Value, ["level"] = f.LevelId.Value, ["points"] = Pts(f) })),
-                ["ceilings"] = new JArray(d.Elements.OfType<Ceiling>().Select(f => new JObject { ["id"] = f.Id.Value, ["type"] = f.TypeId.Value, ["level"] = f.LevelId.Value, ["points"] = Pts(f) })),
+                ["floors"] = new JArray(d.Elements.OfType<Floor>().Select(f => Slab(f))),
+                ["ceilings"] = new JArray(d.Elements.OfType<Ceiling>().Select(f => Slab(f))),
                 ["views"] = new JArray(d.Elements.OfType<View>().Where(v => v is ViewPlan || v is ViewDrafting).Select(v => new JObject
                 { ["id"] = v.Id.Value, ["name"] = v.Name, ["kind"] = v is ViewPlan ? "plan" : "drafting", ["level"] = v.GenLevelId?.Value ?? -1 })),
+                ["regionTypes"] = new JArray(d.Elements.OfType<FilledRegionType>().Select(t => new JObject { ["id"] = t.Id.Value, ["name"] = t.Name, ["pattern"] = t.ForegroundPatternId.Value })),
+                ["details"] = new JArray(d.Elements.OfType<DetailCurve>().Select(c => Detail(c, "line", new[] { c.GeometryCurve.GetEndPoint(0), c.GeometryCurve.GetEndPoint(1) }))
+                    .Concat(d.Elements.OfType<FilledRegion>().Select(r => Detail(r, "region", r.Boundaries[0].Items.Select(c => c.GetEndPoint(0)))))
+                    .Concat(d.Elements.OfType<TextNote>().Select(n => { var o = Detail(n, "text", new[] { n.Coord }); o["text"] = n.Text; return o; }))),
+                ["joins"] = new JArray(JoinGeometryUtils.Of(d).Select(p => new JArray(p.A, p.B))),
                 ["sheets"] = new JArray(d.Elements.OfType<ViewSheet>().Select(s => new JObject { ["id"] = s.Id.Value, ["number"] = s.SheetNumber, ["name"] = s.Name })),
                 ["activeView"] = d.ActiveView?.Id.Value ?? -1
             };

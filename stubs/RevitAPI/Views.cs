@@ -518,7 +518,7 @@ namespace Autodesk.Revit.DB
     {
         // (first, second): first cuts second
         internal static readonly Dictionary<Document, List<(long A, long B)>> Joins = new Dictionary<Document, List<(long, long)>>();
-        static List<(long A, long B)> Of(Document d) => Joins.TryGetValue(d, out var l) ? l : Joins[d] = new List<(long, long)>();
+        internal static List<(long A, long B)> Of(Document d) => Joins.TryGetValue(d, out var l) ? l : Joins[d] = new List<(long, long)>();
         static int Find(Document d, Element a, Element b) => Of(d).FindIndex(j => j.A == a.Id.Value && j.B == b.Id.Value || j.A == b.Id.Value && j.B == a.Id.Value);
         public static bool AreElementsJoined(Document d, Element a, Element b) => Find(d, a, b) >= 0;
         public static void JoinGeometry(Document d, Element a, Element b)

@@ -267,7 +267,13 @@ namespace Autodesk.Revit.DB
             map[i] = new KeyValuePair<InternalDefinition, ElementBinding>(map[i].Key, eb);
             return true;
         }
-        public bool Remove(Definition d) { int i = IndexOf(d); if (i < 0) return false; map.RemoveAt(i); return true; }
+        // Unbinding deletes the values the elements held.
+        public bool Remove(Definition d)
+        {
+            int i = IndexOf(d); if (i < 0) return false;
+            foreach (var e in doc.Elements) e.Params.RemoveAll(p => p.Definition == map[i].Key);
+            map.RemoveAt(i); return true;
+        }
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(map);
 
         bool Applies(Element e, ElementBinding b)

@@ -8,6 +8,17 @@ namespace Autodesk.Revit.DB
     public class View : Element
     {
         public View() { Category = Category.Of(BuiltInCategory.OST_Views); }
+        // The name is a parameter ("View Name", "Sheet Name") and two views of one kind can't share it.
+        public override string Name
+        {
+            get => get_Parameter(this is ViewSheet ? BuiltInParameter.SHEET_NAME : BuiltInParameter.VIEW_NAME)?.AsString() ?? "";
+            set
+            {
+                if (!(this is ViewSheet) && Document != null && Document.Elements.OfType<View>().Any(v => v != this && v.ViewType == ViewType && v.Name == value))
+                    throw new Exceptions.ArgumentException("The name \"" + value + "\" is already in use.");
+                SetParam(this is ViewSheet ? "Sheet Name" : "View Name", StorageType.String, value ?? "", this is ViewSheet ? BuiltInParameter.SHEET_NAME : BuiltInParameter.VIEW_NAME);
+            }
+        }
         public ViewType ViewType { get; internal set; } = ViewType.FloorPlan;
         public bool IsTemplate { get; internal set; }
         public int Scale { get => scale; set { scale = value; Touch(); } }
@@ -268,7 +279,7 @@ namespace Autodesk.Revit.DB
         {
             var v = d.GetElement(view) as View;
             if (v == null || v.IsTemplate || v is ViewSheet || v is ViewSchedule || !(d.GetElement(sheet) is ViewSheet)) return false;
-            return v is ViewDrafting || v.ViewType == ViewType.Legend ? true : !d.Elements.OfType<Viewport>().Any(p => p.ViewId == view);
+            return v.ViewType == ViewType.Legend ? true : !d.Elements.OfType<Viewport>().Any(p => p.ViewId == view);
         }
         public static Viewport Create(Document d, ElementId sheet, ElementId view, XYZ at)
         {

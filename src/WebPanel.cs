@@ -224,18 +224,8 @@ namespace RalreTec
                 OnMessage, Fail, Library.TexDir);
         }
 
-        /// <summary>The three numbers the paywall prints: which plan, how long it lasts, and how
-        /// many materials are left this month (-1 on a plan that has no count).</summary>
-        static JObject PlanInfo()
-        {
-            JObject j = LicenseManager.Evaluate().ToJson();
-            int left = LicenseManager.MaterialsLeft();
-            // MaterialsLeft returns int.MaxValue on plans without a count, which the page receives
-            // as -1; the monthly allowance is sent as a fixed 10.
-            j["materials_left"] = left == int.MaxValue ? -1 : left;
-            j["materials_per_month"] = 10;
-            return j;
-        }
+        /// <summary>What the paywall prints (Features.PlanInfo).</summary>
+        static JObject PlanInfo() => Features.PlanInfo();
 
         /// <summary>
         /// Tell every open page what plan this is, so a page opened before the trial or key

@@ -63,6 +63,19 @@ namespace RalreTec.Licensing
             return o;
         }
 
+        /// <summary>The three numbers the paywall prints: which plan, how long it lasts, and how
+        /// many materials are left this month (-1 on a plan that has no count).</summary>
+        public static JObject PlanInfo()
+        {
+            JObject j = LicenseManager.Evaluate().ToJson();
+            int left = LicenseManager.MaterialsLeft();
+            // MaterialsLeft returns int.MaxValue on plans without a count, which the page receives
+            // as -1; the monthly allowance is sent as a fixed 10.
+            j["materials_left"] = left == int.MaxValue ? -1 : left;
+            j["materials_per_month"] = 10;
+            return j;
+        }
+
         /// <summary>功能 id 的显示名;未知 id 原样返回,null 返回 "This tool"。</summary>
         public static string NameOf(string id)
         {

@@ -4,7 +4,9 @@
 //   mono stubs/Host/bin/Debug/net48/Host.exe model.json [saved.json] < requests
 // Host lines: {"host":"select","ids":[…]}, {"host":"pick","ids":[…]} (what a pick prompt answers),
 // {"host":"split"}, {"host":"paste","file":"…"},
-// {"host":"save","path":"…"}; every other line is a page request.
+// {"host":"save","path":"…"}, {"host":"account","act":"trial|activate|deactivate|refresh",…};
+// every other line is a page request. The licence files and config.json live in root/ beside the
+// program (Paths.Root), whose config.json points the add-in at the stand-in server (stubs/Server).
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -18,7 +20,10 @@ static class Program
     static int Main(string[] args)
     {
         if (args.Length < 1) { Console.Error.WriteLine("usage: Host.exe model.json [saved.json] < requests"); return 2; }
+        Paths.Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "root");
         var app = new UIApplication(new Application());
+        // As App.OnStartup does: the licence is checked again in the background.
+        LicenseManager.RefreshInBackground();
         var doc = ModelFile.Load(app.Application, args[0]);
         app.ActiveUIDocument = new UIDocument(doc);
         string line;
@@ -36,6 +41,11 @@ static class Program
         JObject j = null;
         try { j = JObject.Parse(json); } catch { }
         if (j?["host"] != null) return Host(app, j);
+        // The licence-state queries FdWindow.Gate answers itself; the account window and the
+        // licence prompt are dialogs, so here aqLocked only reports whether a paid plan is active.
+        string ask = (string)j?["op"];
+        if (ask == "aqPlan" || ask == "aqLocked" || ask == "aqAccount")
+            return new JObject { ["ok"] = ask != "aqLocked" || LicenseManager.IsPaid(), ["rid"] = j["rid"], ["op"] = ask, ["data"] = Features.PlanInfo() };
         // The licence gate, as FdWindow.Gate applies it; the prompt that could unlock it is a
         // dialog, so here a locked request is refused at once.
         string need = null;
@@ -74,6 +84,17 @@ static class Program
                 if (!LicenseManager.IsPaid()) return Features.Locked(j, "detail.paste");
                 bool ok = Router.Run(app, File.ReadAllText((string)j["file"]), out string msg);
                 return new JObject { ["ok"] = ok, ["text"] = msg };
+            case "account":
+                // What the buttons of the account window run.
+                string text;
+                bool done = (string)j["act"] switch
+                {
+                    "trial" => LicenseManager.StartTrial((string)j["email"], out text),
+                    "activate" => LicenseManager.Activate((string)j["key"], out text),
+                    "deactivate" => LicenseManager.Deactivate(out text),
+                    _ => LicenseManager.Refresh(true, out text),
+                };
+                return new JObject { ["ok"] = done, ["text"] = text, ["plan"] = Features.PlanInfo() };
             case "save":
                 ModelFile.Save(doc, (string)j["path"]);
                 return new JObject { ["ok"] = true };

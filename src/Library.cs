@@ -33,7 +33,7 @@ namespace RalreTec
         /// Base query endpoint; Search appends the type, includes, sort, paging and optional query
         /// text to it.
         /// </summary>
-        private const string Api = "https://ambientcg.com/api/v2/full_json";
+        private static string Api => Licensing.Config.TexBase + "/api/v2/full_json";
 
         /// <summary>
         /// Each downloaded map set lives in a subfolder named id_res under this per-user folder, a
@@ -228,7 +228,7 @@ namespace RalreTec
                 Directory.CreateDirectory(TexDir);
                 string zip = Path.Combine(TexDir, id + "_" + res + ".zip");
                 // The whole archive is read into memory and then written beside the map folders.
-                byte[] bytes = Http.GetByteArrayAsync("https://ambientcg.com/get?file=" +
+                byte[] bytes = Http.GetByteArrayAsync(Licensing.Config.TexBase + "/get?file=" +
                                                       Uri.EscapeDataString(id + "_" + res + ".zip")).GetAwaiter().GetResult();
                 File.WriteAllBytes(zip, bytes);
                 // Clearing the old folder stops stale files from an earlier attempt from being

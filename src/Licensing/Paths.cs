@@ -65,5 +65,15 @@ namespace RalreTec.Licensing
                 return v;
             }
         }
+
+        /// <summary>The texture catalogue's address: "texBase" in config.json when it is an http(s) one, else the catalogue's own.</summary>
+        public static string TexBase
+        {
+            get
+            {
+                var v = ((string)Read()["texBase"] ?? "").Trim().TrimEnd('/');
+                return v.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || v.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? v : "https://ambientcg.com";
+            }
+        }
     }
 }

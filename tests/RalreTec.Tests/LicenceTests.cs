@@ -1,10 +1,9 @@
-using System.Net;
-using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using RalreTec.Licensing;
 using Xunit;
 
 // The licence gate and the account flows against the stand-in server, which always refuses.
+[Collection("Server")]
 public class LicenceTests
 {
     static string Need(string json) => Features.ForRequest(JObject.Parse(json));
@@ -51,24 +50,14 @@ public class LicenceTests
     [Fact]
     public void TheStandInServerRefusesEveryKeyAndTrial()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        var server = StandIn.Start(port);
-        Paths.Root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Paths.Root);
-        File.WriteAllText(Paths.ConfigFile, "{\"apiBase\":\"http://localhost:" + port + "\"}");
-        try
-        {
-            Assert.False(LicenseManager.Activate("ABCD-EFGH-IJKL", out string m));
-            Assert.Equal("This license key is not valid.", m);
-            Assert.False(LicenseManager.StartTrial("me@example.com", out m));
-            Assert.Equal("No trial can be started on this computer.", m);
-            Assert.False(LicenseManager.Activate("  ", out m));
-            Assert.Equal("Enter your license key.", m);
-            var plan = Features.PlanInfo();
-            Assert.Equal("free", (string)plan["plan"]);
-            Assert.Equal(LicenseManager.FreeMaterialsPerMonth, (int)plan["materials_left"]);
-        }
-        finally { server.Stop(); }
+        Assert.False(LicenseManager.Activate("ABCD-EFGH-IJKL", out string m));
+        Assert.Equal("This license key is not valid.", m);
+        Assert.False(LicenseManager.StartTrial("me@example.com", out m));
+        Assert.Equal("No trial can be started on this computer.", m);
+        Assert.False(LicenseManager.Activate("  ", out m));
+        Assert.Equal("Enter your license key.", m);
+        var plan = Features.PlanInfo();
+        Assert.Equal("free", (string)plan["plan"]);
+        Assert.Equal(LicenseManager.FreeMaterialsPerMonth, (int)plan["materials_left"]);
     }
 }

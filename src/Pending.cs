@@ -20,14 +20,6 @@ namespace RalreTec
         }
     }
 
-    public static class FamLib
-    {
-        public static readonly string[] BackgroundOps = { "famThumbs", "famReveal", "famIndex", "famCloudIndex", "famCloudSync", "famCloudThumbs", "famCloudGet" };
-        public static byte[] Preview(string path) => null;
-        public static bool Run(UIApplication app, string op, JObject j, out string msg, out JToken data) => Pending.No("The Family Library", out msg, out data);
-        public static JToken RunBackground(string op, JObject j, out bool ok, out string msg) { JToken d; ok = Pending.No("The Family Library", out msg, out d); return d; }
-    }
-
     public static class Tags
     {
         public static bool Run(UIApplication app, string op, JObject j, out string msg, out JToken data) => Pending.No("The Tag Library", out msg, out data);

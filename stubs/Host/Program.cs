@@ -22,7 +22,9 @@ static class Program
         if (args.Length < 1) { Console.Error.WriteLine("usage: Host.exe model.json [saved.json] < requests"); return 2; }
         Paths.Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "root");
         var app = new UIApplication(new Application());
-        // As App.OnStartup does: the licence is checked again in the background.
+        // As App.OnStartup does: the family library's hooks, and the licence checked again in the background.
+        Features.FamiliesNeedPro = FamCloud.NeedsPro;
+        FamCloud.PreviewFromFile = FamLib.Preview;
         LicenseManager.RefreshInBackground();
         var doc = ModelFile.Load(app.Application, args[0]);
         app.ActiveUIDocument = new UIDocument(doc);

@@ -221,6 +221,17 @@ namespace Autodesk.Revit.UI
         public void ShowElements(ICollection<ElementId> ids) { }
         public void ShowElements(ElementId id) { }
         public void RefreshActiveView() { }
+        /// <summary>The user clicks once: an instance at the origin, on the active view's level.</summary>
+        public void PromptForFamilyInstancePlacement(FamilySymbol s)
+        {
+            using (var t = new Transaction(Document, "Place " + s.FamilyName))
+            {
+                t.Start();
+                if (!s.IsActive) s.Activate();
+                Document.Create.NewFamilyInstance(XYZ.Zero, s, ActiveView?.GenLevel, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+                t.Commit();
+            }
+        }
         public IList<UIView> GetOpenUIViews() => Document.ActiveView == null ? new List<UIView>() : new List<UIView> { new UIView(Document.ActiveView) };
         public void RequestViewChange(View v) => Document.ActiveView = v;
     }

@@ -2,7 +2,8 @@
 // machine that the add-in reaches through config.json's "apiBase" (http://localhost:PORT).
 //   mono stubs/Server/bin/Debug/net48/Server.exe PORT
 // The licence and trial routes always refuse: no key, token or trial is ever granted. It also
-// serves a texture catalogue of a few sample materials (search, previews and zip downloads of
+// serves the family cloud (a manifest of the sample .rfa files in families/, free/ and pro/, and
+// their downloads; a Pro family is never handed out) and a texture catalogue of a few sample materials (search, previews and zip downloads of
 // colour / normal / roughness maps it draws itself); config.json's "texBase" points Library at it.
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -62,6 +63,15 @@ public static class StandIn
                 case "/api/trial/start":
                     Json(c, 403, new JObject { ["error"] = "trial_unavailable", ["message"] = "No trial can be started on this computer." });
                     return;
+            }
+            if (path == "/api/families/manifest") { Json(c, 200, Families.Manifest()); return; }
+            if (path.StartsWith("/api/families/") && path.EndsWith("/download"))
+            {
+                var f = Families.Find(Uri.UnescapeDataString(path.Substring(14, path.Length - 14 - 9)));
+                if (f == null) Json(c, 404, new JObject { ["error"] = "not_found", ["message"] = "No such family." });
+                else if (f.Tier == "pro") Json(c, 403, new JObject { ["error"] = "subscription_required", ["message"] = "A Pro family needs a subscription." });
+                else Send(c, 200, "application/octet-stream", File.ReadAllBytes(f.Path));
+                return;
             }
             if (path == "/api/v2/full_json") { Json(c, 200, Catalogue.Search(c.Request.QueryString, Base(c))); return; }
             if (path == "/get" && Catalogue.Zip(c.Request.QueryString["file"] ?? "") is byte[] zip) { Send(c, 200, "application/zip", zip); return; }
@@ -153,5 +163,38 @@ static class Catalogue
             bmp.Save(ms, ImageFormat.Jpeg);
             return ms.ToArray();
         }
+    }
+}
+
+/// <summary>The family cloud: families/&lt;tier&gt;/&lt;category&gt;/&lt;name&gt;.rfa beside the program.</summary>
+static class Families
+{
+    public class Fam { public string Id, Name, Category, Tier, Path; }
+
+    static string Dir => System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "families");
+
+    static IEnumerable<Fam> All() =>
+        from tier in new[] { "free", "pro" }
+        let d = System.IO.Path.Combine(Dir, tier)
+        where Directory.Exists(d)
+        from f in Directory.GetFiles(d, "*.rfa", SearchOption.AllDirectories).OrderBy(x => x)
+        let name = System.IO.Path.GetFileNameWithoutExtension(f)
+        select new Fam { Id = tier + "-" + name.ToLowerInvariant().Replace(' ', '-'), Name = name, Category = System.IO.Path.GetFileName(System.IO.Path.GetDirectoryName(f)), Tier = tier, Path = f };
+
+    public static Fam Find(string id) => All().FirstOrDefault(f => f.Id == id);
+
+    /// <summary>The manifest FamCloud reads, sizes and sha256 taken from the files.</summary>
+    public static JObject Manifest()
+    {
+        using (var sha = System.Security.Cryptography.SHA256.Create())
+            return new JObject
+            {
+                ["families"] = new JArray(All().Select(f => new JObject
+                {
+                    ["id"] = f.Id, ["name"] = f.Name, ["category"] = f.Category, ["file_name"] = f.Name + ".rfa", ["tier"] = f.Tier,
+                    ["size"] = new FileInfo(f.Path).Length, ["updated_at"] = File.GetLastWriteTimeUtc(f.Path).ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                    ["sha256"] = BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(f.Path))).Replace("-", "").ToLowerInvariant()
+                }))
+            };
     }
 }

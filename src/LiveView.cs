@@ -24,6 +24,14 @@ using Newtonsoft.Json.Linq;
 
 namespace RalreTec
 {
+    /// <summary>What Live View posts to and publishes on: the viewer window, or any other viewer.</summary>
+    public interface ILiveSink
+    {
+        void Post(JObject msg);
+        void Publish(string name, byte[] data);
+        void Unpublish(string name);
+    }
+
     public static class LiveView
     {
         /// <summary>
@@ -39,7 +47,7 @@ namespace RalreTec
 
         static UIApplication uiapp;
         static Document doc;
-        static LiveWindow win;
+        static ILiveSink win;
         static ExternalEvent evt;
         static LiveExportContext.Session session;
         /// <summary>
@@ -111,23 +119,43 @@ namespace RalreTec
             }
         }
 
+        /// <summary>
+        /// Binds the active project to a viewer that is no window (the host program's stand-in
+        /// for the page) and sends it what a new window gets on "ready".
+        /// </summary>
+        public static void Open(UIApplication app, ILiveSink viewer)
+        {
+            uiapp = app;
+            if (evt == null) evt = ExternalEvent.Create(handler);
+            doc = app.ActiveUIDocument.Document;
+            session = new LiveExportContext.Session();
+            Hook(app);
+            win = viewer;
+            inbox.Enqueue(new JObject { ["op"] = "ready" });
+            evt.Raise();
+        }
+
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         static void OpenWindow()
         {
             // Each callback only queues a message and raises the event, so all Revit work happens
             // in Handler.Execute. TexturePath reads the session's texture map under a lock on the
             // session object and returns null for an unknown id.
-            win = LiveWindow.Open(WebDir, "RALRETEC Live View — " + doc.Title, w =>
+            win = LiveWindow.Open(WebDir, "RALRETEC Live View — " + doc.Title, Setup);
+        }
+
+        // A method rather than a lambda, so no cached delegate of a window type sits among
+        // LiveView's own: the class then loads where there are no windows (the host program).
+        static void Setup(LiveWindow w)
+        {
+            w.OnMessage = j => { inbox.Enqueue(j); evt.Raise(); };
+            w.TexturePath = id =>
             {
-                w.OnMessage = j => { inbox.Enqueue(j); evt.Raise(); };
-                w.TexturePath = id =>
-                {
-                    lock (session) return session.TexById.TryGetValue(id, out var p) ? p : null;
-                };
-                // Closing is handled as an ordinary "closed" message, so cleanup runs on the main
-                // thread in Do.
-                w.Closed2 = () => { inbox.Enqueue(new JObject { ["op"] = "closed" }); evt.Raise(); };
-            });
+                lock (session) return session.TexById.TryGetValue(id, out var p) ? p : null;
+            };
+            // Closing is handled as an ordinary "closed" message, so cleanup runs on the main
+            // thread in Do.
+            w.Closed2 = () => { inbox.Enqueue(new JObject { ["op"] = "closed" }); evt.Raise(); };
         }
 
         public static void Shutdown()

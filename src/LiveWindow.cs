@@ -32,7 +32,7 @@ namespace RalreTec
     ///   Publish(name, bytes) -> served as https://data.ralretec/p/{name}
     ///   Eval(js) / Post(json) -> run JS in your page, result or messages come back OnMessage
     /// </summary>
-    public class LiveWindow : Window
+    public class LiveWindow : Window, ILiveSink
     {
         /// <summary>
         /// Holds the most recently started window thread. Once Dispatcher.Run returns after close,

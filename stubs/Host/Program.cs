@@ -4,7 +4,8 @@
 //   mono stubs/Host/bin/Debug/net48/Host.exe model.json [saved.json] < requests
 // Host lines: {"host":"select","ids":[…]}, {"host":"pick","ids":[…]} (what a pick prompt answers),
 // {"host":"split"}, {"host":"paste","file":"…"},
-// {"host":"save","path":"…"}, {"host":"account","act":"trial|activate|deactivate|refresh",…};
+// {"host":"save","path":"…"}, {"host":"live","dir":"…"} (Live View: what it posts and publishes goes
+// to that folder), {"host":"idle"} (Revit idles once Live View's half second has passed), {"host":"account","act":"trial|activate|deactivate|refresh",…};
 // every other line is a page request. The licence files and config.json live in root/ beside the
 // program (Paths.Root), whose config.json points the add-in at the stand-in server (stubs/Server).
 using Autodesk.Revit.ApplicationServices;
@@ -97,10 +98,39 @@ static class Program
                     _ => LicenseManager.Refresh(true, out text),
                 };
                 return new JObject { ["ok"] = done, ["text"] = text, ["plan"] = Features.PlanInfo() };
+            case "live":
+                // OpenLiveViewCommand opens a window; here the viewer is a folder.
+                var sink = new FolderViewer((string)j["dir"]);
+                LiveView.Open(app, sink);
+                return new JObject { ["ok"] = true, ["posted"] = sink.New() };
+            case "idle":
+                Thread.Sleep(600);
+                app.RaiseIdling();
+                return new JObject { ["ok"] = true, ["posted"] = FolderViewer.Last?.New() };
             case "save":
                 ModelFile.Save(doc, (string)j["path"]);
                 return new JObject { ["ok"] = true };
         }
         return new JObject { ["ok"] = false, ["text"] = "Unknown host command." };
     }
+}
+
+/// <summary>The Live View page's stand-in: each package published is written to the folder, each
+/// message posted is kept (and written to posts.jsonl).</summary>
+class FolderViewer : ILiveSink
+{
+    readonly string dir;
+    readonly List<JObject> posted = new List<JObject>();
+    int seen;
+    public static FolderViewer Last;
+    /// <summary>What was posted since the last call.</summary>
+    public JArray New() { var r = new JArray(posted.Skip(seen)); seen = posted.Count; return r; }
+    public FolderViewer(string d) { dir = d; Directory.CreateDirectory(d); Last = this; }
+    public void Post(JObject msg)
+    {
+        posted.Add(msg);
+        File.AppendAllText(Path.Combine(dir, "posts.jsonl"), msg.ToString(Formatting.None) + "\n");
+    }
+    public void Publish(string name, byte[] data) => File.WriteAllBytes(Path.Combine(dir, name), data);
+    public void Unpublish(string name) => File.Delete(Path.Combine(dir, name));
 }

@@ -20,19 +20,6 @@ namespace RalreTec
         }
     }
 
-    public static class Tags
-    {
-        public static bool Run(UIApplication app, string op, JObject j, out string msg, out JToken data) => Pending.No("The Tag Library", out msg, out data);
-        public static JToken Scan(JArray dirs) => new JArray();
-        public static JToken Thumbs(JArray paths) => new JObject();
-    }
-
-    public static class TagEdit
-    {
-        public static class Rules { public static JObject Read(Document doc) => new JObject(); }
-        public static void Fill(Document doc, List<ElementId> ids, JObject rules) { }
-    }
-
     public static class InPlace
     {
         public static bool Run(UIApplication app, string op, JObject j, out string msg, out JToken data) => Pending.No("In-Place to Family", out msg, out data);

@@ -5,7 +5,7 @@
 // Host lines: {"host":"select","ids":[…]}, {"host":"pick","ids":[…]} (what a pick prompt answers),
 // {"host":"split"}, {"host":"paste","file":"…"},
 // {"host":"save","path":"…"}, {"host":"live","dir":"…"} (Live View: what it posts and publishes goes
-// to that folder), {"host":"idle"} (Revit idles once Live View's half second has passed), {"host":"account","act":"trial|activate|deactivate|refresh",…};
+// to that folder), {"host":"selftest","name":"tags"} (prints the self-test's report), {"host":"idle"} (Revit idles once Live View's half second has passed), {"host":"account","act":"trial|activate|deactivate|refresh",…};
 // every other line is a page request. The licence files and config.json live in root/ beside the
 // program (Paths.Root), whose config.json points the add-in at the stand-in server (stubs/Server).
 using Autodesk.Revit.ApplicationServices;
@@ -107,6 +107,14 @@ static class Program
                 Thread.Sleep(600);
                 app.RaiseIdling();
                 return new JObject { ["ok"] = true, ["posted"] = FolderViewer.Last?.New() };
+            case "selftest":
+                // The self-tests nothing in the add-in calls: each runs on a new project of its own.
+                string report = (string)j["name"] switch
+                {
+                    "tags" => TagSelfTest.Run(app.Application, (string)j["template"] ?? "DefaultMetric.rte"),
+                    _ => "Unknown self-test."
+                };
+                return new JObject { ["ok"] = report.StartsWith("ALL PASS"), ["report"] = report };
             case "save":
                 ModelFile.Save(doc, (string)j["path"]);
                 return new JObject { ["ok"] = true };

@@ -269,6 +269,9 @@ namespace Autodesk.Revit.DB
         public Parameter LookupParameter(string n)
         {
             var p = Params.FirstOrDefault(x => x.Definition.Name == n);
+            // Marks every element has, made on first use.
+            if (p == null && (n == "Type Mark" && this is ElementType || n == "Mark" && !(this is ElementType)))
+                p = get_Parameter(n == "Mark" ? BuiltInParameter.ALL_MODEL_MARK : BuiltInParameter.ALL_MODEL_TYPE_MARK);
             return p ?? Document?.Bound(this, n);
         }
         public IList<Parameter> GetParameters(string n) => Params.Where(x => x.Definition.Name == n).ToList();
@@ -331,6 +334,10 @@ namespace Autodesk.Revit.DB
                 case BuiltInParameter.SYMBOL_NAME_PARAM:
                 case BuiltInParameter.ALL_MODEL_TYPE_NAME:
                     return this is ElementType ? new Parameter(this, new InternalDefinition { Name = "Type Name", BuiltInParameter = b }, StorageType.String, Name) { IsReadOnly = true } : null;
+                case BuiltInParameter.ALL_MODEL_TYPE_MARK:
+                case BuiltInParameter.ALL_MODEL_MARK:
+                    return (this is ElementType) == (b == BuiltInParameter.ALL_MODEL_TYPE_MARK)
+                        ? SetParam(b == BuiltInParameter.ALL_MODEL_MARK ? "Mark" : "Type Mark", StorageType.String, "", b) : null;
                 case BuiltInParameter.ELEM_CATEGORY_PARAM:
                     return Category == null ? null : new Parameter(this, new InternalDefinition { Name = "Category", BuiltInParameter = b }, StorageType.ElementId, Category.Id) { IsReadOnly = true };
                 case BuiltInParameter.ELEM_FAMILY_PARAM:
@@ -538,9 +545,15 @@ namespace Autodesk.Revit.DB
             g == ElementTypeGroup.TextNoteType ? (Elements.OfType<TextNoteType>().FirstOrDefault() ?? Add(new TextNoteType { Name = "2.5mm Arial" })).Id : ElementId.InvalidElementId;
         public bool Save() { IsModified = false; return true; }
         public bool Close(bool save = false) => true;
-        public void SaveAs(string path, SaveAsOptions o = null) { PathName = path; Title = Path.GetFileNameWithoutExtension(path); }
+        public void SaveAs(string path, SaveAsOptions o = null)
+        {
+            PathName = path; Title = Path.GetFileNameWithoutExtension(path);
+            // A family takes its name from its file, which holds the family.
+            if (IsFamilyDocument) { OwnerFamily.Name = Title; Families.Save(this, path); }
+        }
 
-        public Family LoadFamily(Document famDoc, IFamilyLoadOptions o) => Families.Load(this, famDoc.PathName, famDoc);
+        /// <summary>Called on a family document: loads it into the target project.</summary>
+        public Family LoadFamily(Document target, IFamilyLoadOptions o) => Families.Load(target, PathName, this);
         public bool LoadFamily(string path, out Family f) => (f = Families.Load(this, path, null)) != null;
         public bool LoadFamily(string path) => Families.Load(this, path, null) != null;
         public bool LoadFamily(string path, IFamilyLoadOptions o, out Family f) => (f = Families.Load(this, path, null)) != null;

@@ -14,6 +14,7 @@ namespace Autodesk.Revit.ApplicationServices
         public string Username { get; set; } = Environment.UserName;
         public string SharedParametersFilename { get; set; } = "";
         public string FamilyTemplatePath { get; set; } = "";
+        public UI.AddInId ActiveAddInId { get; set; } = new UI.AddInId(new Guid("0e3f2b6a-7c1d-4a55-9b0e-5d2c8f4a1b70"));
         public Creation.Application Create { get; } = new Creation.Application();
         public List<Document> Documents { get; } = new List<Document>();
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
@@ -27,7 +28,7 @@ namespace Autodesk.Revit.ApplicationServices
         public DefinitionFile OpenSharedParameterFile()
             => string.IsNullOrEmpty(SharedParametersFilename) || !File.Exists(SharedParametersFilename) ? null : DefinitionFile.Read(SharedParametersFilename);
 
-        public Document NewProjectDocument(string template) { var d = new Document(this); Documents.Add(d); return d; }
+        public Document NewProjectDocument(string template) { var d = new Document(this) { Title = "Project1" }; ModelFile.Template(d); d.IsModified = false; Documents.Add(d); return d; }
         public Document NewProjectDocument(UnitSystem u) => NewProjectDocument("");
         public Document NewFamilyDocument(string template)
         {

@@ -23,9 +23,7 @@ namespace Autodesk.Revit.DB
                 var ps = pts.Select(P).ToList();
                 return new List<CurveLoop> { CurveLoop.Create(ps.Select((p, i) => (Curve)Line.CreateBound(p, ps[(i + 1) % ps.Count])).ToList()) };
             }
-            // What every project holds: a view type per family the jobs create views of, and a filled region type.
-            foreach (var f in new[] { ViewFamily.FloorPlan, ViewFamily.CeilingPlan, ViewFamily.Drafting, ViewFamily.ThreeDimensional, ViewFamily.Sheet })
-                d.Add(new ViewFamilyType { ViewFamily = f, Name = f.ToString() });
+            Standard(d);
             foreach (var t in Items(j, "patterns"))
             {
                 var fp = new FillPattern((string)t["name"], (string)t["target"] == "Model" ? FillPatternTarget.Model : FillPatternTarget.Drafting, FillPatternHostOrientation.ToHost) { solid = (bool?)t["solid"] ?? false };
@@ -137,6 +135,38 @@ namespace Autodesk.Revit.DB
                 ["activeView"] = d.ActiveView?.Id.Value ?? -1
             };
             File.WriteAllText(path, j.ToString());
+        }
+
+        /// <summary>What every project holds: a view type per family the jobs create views of.</summary>
+        static void Standard(Document d)
+        {
+            foreach (var f in new[] { ViewFamily.FloorPlan, ViewFamily.CeilingPlan, ViewFamily.Drafting, ViewFamily.ThreeDimensional, ViewFamily.Sheet })
+                d.Add(new ViewFamilyType { ViewFamily = f, Name = f.ToString() });
+        }
+
+        /// <summary>A new project as a template gives it (whatever the template's name): two levels, a
+        /// plan, a wall, floor and ceiling type, the solid fill and the usual tag families.</summary>
+        internal static void Template(Document d)
+        {
+            Standard(d);
+            d.Add(new FillPatternElement { pattern = FillPattern.CreateSolidFill(FillPatternTarget.Drafting), Name = "<Solid fill>" });
+            d.Add(new FilledRegionType { Name = "Solid Black" });
+            var l1 = Level.Create(d, 0); l1.Name = "Level 1";
+            Level.Create(d, 4000 / 304.8).Name = "Level 2";
+            var mat = Material.Create(d, "Default");
+            HostObjAttributes Type<T>(string name, double mm) where T : HostObjAttributes, new()
+            {
+                var t = d.Add(new T { Name = name });
+                t.Structure = CompoundStructure.CreateSimpleCompoundStructure(new List<CompoundStructureLayer> { new CompoundStructureLayer(mm / 304.8, MaterialFunctionAssignment.Structure, mat) });
+                return t;
+            }
+            Type<WallType>("Generic - 200mm", 200); Type<FloorType>("Generic 300mm", 300); Type<CeilingType>("Compound Ceiling", 20);
+            d.ActiveView = ViewPlan.Create(d, d.Elements.OfType<ViewFamilyType>().First(x => x.ViewFamily == ViewFamily.FloorPlan).Id, l1.Id);
+            Families.Tag(d, "M_Door Tag", BuiltInCategory.OST_DoorTags, "{Mark}");
+            Families.Tag(d, "M_Window Tag", BuiltInCategory.OST_WindowTags, "{Type Mark}");
+            Families.Tag(d, "M_Wall Tag", BuiltInCategory.OST_WallTags, "{Type Mark}");
+            Families.Tag(d, "M_Ceiling Tag", BuiltInCategory.OST_CeilingTags, "{Type Mark}");
+            Families.Tag(d, "M_Room Tag", BuiltInCategory.OST_RoomTags, "{Name} {Number}");
         }
 
         static IEnumerable<JToken> Items(JToken j, string key) => j[key] as JArray ?? new JArray();

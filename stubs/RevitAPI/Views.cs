@@ -317,10 +317,15 @@ namespace Autodesk.Revit.DB
         public double Rotation { get; set; }
     }
 
-    public class TextNote : Element
+    /// <summary>Text in a view or family; a family's labels are text elements of their own.</summary>
+    public class TextElement : Element
+    {
+        public string Text { get; set; } = "";
+    }
+
+    public class TextNote : TextElement
     {
         public TextNote() { Category = Category.Of(BuiltInCategory.OST_TextNotes); }
-        public string Text { get; set; } = "";
         public XYZ Coord { get; set; } = XYZ.Zero;
         public double Width { get; set; }
         public TextNoteType TextNoteType => Document?.GetElement(TypeId) as TextNoteType;

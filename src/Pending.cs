@@ -20,20 +20,10 @@ namespace RalreTec
         }
     }
 
-    public static class InPlace
-    {
-        public static bool Run(UIApplication app, string op, JObject j, out string msg, out JToken data) => Pending.No("In-Place to Family", out msg, out data);
-    }
-
     public static class Openings
     {
         public static bool Run(UIApplication app, string op, JObject j, out string msg, out JToken data) => Pending.No("Openings", out msg, out data);
         public static void OnChanged(Document doc, ICollection<ElementId> ids) { }
-    }
-
-    public static class Panels
-    {
-        public static bool Run(UIApplication app, string op, JObject j, out string msg, out JToken data) => Pending.No("Facade Patterns", out msg, out data);
     }
 
     public static class Drawings

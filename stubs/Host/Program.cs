@@ -23,6 +23,7 @@ static class Program
         if (args.Length < 1) { Console.Error.WriteLine("usage: Host.exe model.json [saved.json] < requests"); return 2; }
         Paths.Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "root");
         var app = new UIApplication(new Application());
+        app.Application.FamilyTemplatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "templates");
         // As App.OnStartup does: the family library's hooks, and the licence checked again in the background.
         Features.FamiliesNeedPro = FamCloud.NeedsPro;
         FamCloud.PreviewFromFile = FamLib.Preview;

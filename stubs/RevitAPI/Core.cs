@@ -145,8 +145,9 @@ namespace Autodesk.Revit.DB
 
     public class Settings
     {
-        internal Settings(Document d) { Categories = new Categories(d); }
+        internal Settings(Document d) { Categories = new Categories(d); TilePatterns = new TilePatterns(d); }
         public Categories Categories { get; }
+        public TilePatterns TilePatterns { get; }
     }
 
     // --------------------------------------------------------------- parameters
@@ -538,7 +539,7 @@ namespace Autodesk.Revit.DB
                 Remove(d, gone);
         }
 
-        public void Regenerate() { }
+        public void Regenerate() { if (IsFamilyDocument) PatternGrids.Regenerate(this); }
         public bool IsValidObject => true;
         public ModelPath GetWorksharingCentralModelPath() => IsWorkshared ? new ModelPath(PathName) : null;
         public ElementId GetDefaultElementTypeId(ElementTypeGroup g) =>
@@ -610,7 +611,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class SaveAsOptions { public bool OverwriteExistingFile { get; set; } }
+    public class SaveAsOptions { public bool OverwriteExistingFile { get; set; } public int MaximumBackups { get; set; } = 20; }
     public class DocumentPreviewSettings { public ElementId PreviewViewId { get; set; } = ElementId.InvalidElementId; public bool IsViewIdValidForPreview(ElementId id) => true; }
     public class Units { public FormatOptions GetFormatOptions(ForgeTypeId spec) => new FormatOptions(); }
     public class FormatOptions { public ForgeTypeId GetUnitTypeId() => UnitTypeId.Millimeters; }

@@ -36,6 +36,7 @@ namespace Autodesk.Revit.ApplicationServices
             d.FamilyManager = new FamilyManager(d);
             var cat = Families.CategoryFromTemplate(template);
             d.OwnerFamily = d.Add(new Family { Name = d.Title, FamilyCategory = Category.Of(cat) });
+            if (d.Title.IndexOf("Pattern Based", StringComparison.OrdinalIgnoreCase) >= 0) PatternGrids.Make(d);
             Documents.Add(d);
             return d;
         }

@@ -1,7 +1,7 @@
 // Stand-in for the Revit API (Revit is a CAD host that can't be had here): reads and writes the
 // model file that plays the part of a project (.rvt). Written with the host program.
 // The file is JSON: levels, fill patterns, materials, wall/floor/ceiling types with their layers,
-// walls, floors, ceilings, drafting and plan views, filled region types, detail lines, filled
+// walls, floors, ceilings, model lines, in-place families, drafting and plan views, filled region types, detail lines, filled
 // regions and text notes, sheets, geometry joins and the active view; lengths in feet.
 using System.Collections.Generic;
 using System.IO;
@@ -66,6 +66,17 @@ namespace Autodesk.Revit.DB
                 if (t["name"] != null) v.Name = (string)t["name"];
                 Reid(d, v, t);
             }
+            // Model in-place families: one instance each, filling the box the file gives.
+            foreach (var t in Items(j, "inplace"))
+            {
+                var cat = Category.Of((BuiltInCategory)System.Enum.Parse(typeof(BuiltInCategory), (string)t["category"] ?? "OST_GenericModel"));
+                var f = d.Add(new Family { Name = (string)t["name"], FamilyCategory = cat, IsInPlace = true });
+                var s = d.Add(new FamilySymbol { Family = f, Name = (string)t["name"], Category = cat });
+                XYZ a = P(t["min"]), b = P(t["max"]);
+                var fi = d.Add(new FamilyInstance { TypeId = s.Id, Category = cat, LevelId = Id(t["level"]), Location = new LocationPoint(new XYZ((a.X + b.X) / 2, (a.Y + b.Y) / 2, a.Z)), Box = new BoundingBoxXYZ(a, b) });
+                Reid(d, fi, t);
+            }
+            foreach (var t in Items(j, "lines")) Reid(d, d.Add(new ModelLine { GeometryCurve = Line.CreateBound(P(t["from"]), P(t["to"])), LevelId = Id(t["level"]) }), t);
             foreach (var t in Items(j, "details"))
             {
                 Element e = (string)t["kind"] == "line" ? new DetailLine { GeometryCurve = Line.CreateBound(P(t["points"][0]), P(t["points"][1])) }

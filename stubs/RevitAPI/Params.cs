@@ -286,7 +286,7 @@ namespace Autodesk.Revit.DB
 namespace Autodesk.Revit.Creation
 {
     using Autodesk.Revit.DB;
-    public class Application
+    public partial class Application
     {
         public InstanceBinding NewInstanceBinding(CategorySet c) => new InstanceBinding(c);
         public TypeBinding NewTypeBinding(CategorySet c) => new TypeBinding(c);

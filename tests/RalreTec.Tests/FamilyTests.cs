@@ -30,8 +30,7 @@ public class FamilyTests
         var req = new JObject { ["app"] = "finish-detailer", ["v"] = 3, ["op"] = "famLoad", ["root"] = Free, ["paths"] = new JArray("Furniture/Desk.rfa"), ["place"] = true };
         var r = Router.Reply(app, req.ToString());
         Assert.True((bool)r["ok"], (string)r["text"]);
-        var fi = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Single();
-        Assert.Equal("Desk", fi.Symbol.FamilyName);
+        Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>(), f => f.Symbol.FamilyName == "Desk");
         req["paths"] = new JArray("Furniture/None.rfa");
         Assert.Equal("0 families loaded. Not loaded: None.rfa: file not found", (string)Router.Reply(app, req.ToString())["text"]);
     }

@@ -26,7 +26,7 @@ namespace RalreTec
         }
 
         /// <summary>The Generic Model family template, found as PanelLib finds its own.</summary>
-        static string Template(Autodesk.Revit.ApplicationServices.Application app)
+        internal static string Template(Autodesk.Revit.ApplicationServices.Application app)
         {
             var dirs = new List<string>();
             try { if (!string.IsNullOrEmpty(app.FamilyTemplatePath)) dirs.Add(app.FamilyTemplatePath); } catch { }

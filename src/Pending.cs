@@ -20,12 +20,6 @@ namespace RalreTec
         }
     }
 
-    public static class Openings
-    {
-        public static bool Run(UIApplication app, string op, JObject j, out string msg, out JToken data) => Pending.No("Openings", out msg, out data);
-        public static void OnChanged(Document doc, ICollection<ElementId> ids) { }
-    }
-
     public static class Drawings
     {
         public static bool Run(UIApplication app, string op, JObject j, out string msg, out JToken data) => Pending.No("The Sheet Maker", out msg, out data);

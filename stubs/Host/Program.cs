@@ -5,7 +5,7 @@
 // Host lines: {"host":"select","ids":[…]}, {"host":"pick","ids":[…]} (what a pick prompt answers),
 // {"host":"split"}, {"host":"paste","file":"…"},
 // {"host":"save","path":"…"}, {"host":"live","dir":"…"} (Live View: what it posts and publishes goes
-// to that folder), {"host":"selftest","name":"tags"} (prints the self-test's report), {"host":"idle"} (Revit idles once Live View's half second has passed), {"host":"account","act":"trial|activate|deactivate|refresh",…};
+// to that folder), {"host":"selftest","name":"tags"} or "openings" (prints the self-test's report), {"host":"idle"} (Revit idles once Live View's half second has passed), {"host":"account","act":"trial|activate|deactivate|refresh",…};
 // every other line is a page request. The licence files and config.json live in root/ beside the
 // program (Paths.Root), whose config.json points the add-in at the stand-in server (stubs/Server).
 using Autodesk.Revit.ApplicationServices;
@@ -28,6 +28,10 @@ static class Program
         Features.FamiliesNeedPro = FamCloud.NeedsPro;
         FamCloud.PreviewFromFile = FamLib.Preview;
         LicenseManager.RefreshInBackground();
+        // The updaters App.OnStartup registers: openings follow their elements, smart tags their hosts.
+        var ui = new UIControlledApplication(app.Application);
+        OpeningUpdater.Register(ui);
+        SmartTagUpdater.Register(ui);
         var doc = ModelFile.Load(app.Application, args[0]);
         app.ActiveUIDocument = new UIDocument(doc);
         string line;
@@ -113,9 +117,10 @@ static class Program
                 string report = (string)j["name"] switch
                 {
                     "tags" => TagSelfTest.Run(app.Application, (string)j["template"] ?? "DefaultMetric.rte"),
+                    "openings" => OpeningsSelfTest.Run(app.Application, (string)j["template"] ?? "DefaultMetric.rte"),
                     _ => "Unknown self-test."
                 };
-                return new JObject { ["ok"] = report.StartsWith("ALL PASS"), ["report"] = report };
+                return new JObject { ["ok"] = report.StartsWith("ALL PASS") || report.StartsWith("PASS"), ["report"] = report };
             case "save":
                 ModelFile.Save(doc, (string)j["path"]);
                 return new JObject { ["ok"] = true };

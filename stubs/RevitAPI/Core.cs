@@ -363,7 +363,8 @@ namespace Autodesk.Revit.DB
 
     public class ElementType : Element
     {
-        public string FamilyName { get; set; } = "";
+        public virtual string FamilyName { get => familyName; set => familyName = value; }
+        string familyName = "";
         // Two types of one family can't share a name.
         public override string Name
         {
@@ -551,6 +552,7 @@ namespace Autodesk.Revit.DB
             PathName = path; Title = Path.GetFileNameWithoutExtension(path);
             // A family takes its name from its file, which holds the family.
             if (IsFamilyDocument) { OwnerFamily.Name = Title; Families.Save(this, path); }
+            else ModelFile.Save(this, path);
         }
 
         /// <summary>Called on a family document: loads it into the target project.</summary>

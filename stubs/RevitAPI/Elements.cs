@@ -190,6 +190,19 @@ namespace Autodesk.Revit.DB
             return Shape.Around(c.Tessellate(), z, z + Height, Width / 2);
         }
 
+        /// <summary>A straight wall's solid: its box along the location line (an arc by its chord).</summary>
+        public override GeometryElement get_Geometry(Options o)
+        {
+            var c = (Location as LocationCurve)?.Curve;
+            if (c == null) return base.get_Geometry(o);
+            XYZ a = c.GetEndPoint(0), b = c.GetEndPoint(1), d = new XYZ(b.X - a.X, b.Y - a.Y, 0).Normalize();
+            var z = Shape.Elev(Document, LevelId) + Double(BuiltInParameter.WALL_BASE_OFFSET);
+            var t = new Transform { Origin = new XYZ(a.X, a.Y, 0), BasisX = d, BasisY = XYZ.BasisZ.CrossProduct(d), BasisZ = XYZ.BasisZ };
+            var g = new GeometryElement();
+            g.Items.Add(new Solid(new BoundingBoxXYZ(new XYZ(0, -Width / 2, z), new XYZ(a.DistanceTo(new XYZ(b.X, b.Y, a.Z)), Width / 2, z + Height))) { T = t });
+            return g;
+        }
+
         public static Wall Create(Document d, Curve c, ElementId typeId, ElementId levelId, double height, double offset, bool flip, bool structural)
         {
             var w = d.Add(new Wall { TypeId = typeId, LevelId = levelId, Location = new LocationCurve(c) });
@@ -216,12 +229,24 @@ namespace Autodesk.Revit.DB
         internal List<CurveLoop> Loops = new List<CurveLoop>();
         internal abstract double Thick { get; }
         internal abstract BuiltInParameter OffsetParam { get; }
-        public override BoundingBoxXYZ get_BoundingBox(View v)
+        public override BoundingBoxXYZ get_BoundingBox(View v) => Loops.Count == 0 ? Box : Body().World();
+        public override GeometryElement get_Geometry(Options o)
         {
-            if (Loops.Count == 0) return Box;
-            var top = Shape.Elev(Document, LevelId) + (get_Parameter(OffsetParam)?.AsDouble() ?? 0);
-            return Shape.Around(Loops.SelectMany(l => l.Items.Select(c => c.GetEndPoint(0))), top - Thick, top, 0);
+            if (Loops.Count == 0) return base.get_Geometry(o);
+            var g = new GeometryElement(); g.Items.Add(Body()); return g;
         }
+        /// <summary>The slab's solid: its outline's box under the top; a slope arrow tilts the top
+        /// (rising by the slope from the arrow's tail), the thickness staying vertical.</summary>
+        internal Solid Body()
+        {
+            var top = Shape.Elev(Document, LevelId) + (get_Parameter(OffsetParam)?.AsDouble() ?? 0);
+            var b = Shape.Around(Loops.SelectMany(l => l.Items.Select(c => c.GetEndPoint(0))), top - Thick, top, 0);
+            var s = Arrow == null ? 0 : get_Parameter(BuiltInParameter.ROOF_SLOPE)?.AsDouble() ?? 0;
+            if (s == 0) return new Solid(b);
+            XYZ tail = Arrow.GetEndPoint(0), h = Arrow.GetEndPoint(1) - tail, d = new XYZ(h.X, h.Y, 0).Normalize();
+            return new Solid(b) { T = new Transform { BasisX = new XYZ(1, 0, s * d.X), BasisY = new XYZ(0, 1, s * d.Y), Origin = new XYZ(0, 0, -s * (d.X * tail.X + d.Y * tail.Y)) } };
+        }
+        internal Curve Arrow;
         internal void Init(ElementId type, ElementId lvl, IList<CurveLoop> loops, string offsetName, double off)
         {
             TypeId = type; LevelId = lvl; Loops = loops.Select(CurveLoop.CreateViaCopy).ToList();
@@ -237,6 +262,7 @@ namespace Autodesk.Revit.DB
         {
             var p = get_Parameter(OffsetParam); p?.Set(p.AsDouble() + v.Z);
             Loops = Loops.Select(l => CurveLoop.CreateViaTransform(l, Transform.CreateTranslation(new XYZ(v.X, v.Y, 0)))).ToList();
+            Arrow = Arrow?.CreateTransformed(Transform.CreateTranslation(new XYZ(v.X, v.Y, 0)));
             Document?.Touch(this);
         }
         protected override Parameter Computed(BuiltInParameter b) => b == BuiltInParameter.FLOOR_PARAM_STRUCTURE_THICKNESS
@@ -278,7 +304,7 @@ namespace Autodesk.Revit.DB
         {
             var f = Create(d, loops, type, lvl);
             f.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL).Set(structural ? 1 : 0);
-            if (slopeArrow != null) f.SetParam("Slope", StorageType.Double, slope, BuiltInParameter.ROOF_SLOPE, SpecTypeId.Slope);
+            if (slopeArrow != null) { f.Arrow = slopeArrow; f.SetParam("Slope", StorageType.Double, slope, BuiltInParameter.ROOF_SLOPE, SpecTypeId.Slope); }
             return f;
         }
     }
@@ -424,7 +450,7 @@ namespace Autodesk.Revit.DB
         public Family Family { get; internal set; }
         public bool IsActive { get; private set; }
         public void Activate() { IsActive = true; }
-        public new string FamilyName => Family?.Name ?? base.FamilyName;
+        public override string FamilyName { get => Family?.Name ?? base.FamilyName; set => base.FamilyName = value; }
     }
 
     public class AnnotationSymbolType : FamilySymbol { }
@@ -448,6 +474,11 @@ namespace Autodesk.Revit.DB
         public StructuralType StructuralType { get; internal set; }
         public ElementId SuperComponent => ElementId.InvalidElementId;
         public ICollection<ElementId> GetSubComponentIds() => new List<ElementId>();
+        internal override void Apply(Transform t)
+        {
+            base.Apply(t);
+            HandOrientation = t.OfVector(HandOrientation); FacingOrientation = t.OfVector(FacingOrientation);
+        }
         public Transform GetTransform()
         {
             var p = (Location as LocationPoint)?.Point ?? XYZ.Zero;

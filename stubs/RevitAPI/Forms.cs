@@ -129,6 +129,35 @@ namespace Autodesk.Revit.DB
     }
 }
 
+namespace Autodesk.Revit.DB
+{
+    public class Extrusion : GenericForm { internal CurveArrArray Sketch; }
+
+    /// <summary>Which family instances' voids cut which elements.</summary>
+    public static class InstanceVoidCutUtils
+    {
+        static readonly Dictionary<Document, List<(long Host, long Void)>> cuts = new Dictionary<Document, List<(long, long)>>();
+        static List<(long Host, long Void)> Of(Document d) => cuts.TryGetValue(d, out var l) ? l : cuts[d] = new List<(long, long)>();
+        public static bool CanBeCutWithVoid(Element e) => e is HostObject || e is FamilyInstance;
+        public static bool IsVoidInstanceCuttingElement(Element e) => e is FamilyInstance fi && fi.Symbol?.Family?.Source?.Elements.OfType<GenericForm>().Any(g => !g.IsSolid) == true;
+        public static void AddInstanceVoidCut(Document d, Element e, Element cutting)
+        {
+            if (!CanBeCutWithVoid(e) || !IsVoidInstanceCuttingElement(cutting)) throw new Exceptions.ArgumentException("The element can't be cut by that instance.");
+            if (!InstanceVoidCutExists(e, cutting)) { Of(d).Add((e.Id.Value, cutting.Id.Value)); d.Touch(e); }
+        }
+        public static void RemoveInstanceVoidCut(Document d, Element e, Element cutting)
+        {
+            if (Of(d).RemoveAll(c => c.Host == e.Id.Value && c.Void == cutting.Id.Value) == 0) throw new Exceptions.ArgumentException("There is no such cut.");
+            d.Touch(e);
+        }
+        public static bool InstanceVoidCutExists(Element e, Element cutting) => Of(e.Document).Any(c => c.Host == e.Id.Value && c.Void == cutting.Id.Value);
+        public static ICollection<ElementId> GetElementsBeingCut(Element cutting) =>
+            Of(cutting.Document).Where(c => c.Void == cutting.Id.Value && cutting.Document.GetElement(new ElementId(c.Host)) != null).Select(c => new ElementId(c.Host)).ToList();
+        public static ICollection<ElementId> GetCuttingVoidInstances(Element e) =>
+            Of(e.Document).Where(c => c.Host == e.Id.Value && e.Document.GetElement(new ElementId(c.Void)) != null).Select(c => new ElementId(c.Void)).ToList();
+    }
+}
+
 namespace Autodesk.Revit.Creation
 {
     using Autodesk.Revit.DB;
@@ -162,6 +191,14 @@ namespace Autodesk.Revit.Creation
         }
 
         public Form NewFormByCap(bool solid, ReferenceArray profile) => Form(solid, profile.Items);
+
+        /// <summary>A solid or void extrusion of the profile, up from its sketch plane.</summary>
+        public Extrusion NewExtrusion(bool solid, CurveArrArray profile, SketchPlane sp, double end)
+        {
+            var pts = profile.Items.SelectMany(a => a.Cast<Curve>()).SelectMany(c => c.Tessellate()).ToList();
+            if (pts.Count < 3) throw new Exceptions.ArgumentException("The profile is empty.");
+            return doc.Add(new Extrusion { IsSolid = solid, Box = Shape.Around(pts, pts.Min(p => p.Z), pts.Min(p => p.Z) + end, 0), Sketch = profile });
+        }
 
         Form Form(bool solid, IEnumerable<Reference> edges)
         {

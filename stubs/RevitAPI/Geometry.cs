@@ -162,6 +162,13 @@ namespace Autodesk.Revit.DB
         public Reference GetEndPointReference(int i) => Reference;
         public Curve Clone() => CreateTransformed(Transform.Identity);
         public virtual XYZ ComputeDerivatives(double t, bool normalized, out XYZ tangent) { tangent = (p1 - p0).Normalize(); return Evaluate(t, normalized); }
+        /// <summary>The point (Origin) and first derivative (BasisX), by central difference over the normalized parameter.</summary>
+        public virtual Transform ComputeDerivatives(double t, bool normalized)
+        {
+            double u = normalized ? t : t / Length, h = 1e-6;
+            var d = (Evaluate(Math.Min(1, u + h), true) - Evaluate(Math.Max(0, u - h), true)) / (Math.Min(1, u + h) - Math.Max(0, u - h));
+            return new Transform { Origin = Evaluate(u, true), BasisX = d };
+        }
         public virtual IntersectionResult Project(XYZ p)
         {
             var d = (p1 - p0); var l2 = d.DotProduct(d);
@@ -232,6 +239,40 @@ namespace Autodesk.Revit.DB
             return arc;
         }
         public override IList<XYZ> Tessellate() => Enumerable.Range(0, 17).Select(i => Evaluate(i / 16.0, true)).ToList();
+    }
+
+    /// <summary>A smooth curve through its points (Catmull-Rom between each pair), as flex ducts follow.</summary>
+    public class HermiteSpline : Curve
+    {
+        List<XYZ> pts;
+        public IList<XYZ> ControlPoints => pts.ToList();
+        public static HermiteSpline Create(IList<XYZ> points, bool periodic)
+        {
+            if (points == null || points.Count < 2) throw new Exceptions.ArgumentException("A spline needs two points.");
+            return new HermiteSpline { pts = points.ToList(), p0 = points[0], p1 = points[points.Count - 1] };
+        }
+        public override XYZ Evaluate(double t, bool n)
+        {
+            double u = Math.Max(0, Math.Min(1, n ? t : t / Length)) * (pts.Count - 1);
+            int i = Math.Min((int)u, pts.Count - 2); double s = u - i;
+            XYZ a = pts[Math.Max(0, i - 1)], b = pts[i], c = pts[i + 1], d = pts[Math.Min(pts.Count - 1, i + 2)];
+            XYZ m0 = (c - a) / 2, m1 = (d - b) / 2;
+            double s2 = s * s, s3 = s2 * s;
+            return b * (2 * s3 - 3 * s2 + 1) + m0 * (s3 - 2 * s2 + s) + c * (-2 * s3 + 3 * s2) + m1 * (s3 - s2);
+        }
+        public override IList<XYZ> Tessellate() => Enumerable.Range(0, 8 * (pts.Count - 1) + 1).Select(i => Evaluate(i / (8.0 * (pts.Count - 1)), true)).ToList();
+        public override double Length { get { var t = Enumerable.Range(0, 8 * (pts.Count - 1) + 1).Select(i => Evaluate(i / (8.0 * (pts.Count - 1)), true)).ToList(); return t.Zip(t.Skip(1), (a, b) => a.DistanceTo(b)).Sum(); } }
+        public override Curve CreateTransformed(Transform t) => Create(pts.Select(t.OfPoint).ToList(), false);
+        public override Curve CreateReversed() => Create(pts.AsEnumerable().Reverse().ToList(), false);
+    }
+
+    public enum SolidCurveIntersectionMode { CurveSegmentsInside, CurveSegmentsOutside }
+    public class SolidCurveIntersectionOptions { public SolidCurveIntersectionMode ResultType { get; set; } }
+    public class SolidCurveIntersection
+    {
+        internal readonly List<Curve> Segments = new List<Curve>();
+        public int SegmentCount => Segments.Count;
+        public Curve GetCurveSegment(int i) => Segments[i];
     }
 
     public class IntersectionResult
@@ -451,6 +492,35 @@ namespace Autodesk.Revit.DB
             }
         }
         public EdgeArray Edges { get { var ea = new EdgeArray(); foreach (Face f in Faces) ea.AddRange(f.EdgeLoops[0]); return ea; } }
+        /// <summary>Where a line runs inside the solid (the box in its own frame, the frame an affine map).</summary>
+        public SolidCurveIntersection IntersectWithCurve(Curve c, SolidCurveIntersectionOptions o)
+        {
+            var r = new SolidCurveIntersection();
+            if (Box == null || !(c is Line)) return r;
+            // The inverse of the frame, by the adjugate: the frame may shear (a sloped slab).
+            XYZ x = T.BasisX, y = T.BasisY, z = T.BasisZ; double det = x.DotProduct(y.CrossProduct(z));
+            XYZ rx = y.CrossProduct(z) / det, ry = z.CrossProduct(x) / det, rz = x.CrossProduct(y) / det;
+            XYZ Local(XYZ p) { var q = p - T.Origin; return new XYZ(rx.DotProduct(q), ry.DotProduct(q), rz.DotProduct(q)); }
+            XYZ a = Local(c.GetEndPoint(0)), b = Local(c.GetEndPoint(1)), d = b - a;
+            double t0 = 0, t1 = 1;
+            double[] pa = { a.X, a.Y, a.Z }, pd = { d.X, d.Y, d.Z }, lo = { Box.Min.X, Box.Min.Y, Box.Min.Z }, hi = { Box.Max.X, Box.Max.Y, Box.Max.Z };
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(pd[i]) < 1e-12) { if (pa[i] < lo[i] || pa[i] > hi[i]) return r; continue; }
+                double u = (lo[i] - pa[i]) / pd[i], v = (hi[i] - pa[i]) / pd[i];
+                t0 = Math.Max(t0, Math.Min(u, v)); t1 = Math.Min(t1, Math.Max(u, v));
+            }
+            var w0 = c.GetEndPoint(0); var w = c.GetEndPoint(1) - w0;
+            if (o?.ResultType == SolidCurveIntersectionMode.CurveSegmentsOutside)
+            {
+                if (t1 - t0 < 1e-9) { r.Segments.Add(c); return r; }
+                if (t0 > 1e-9) r.Segments.Add(Line.CreateBound(w0, w0 + w * t0));
+                if (t1 < 1 - 1e-9) r.Segments.Add(Line.CreateBound(w0 + w * t1, w0 + w));
+            }
+            else if (t1 - t0 > 1e-9 && (t1 - t0) * c.Length > 1.0 / 256 / 12) r.Segments.Add(Line.CreateBound(w0 + w * t0, w0 + w * t1));
+            return r;
+        }
+
         /// <summary>The world-aligned box that the solid covers.</summary>
         internal BoundingBoxXYZ World()
         {

@@ -1,7 +1,7 @@
 // Stand-in for the Revit API (Revit is a CAD host that can't be had here): reads and writes the
 // model file that plays the part of a project (.rvt). Written with the host program.
 // The file is JSON: levels, fill patterns, materials, wall/floor/ceiling types with their layers,
-// walls, floors, ceilings, model lines, in-place families, drafting and plan views, filled region types, detail lines, filled
+// walls, floors, ceilings, pipes and ducts, model lines, in-place families, drafting and plan views, filled region types, detail lines, filled
 // regions and text notes, sheets, geometry joins and the active view; lengths in feet.
 using System.Collections.Generic;
 using System.IO;
@@ -76,6 +76,20 @@ namespace Autodesk.Revit.DB
                 var fi = d.Add(new FamilyInstance { TypeId = s.Id, Category = cat, LevelId = Id(t["level"]), Location = new LocationPoint(new XYZ((a.X + b.X) / 2, (a.Y + b.Y) / 2, a.Z)), Box = new BoundingBoxXYZ(a, b) });
                 Reid(d, fi, t);
             }
+            // Pipes, ducts and flex ducts keep their unique ids, which links and openings refer to.
+            foreach (var t in Items(j, "mep"))
+            {
+                var kind = (string)t["kind"]; var pts = t["points"].Select(P).ToList();
+                var shape = (string)t["shape"] == "Rectangular" ? ConnectorProfileType.Rectangular : ConnectorProfileType.Round;
+                ElementId T<X>() where X : Element => d.Elements.OfType<X>().First(x => !(x is MEPCurveType m) || m.Shape == shape).Id;
+                MEPCurve c = kind == "pipe" ? Plumbing.Pipe.Create(d, T<Plumbing.PipingSystemType>(), T<Plumbing.PipeType>(), Id(t["level"]), pts[0], pts[1])
+                    : kind == "flex" ? Mechanical.FlexDuct.Create(d, T<Mechanical.MechanicalSystemType>(), T<Mechanical.FlexDuctType>(), Id(t["level"]), pts)
+                    : (MEPCurve)Mechanical.Duct.Create(d, T<Mechanical.MechanicalSystemType>(), T<Mechanical.DuctType>(), Id(t["level"]), pts[0], pts[1]);
+                foreach (var b in new[] { BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM, BuiltInParameter.RBS_CURVE_WIDTH_PARAM, BuiltInParameter.RBS_CURVE_HEIGHT_PARAM })
+                    if (t[b.ToString()] != null) c.get_Parameter(b)?.Set((double)t[b.ToString()]);
+                if (t["uid"] != null) c.UniqueId = (string)t["uid"];
+                Reid(d, c, t);
+            }
             foreach (var t in Items(j, "lines")) Reid(d, d.Add(new ModelLine { GeometryCurve = Line.CreateBound(P(t["from"]), P(t["to"])), LevelId = Id(t["level"]) }), t);
             foreach (var t in Items(j, "details"))
             {
@@ -142,15 +156,33 @@ namespace Autodesk.Revit.DB
                     .Concat(d.Elements.OfType<FilledRegion>().Select(r => Detail(r, "region", r.Boundaries[0].Items.Select(c => c.GetEndPoint(0)))))
                     .Concat(d.Elements.OfType<TextNote>().Select(n => { var o = Detail(n, "text", new[] { n.Coord }); o["text"] = n.Text; return o; }))),
                 ["joins"] = new JArray(JoinGeometryUtils.Of(d).Select(p => new JArray(p.A, p.B))),
+                ["mep"] = new JArray(d.Elements.OfType<MEPCurve>().Select(c =>
+                {
+                    var cv = ((LocationCurve)c.Location).Curve;
+                    var o = new JObject
+                    {
+                        ["id"] = c.Id.Value, ["uid"] = c.UniqueId, ["level"] = c.LevelId.Value,
+                        ["kind"] = c is Plumbing.Pipe ? "pipe" : c is Mechanical.FlexDuct ? "flex" : "duct", ["shape"] = (d.GetElement(c.TypeId) as MEPCurveType)?.Shape.ToString(),
+                        ["points"] = new JArray((cv is HermiteSpline h ? h.ControlPoints : new List<XYZ> { cv.GetEndPoint(0), cv.GetEndPoint(1) }).Select(Xy))
+                    };
+                    foreach (var b in new[] { BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM, BuiltInParameter.RBS_CURVE_WIDTH_PARAM, BuiltInParameter.RBS_CURVE_HEIGHT_PARAM })
+                        if (c.get_Parameter(b) is Parameter p) o[b.ToString()] = p.AsDouble();
+                    return o;
+                })),
                 ["sheets"] = new JArray(d.Elements.OfType<ViewSheet>().Select(s => new JObject { ["id"] = s.Id.Value, ["number"] = s.SheetNumber, ["name"] = s.Name })),
                 ["activeView"] = d.ActiveView?.Id.Value ?? -1
             };
             File.WriteAllText(path, j.ToString());
         }
 
-        /// <summary>What every project holds: a view type per family the jobs create views of.</summary>
+        /// <summary>What every project holds: a view type per family the jobs create views of, and a
+        /// piping and an air system type with a pipe type, round and rectangular duct types and a round flex duct type.</summary>
         static void Standard(Document d)
         {
+            d.Add(new Plumbing.PipingSystemType { Name = "Domestic Cold Water" }); d.Add(new Plumbing.PipeType { Name = "Default" });
+            d.Add(new Mechanical.MechanicalSystemType { Name = "Supply Air" });
+            d.Add(new Mechanical.DuctType { Name = "Round Duct" }); d.Add(new Mechanical.DuctType { Name = "Rectangular Duct", Shape = ConnectorProfileType.Rectangular });
+            d.Add(new Mechanical.FlexDuctType { Name = "Flex - Round" });
             foreach (var f in new[] { ViewFamily.FloorPlan, ViewFamily.CeilingPlan, ViewFamily.Drafting, ViewFamily.ThreeDimensional, ViewFamily.Sheet })
                 d.Add(new ViewFamilyType { ViewFamily = f, Name = f.ToString() });
         }

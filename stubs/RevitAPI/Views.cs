@@ -565,20 +565,41 @@ namespace Autodesk.Revit.DB
     }
 
     // ------------------------------------------------------------------ links and locations
-    public class RevitLinkType : ElementType { public string PathName { get; internal set; } = ""; }
-    public class RevitLinkInstance : Element
+    public class RevitLinkType : ElementType
+    {
+        public string PathName { get; internal set; } = "";
+        public static LinkLoadResult Create(Document d, ModelPath p, RevitLinkOptions o)
+        {
+            if (!File.Exists(p.Path)) return new LinkLoadResult { ElementId = ElementId.InvalidElementId, LoadResult = LinkLoadResultType.LinkNotFound };
+            var t = d.Add(new RevitLinkType { PathName = p.Path, Name = System.IO.Path.GetFileName(p.Path) });
+            return new LinkLoadResult { ElementId = t.Id, LoadResult = LinkLoadResultType.LinkLoaded };
+        }
+    }
+    public class RevitLinkOptions { public RevitLinkOptions(bool relative) { } }
+    public enum LinkLoadResultType { LinkLoaded, LinkNotFound }
+    public class LinkLoadResult { public ElementId ElementId { get; internal set; } public LinkLoadResultType LoadResult { get; internal set; } }
+    public abstract class Instance : Element
+    {
+        public abstract Transform GetTotalTransform();
+        public abstract Transform GetTransform();
+    }
+    public class RevitLinkInstance : Instance
     {
         public RevitLinkInstance() { Category = Category.Of(BuiltInCategory.OST_RvtLinks); }
         internal Document Linked;
         internal Transform Xf = Transform.Identity;
         public Document GetLinkDocument() => Linked;
-        public Transform GetTotalTransform() => Xf;
-        public Transform GetTransform() => Xf;
+        public override Transform GetTotalTransform() => Xf;
+        public override Transform GetTransform() => Xf;
         public static RevitLinkInstance Create(Document d, ElementId type)
         {
             var t = d.GetElement(type) as RevitLinkType ?? throw new Exceptions.ArgumentException("typeId is not a link type.");
-            return d.Add(new RevitLinkInstance { TypeId = type, Linked = Families.LinkedDocument(d, t) });
+            var li = d.Add(new RevitLinkInstance { TypeId = type, Linked = Families.LinkedDocument(d, t) });
+            li.Name = t.Name;
+            return li;
         }
+        // Moving or turning the instance moves the whole linked model.
+        internal override void Apply(Transform t) { Xf = t.Multiply(Xf); Document?.Touch(this); }
     }
 
     public class ProjectPosition

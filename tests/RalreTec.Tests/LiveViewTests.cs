@@ -23,11 +23,11 @@ public class LiveViewTests
         var id = (string)v.Posts.Single(p => (string)p["t"] == "pkg")["id"];
         var meta = JObject.Parse(System.Text.Encoding.UTF8.GetString(v.Files[id + ".json"]));
         Assert.True((bool)meta["full"]);
-        Assert.Equal(new[] { "40", "41", "42", "43" }, meta["elems"].Select(e => (string)e["k"]).OrderBy(k => k));
+        Assert.Equal(new[] { "40", "41", "42", "43", "47", "48" }, meta["elems"].Select(e => (string)e["k"]).OrderBy(k => k));
         Assert.Contains("Brick", meta["mats"].Select(m => (string)m["n"]));
         var bin = v.Files[id + ".bin"];
         Assert.Equal(0x564C5141u, BitConverter.ToUInt32(bin, 0));
         // Every element's box faces: 12 triangles an element.
-        Assert.Equal(4 * 36, (int)BitConverter.ToUInt32(bin, 12));
+        Assert.Equal(6 * 36, (int)BitConverter.ToUInt32(bin, 12));
     }
 }

@@ -7,7 +7,7 @@ using Xunit;
 // Facade Patterns and In-Place to Family through Router.Reply, with the stand-in family templates.
 public class PanelTests
 {
-    static UIApplication Open(out Document doc)
+    internal static UIApplication Open(out Document doc)
     {
         var app = RouterTests.Open(out doc);
         app.Application.FamilyTemplatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "templates");

@@ -18,15 +18,15 @@ namespace RalreTec
     public static class InPlace
     {
         /// <summary>Loads a family over one of the same name, parameter values included.</summary>
-        class Overwrite : IFamilyLoadOptions
+        internal class Overwrite : IFamilyLoadOptions
         {
             public bool OnFamilyFound(bool inUse, out bool overwriteParameterValues) { overwriteParameterValues = true; return true; }
             public bool OnSharedFamilyFound(Family f, bool inUse, out FamilySource source, out bool overwriteParameterValues)
             { source = FamilySource.Family; overwriteParameterValues = true; return true; }
         }
 
-        /// <summary>The Generic Model family template, found as PanelLib finds its own.</summary>
-        internal static string Template(Autodesk.Revit.ApplicationServices.Application app)
+        /// <summary>A family template (the Generic Model one unless named), found as PanelLib finds its own.</summary>
+        internal static string Template(Autodesk.Revit.ApplicationServices.Application app, string metric = "Metric Generic Model.rft", string plain = "Generic Model.rft")
         {
             var dirs = new List<string>();
             try { if (!string.IsNullOrEmpty(app.FamilyTemplatePath)) dirs.Add(app.FamilyTemplatePath); } catch { }
@@ -34,8 +34,8 @@ namespace RalreTec
             foreach (var dir in dirs.Where(Directory.Exists))
             {
                 var all = Directory.EnumerateFiles(dir, "*.rft", SearchOption.AllDirectories).ToList();
-                var hit = all.FirstOrDefault(x => Path.GetFileName(x).Equals("Metric Generic Model.rft", StringComparison.OrdinalIgnoreCase))
-                       ?? all.FirstOrDefault(x => Path.GetFileName(x).Equals("Generic Model.rft", StringComparison.OrdinalIgnoreCase));
+                var hit = all.FirstOrDefault(x => Path.GetFileName(x).Equals(metric, StringComparison.OrdinalIgnoreCase))
+                       ?? all.FirstOrDefault(x => Path.GetFileName(x).Equals(plain, StringComparison.OrdinalIgnoreCase));
                 if (hit != null) return hit;
             }
             return null;

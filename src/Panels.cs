@@ -17,29 +17,6 @@ namespace RalreTec
 {
     public static class Panels
     {
-        class Overwrite : IFamilyLoadOptions
-        {
-            public bool OnFamilyFound(bool inUse, out bool overwriteParameterValues) { overwriteParameterValues = true; return true; }
-            public bool OnSharedFamilyFound(Family f, bool inUse, out FamilySource source, out bool overwriteParameterValues)
-            { source = FamilySource.Family; overwriteParameterValues = true; return true; }
-        }
-
-        /// <summary>The conceptual mass template, found as PanelLib finds its own.</summary>
-        static string MassTemplate(Autodesk.Revit.ApplicationServices.Application app)
-        {
-            var dirs = new List<string>();
-            try { if (!string.IsNullOrEmpty(app.FamilyTemplatePath)) dirs.Add(app.FamilyTemplatePath); } catch { }
-            dirs.Add(@"C:\ProgramData\Autodesk\RVT " + app.VersionNumber + @"\Family Templates");
-            foreach (var dir in dirs.Where(Directory.Exists))
-            {
-                var all = Directory.EnumerateFiles(dir, "*.rft", SearchOption.AllDirectories).ToList();
-                var hit = all.FirstOrDefault(x => Path.GetFileName(x).Equals("Metric Mass.rft", StringComparison.OrdinalIgnoreCase))
-                       ?? all.FirstOrDefault(x => Path.GetFileName(x).Equals("Mass.rft", StringComparison.OrdinalIgnoreCase));
-                if (hit != null) return hit;
-            }
-            return null;
-        }
-
         static string Dir => Path.Combine(Licensing.Paths.FamiliesDir, "Facade");
 
         public static bool Run(UIApplication app, string op, JObject j, out string msg, out JToken data)
@@ -75,7 +52,7 @@ namespace RalreTec
             if (lines.Count < 2) { msg = "Select two or more model lines first: the surface is lofted through them."; return false; }
             Pat pat = PanelLib.Get((string)j["pat"] ?? "");
             if (pat == null) { msg = "Choose a pattern."; return false; }
-            string tpl = MassTemplate(app.Application);
+            string tpl = InPlace.Template(app.Application, "Metric Mass.rft", "Mass.rft");
             if (tpl == null) { msg = "No “Metric Mass.rft” family template found (File Locations › Family Template Files)."; return false; }
             string name = ModelBuilder.San(((string)j["name"] ?? "").Trim());
             if (name == "") name = "RALRETEC Facade - " + pat.Name;
@@ -112,14 +89,14 @@ namespace RalreTec
                     DividedSurface ds = DividedSurface.Create(md, face);
                     ds.USpacingRule.Number = u;
                     ds.VSpacingRule.Number = v;
-                    if (!md.LoadFamily(panelFile, new Overwrite(), out Family panel) || panel == null) throw new Exception("the panel family could not be loaded");
+                    if (!md.LoadFamily(panelFile, new InPlace.Overwrite(), out Family panel) || panel == null) throw new Exception("the panel family could not be loaded");
                     var sym = panel.GetFamilySymbolIds().Select(id => md.GetElement(id)).OfType<FamilySymbol>().First();
                     ds.ChangeTypeId(sym.Id);
                     t.Commit();
                 }
                 md.SaveAs(massFile, new SaveAsOptions { OverwriteExistingFile = true, MaximumBackups = 1 });
                 PanelLib.CleanBackups(massFile);
-                mass = md.LoadFamily(doc, new Overwrite());
+                mass = md.LoadFamily(doc, new InPlace.Overwrite());
             }
             catch (Exception ex) { msg = "Nothing was made. " + ex.Message; return false; }
             finally { md.Close(false); }

@@ -162,7 +162,7 @@ public static partial class Drawings
             {
                 if (f is not PlanarFace pf || pf.Reference == null) continue;
                 double d = pf.FaceNormal.DotProduct(dir);
-                if (facing ? d >= 0.99 : Math.Abs(d) >= 0.999) continue;
+                if (facing ? d < 0.99 : Math.Abs(d) < 0.999) continue;
                 // Pos is the face origin's station along dir, so faces from different solids can
                 // be compared by position.
                 hits.Add(new FaceHit { F = pf, R = pf.Reference, Pos = pf.Origin.DotProduct(dir) });

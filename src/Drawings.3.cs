@@ -32,7 +32,7 @@ static partial class Drawings
         // yields no FamilySymbol and the list is non-empty.
         FamilySymbol fs = doc.GetElement(Id(a["type"])) as FamilySymbol;
         if (fs == null && cats.Count > 0)
-            fs = doc.GetElement(TagType(c, TagCatOf(cats[0]))) as FamilySymbol;
+            fs = doc.GetElement(TagType(c, TagCatOf(cats[0]), ElementId.InvalidElementId)) as FamilySymbol;
         // The note strips the "OST_" prefix from each name; with no picked categories it lists
         // nothing.
         if (fs == null) { c.Note(v.Name + ": no tag family for " + string.Join(", ", cats.Select(b => b.ToString().Replace("OST_", "")))); return 0; }

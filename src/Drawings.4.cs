@@ -287,6 +287,8 @@ namespace RalreTec
             /// </summary>
             public XYZ R, U, D, O;
             public double xL, xR, yB, yT;
+            /// <summary>The point x along R and y along U, on the plane of the view's origin.</summary>
+            public XYZ At(double x, double y) { return R * x + U * y + D * O.DotProduct(D); }
         }
         /// <summary>
         /// Converts the crop box to model space and measures its extents along the view's right and

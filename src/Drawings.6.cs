@@ -119,7 +119,7 @@ namespace RalreTec
             {
                 t.Start();
                 var fh = t.GetFailureHandlingOptions();
-                fh.SetFailuresPreprocessor(new Quiet());
+                fh.SetFailuresPreprocessor(new Tools.Quiet());
                 t.SetFailureHandlingOptions(fh);
                 // An exception from the action leaves the transaction uncommitted and propagates
                 // to the caller, which is why RunJob can catch failures per step.

@@ -312,7 +312,7 @@ namespace RalreTec
         }
 
         // Value of an instance parameter — falls back to the type.
-        internal static string Get(Element e, string name, ElementId pid)
+        internal static string Get(Element e, string name, ElementId pid = null)
         {
             if (e == null) return null;
             // The element's type is fetched up front so that each lookup path can fall back to it.
@@ -345,7 +345,7 @@ namespace RalreTec
             return string.IsNullOrWhiteSpace(s) ? null : s.Trim();
         }
 
-        private static IEnumerable<Element> OfCat(Document doc, BuiltInCategory cat, ElementId viewId)
+        private static IEnumerable<Element> OfCat(Document doc, BuiltInCategory cat, ElementId viewId = null)
         {
             // Collection is limited to a view only when the id resolves to a View. Otherwise the
             // whole document is searched.

@@ -396,6 +396,7 @@ public static class Params
 
     // Add (or extend) a Text project parameter bound as an instance parameter to the given
     // built-in categories. Returns a note for the user; throws a user-facing message on refusal.
+    public static string EnsureText(UIApplication app, Document doc, string name, BuiltInCategory cat) => EnsureText(app, doc, name, new[] { cat });
     public static string EnsureText(UIApplication app, Document doc, string name, IEnumerable<BuiltInCategory> cats)
     {
         // Opens no transaction itself, so the caller must have one open on doc for the binding

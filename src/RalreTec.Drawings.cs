@@ -455,7 +455,7 @@ public static partial class Drawings
         Family fam;
         // If LoadFamily returns false or no family, the result is an invalid id without a note. An
         // exception is reported before returning.
-        try { if (!doc.LoadFamily(file, new TagLoadOpts(), out fam) || fam == null) return ElementId.InvalidElementId; }
+        try { if (!doc.LoadFamily(file, new InPlace.Overwrite(), out fam) || fam == null) return ElementId.InvalidElementId; }
         catch (Exception e) { c.Note("Loading " + Path.GetFileName(file) + ": " + e.Message); return ElementId.InvalidElementId; }
         // The family's first type is used as the tag type.
         ElementId t = fam.GetFamilySymbolIds().FirstOrDefault();

@@ -1242,7 +1242,7 @@ public static class Tools
     }
 
     /// <summary>Failure handling: warnings are dismissed silently so the transaction still commits.</summary>
-    private class Quiet : IFailuresPreprocessor
+    internal class Quiet : IFailuresPreprocessor
     {
         /// <summary>
         /// Deletes every warning-level failure and leaves errors as they are; Continue lets the

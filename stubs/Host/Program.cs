@@ -5,7 +5,7 @@
 // Host lines: {"host":"select","ids":[…]}, {"host":"pick","ids":[…]} (what a pick prompt answers),
 // {"host":"split"}, {"host":"paste","file":"…"},
 // {"host":"save","path":"…"}, {"host":"live","dir":"…"} (Live View: what it posts and publishes goes
-// to that folder), {"host":"selftest","name":"tags"} or "openings" (prints the self-test's report), {"host":"idle"} (Revit idles once Live View's half second has passed), {"host":"account","act":"trial|activate|deactivate|refresh",…};
+// to that folder), {"host":"selftest","name":"tags"}, "openings" or "exterior" (with "stage", prints the self-test's report), {"host":"idle"} (Revit idles once Live View's half second has passed), {"host":"account","act":"trial|activate|deactivate|refresh",…};
 // every other line is a page request. The licence files and config.json live in root/ beside the
 // program (Paths.Root), whose config.json points the add-in at the stand-in server (stubs/Server).
 using Autodesk.Revit.ApplicationServices;
@@ -24,6 +24,8 @@ static class Program
         Paths.Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "root");
         var app = new UIApplication(new Application());
         app.Application.FamilyTemplatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "templates");
+        // Revit's family library, where the Sheet Maker looks for a tag family a project lacks.
+        app.Application.LibraryPaths["Metric Library"] = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tags");
         // As App.OnStartup does: the family library's hooks, and the licence checked again in the background.
         Features.FamiliesNeedPro = FamCloud.NeedsPro;
         FamCloud.PreviewFromFile = FamLib.Preview;
@@ -118,6 +120,7 @@ static class Program
                 {
                     "tags" => TagSelfTest.Run(app.Application, (string)j["template"] ?? "DefaultMetric.rte"),
                     "openings" => OpeningsSelfTest.Run(app.Application, (string)j["template"] ?? "DefaultMetric.rte"),
+                    "exterior" => Drawings.SelfTestExterior(app.Application, (string)j["template"] ?? "DefaultMetric.rte", (string)j["stage"] ?? "sd"),
                     _ => "Unknown self-test."
                 };
                 return new JObject { ["ok"] = report.StartsWith("ALL PASS") || report.StartsWith("PASS"), ["report"] = report };

@@ -170,6 +170,12 @@ namespace Autodesk.Revit.DB
 
     public class Parameter
     {
+        // The name and storage of each built-in parameter, as its label and storage type read them.
+        internal static readonly Dictionary<BuiltInParameter, (string Name, StorageType St)> Kinds = new Dictionary<BuiltInParameter, (string, StorageType)>
+        {
+            [BuiltInParameter.SYMBOL_NAME_PARAM] = ("Type Name", StorageType.String), [BuiltInParameter.ALL_MODEL_TYPE_MARK] = ("Type Mark", StorageType.String),
+            [BuiltInParameter.ALL_MODEL_MARK] = ("Mark", StorageType.String), [BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS] = ("Comments", StorageType.String),
+        };
         internal object Val;
         public Parameter(Element owner, Definition d, StorageType st, object v = null)
         {
@@ -281,7 +287,13 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(Guid g) => Params.FirstOrDefault(x => x.GUID == g) ?? Document?.Bound(this, g);
         public Parameter get_Parameter(Definition d) => d == null ? null : d is InternalDefinition i && i.BuiltInParameter != BuiltInParameter.INVALID ? get_Parameter(i.BuiltInParameter) : LookupParameter(d.Name);
         public virtual BoundingBoxXYZ get_BoundingBox(View v) => Box;
-        public virtual GeometryElement get_Geometry(Options o) => Box == null ? null : GeometryElement.BoxOf(Box);
+        public virtual GeometryElement get_Geometry(Options o) => Box == null ? null : GeometryElement.BoxOf(Box).Own(this);
+        /// <summary>The face a face reference names, else the element's first solid.</summary>
+        public GeometryObject GetGeometryObjectFromReference(Reference r)
+        {
+            var s = get_Geometry(new Options { ComputeReferences = true })?.OfType<Solid>().FirstOrDefault();
+            return s == null ? null : r.Face >= 0 && r.Face < s.Faces.Size ? s.Faces[r.Face] : (GeometryObject)s;
+        }
         public ICollection<ElementId> GetMaterialIds(bool paint) => paint ? new List<ElementId>() : MaterialIds.ToList();
         public double GetMaterialArea(ElementId m, bool paint) => 0;
         public ICollection<ElementId> GetDependentElements(ElementFilter f) =>
@@ -317,6 +329,7 @@ namespace Autodesk.Revit.DB
             if (p == null)
             {
                 p = new Parameter(this, new InternalDefinition { Name = name, BuiltInParameter = bip, DataType = spec }, st, v) { IsReadOnly = ro };
+                if (bip != BuiltInParameter.INVALID) Parameter.Kinds[bip] = (name, st);
                 Params.Add(p);
             }
             else p.Val = v;
@@ -503,12 +516,23 @@ namespace Autodesk.Revit.DB
             c.MaterialIds = src.MaterialIds.ToList();
             c.Entities = new Dictionary<Guid, ExtensibleStorage.Entity>(src.Entities);
             if (c is HostObjAttributes h && h.Structure != null) h.Structure = h.Structure.Copy();
+            if (c is View v) v.Unshare();
             return Add(c);
         }
 
         public Element GetElement(ElementId id) => id == null ? null : byId.TryGetValue(id.Value, out var e) ? e : null;
         public Element GetElement(string uniqueId) => Elements.FirstOrDefault(e => e.UniqueId == uniqueId);
         public Element GetElement(Reference r) => r == null ? null : GetElement(r.ElementId);
+        public Architecture.Room GetRoomAtPoint(XYZ p) => Elements.OfType<Architecture.Room>().FirstOrDefault(r => r.IsPointInRoom(p));
+        public StorageType get_TypeOfStorage(BuiltInParameter b) => Parameter.Kinds.TryGetValue(b, out var k) ? k.St : throw new Exceptions.ArgumentException("Unknown parameter.");
+        /// <summary>A point on what a reference stands for: its face or end, a level's plane, a grid's line, an element's place.</summary>
+        internal XYZ PointOf(Reference r)
+        {
+            if (r.GlobalPoint != null) return r.GlobalPoint;
+            var e = GetElement(r);
+            return e is Level l ? new XYZ(0, 0, l.Elevation) : e is Grid g ? g.Curve.GetEndPoint(0)
+                : (e?.Location as LocationPoint)?.Point ?? ((e?.Location as LocationCurve)?.Curve.Evaluate(0.5, true)) ?? XYZ.Zero;
+        }
 
         public ICollection<ElementId> Delete(ElementId id)
         {

@@ -200,7 +200,7 @@ namespace Autodesk.Revit.DB
             var t = new Transform { Origin = new XYZ(a.X, a.Y, 0), BasisX = d, BasisY = XYZ.BasisZ.CrossProduct(d), BasisZ = XYZ.BasisZ };
             var g = new GeometryElement();
             g.Items.Add(new Solid(new BoundingBoxXYZ(new XYZ(0, -Width / 2, z), new XYZ(a.DistanceTo(new XYZ(b.X, b.Y, a.Z)), Width / 2, z + Height))) { T = t });
-            return g;
+            return g.Own(this);
         }
 
         public static Wall Create(Document d, Curve c, ElementId typeId, ElementId levelId, double height, double offset, bool flip, bool structural)
@@ -233,7 +233,7 @@ namespace Autodesk.Revit.DB
         public override GeometryElement get_Geometry(Options o)
         {
             if (Loops.Count == 0) return base.get_Geometry(o);
-            var g = new GeometryElement(); g.Items.Add(Body()); return g;
+            var g = new GeometryElement(); g.Items.Add(Body()); return g.Own(this);
         }
         /// <summary>The slab's solid: its outline's box under the top; a slope arrow tilts the top
         /// (rising by the slope from the arrow's tail), the thickness staying vertical.</summary>
@@ -473,6 +473,16 @@ namespace Autodesk.Revit.DB
         public XYZ HandOrientation { get; internal set; } = XYZ.BasisX;
         public StructuralType StructuralType { get; internal set; }
         public ElementId SuperComponent => ElementId.InvalidElementId;
+        /// <summary>The family's reference planes: left and right at half the width (the type's, else the
+        /// instance's) either side of the insertion point, the centre plane through it.</summary>
+        public IList<Reference> GetReferences(FamilyInstanceReferenceType t)
+        {
+            var p = (Location as LocationPoint)?.Point;
+            if (p == null || t != FamilyInstanceReferenceType.Left && t != FamilyInstanceReferenceType.Right && t != FamilyInstanceReferenceType.CenterLeftRight) return new List<Reference>();
+            var w = (Symbol?.get_Parameter(BuiltInParameter.DOOR_WIDTH) ?? Symbol?.get_Parameter(BuiltInParameter.WINDOW_WIDTH) ?? Symbol?.LookupParameter("Width") ?? LookupParameter("Width"))?.AsDouble() ?? 0;
+            var s = t == FamilyInstanceReferenceType.Left ? -0.5 : t == FamilyInstanceReferenceType.Right ? 0.5 : 0;
+            return new List<Reference> { new Reference(Id) { GlobalPoint = p + HandOrientation * (w * s) } };
+        }
         public ICollection<ElementId> GetSubComponentIds() => new List<ElementId>();
         internal override void Apply(Transform t)
         {

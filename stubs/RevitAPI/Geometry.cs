@@ -56,6 +56,7 @@ namespace Autodesk.Revit.DB
         public static UV operator +(UV a, UV b) => new UV(a.U + b.U, a.V + b.V);
         public static UV operator -(UV a, UV b) => new UV(a.U - b.U, a.V - b.V);
         public static UV operator *(UV a, double s) => new UV(a.U * s, a.V * s);
+        public static UV operator /(UV a, double s) => new UV(a.U / s, a.V / s);
     }
 
     public class BoundingBoxUV
@@ -469,6 +470,8 @@ namespace Autodesk.Revit.DB
     {
         internal BoundingBoxXYZ Box;
         internal Transform T = Transform.Identity;
+        // The element the solid belongs to: its faces then carry references to it.
+        internal ElementId Owner;
         internal Solid(BoundingBoxXYZ b) { Box = b; }
         public double Volume => Box == null ? 0 : Math.Abs((Box.Max.X - Box.Min.X) * (Box.Max.Y - Box.Min.Y) * (Box.Max.Z - Box.Min.Z));
         public double SurfaceArea => Faces.Cast<Face>().Sum(f => f.Area);
@@ -488,6 +491,8 @@ namespace Autodesk.Revit.DB
                 fa.Add(new PlanarFace(new[] { P(a.X, b.Y, a.Z), P(a.X, b.Y, b.Z), P(b.X, b.Y, b.Z), P(b.X, b.Y, a.Z) }));   // +Y
                 fa.Add(new PlanarFace(new[] { P(a.X, a.Y, a.Z), P(a.X, a.Y, b.Z), P(a.X, b.Y, b.Z), P(a.X, b.Y, a.Z) }));   // -X
                 fa.Add(new PlanarFace(new[] { P(b.X, a.Y, a.Z), P(b.X, b.Y, a.Z), P(b.X, b.Y, b.Z), P(b.X, a.Y, b.Z) }));   // +X
+                if (Owner != null)
+                    for (int i = 0; i < fa.Count; i++) fa[i].Reference = new Reference(Owner) { Face = i, GlobalPoint = fa[i].Pts[0], ElementReferenceType = ElementReferenceType.REFERENCE_TYPE_SURFACE };
                 return fa;
             }
         }
@@ -566,13 +571,14 @@ namespace Autodesk.Revit.DB
 
     public static class SolidUtils
     {
-        public static Solid CreateTransformed(Solid s, Transform t) => new Solid(s.Box) { T = t.Multiply(s.T) };
+        public static Solid CreateTransformed(Solid s, Transform t) => new Solid(s.Box) { T = t.Multiply(s.T), Owner = s.Owner };
     }
 
     public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
     {
         internal readonly List<GeometryObject> Items = new List<GeometryObject>();
         internal static GeometryElement BoxOf(BoundingBoxXYZ b) { var g = new GeometryElement(); g.Items.Add(new Solid(b)); return g; }
+        internal GeometryElement Own(Element e) { foreach (var s in Items.OfType<Solid>()) s.Owner = e.Id; return this; }
         public GeometryElement GetTransformed(Transform t)
         {
             var g = new GeometryElement();
@@ -603,6 +609,8 @@ namespace Autodesk.Revit.DB
         public ElementId LinkedElementId { get; internal set; } = ElementId.InvalidElementId;
         public XYZ GlobalPoint { get; internal set; }
         public ElementReferenceType ElementReferenceType { get; internal set; } = ElementReferenceType.REFERENCE_TYPE_NONE;
+        // Which face of the element's solid, for a face reference.
+        internal int Face = -1;
         public string ConvertToStableRepresentation(Document d) => d.GetElement(ElementId)?.UniqueId ?? ElementId.ToString();
         public Reference CreateLinkReference(RevitLinkInstance l) => new Reference(l.Id) { LinkedElementId = ElementId, GlobalPoint = GlobalPoint };
     }

@@ -14,6 +14,8 @@ namespace Autodesk.Revit.ApplicationServices
         public string Username { get; set; } = Environment.UserName;
         public string SharedParametersFilename { get; set; } = "";
         public string FamilyTemplatePath { get; set; } = "";
+        public Dictionary<string, string> LibraryPaths { get; } = new Dictionary<string, string>();
+        public IDictionary<string, string> GetLibraryPaths() => LibraryPaths;
         public UI.AddInId ActiveAddInId { get; set; } = new UI.AddInId(new Guid("0e3f2b6a-7c1d-4a55-9b0e-5d2c8f4a1b70"));
         public Creation.Application Create { get; } = new Creation.Application();
         public List<Document> Documents { get; } = new List<Document>();

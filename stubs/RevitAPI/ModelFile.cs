@@ -1,8 +1,10 @@
 // Stand-in for the Revit API (Revit is a CAD host that can't be had here): reads and writes the
 // model file that plays the part of a project (.rvt). Written with the host program.
 // The file is JSON: levels, fill patterns, materials, wall/floor/ceiling types with their layers,
-// walls, floors, ceilings, pipes and ducts, model lines, in-place families, drafting and plan views, filled region types, detail lines, filled
-// regions and text notes, sheets, geometry joins and the active view; lengths in feet.
+// walls, floors, ceilings, grids, rooms, doors and windows, pipes and ducts, model lines, in-place families, drafting and plan views, filled region types, detail lines, filled
+// regions and text notes, sheets, geometry joins and the active view; lengths in feet. Saving also
+// writes what drawing jobs made ("drawings": other views and templates, filters, dimensions, spot
+// elevations, tags, viewports and schedules), to be read, not loaded back.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -60,9 +62,29 @@ namespace Autodesk.Revit.DB
             void Slab(SlabBase s, JToken t) { s.get_Parameter(s.OffsetParam).Set((double?)t["offset"] ?? 0); Reid(d, s, t); }
             foreach (var t in Items(j, "floors")) Slab(Floor.Create(d, Loop(t["points"]), Id(t["type"]), Id(t["level"])), t);
             foreach (var t in Items(j, "ceilings")) Slab(Ceiling.Create(d, Loop(t["points"]), Id(t["type"]), Id(t["level"])), t);
+            foreach (var t in Items(j, "grids")) { var g = Grid.Create(d, Line.CreateBound(P(t["from"]), P(t["to"]))); g.Name = (string)t["name"]; Reid(d, g, t); }
+            // A room is its boundary on its level, placed at the boundary's middle.
+            foreach (var t in Items(j, "rooms"))
+            {
+                var ps = t["points"].Select(P).ToList();
+                var r = d.Add(new Architecture.Room { Boundary = Loop(t["points"])[0], LevelId = Id(t["level"]), Name = (string)t["name"],
+                    Location = new LocationPoint(new XYZ(ps.Average(p => p.X), ps.Average(p => p.Y), Shape.Elev(d, Id(t["level"])))) });
+                r.Number = (string)t["number"] ?? "";
+                Reid(d, r, t);
+            }
+            // Doors and windows: the project's first type of the kind, in their wall.
+            foreach (var t in Items(j, "inserts"))
+            {
+                var w = (Wall)d.GetElement(Id(t["wall"]));
+                var cat = (string)t["kind"] == "door" ? BuiltInCategory.OST_Doors : BuiltInCategory.OST_Windows;
+                var s = d.Elements.OfType<FamilySymbol>().First(x => x.Category?.Id.Value == (long)cat);
+                s.Activate();
+                Reid(d, d.Create.NewFamilyInstance(P(t["at"]), s, w, d.GetElement(w.LevelId) as Level, Structure.StructuralType.NonStructural), t);
+            }
             foreach (var t in Items(j, "views"))
             {
-                View v = (string)t["kind"] == "plan" ? ViewPlan.Create(d, d.Elements.OfType<ViewFamilyType>().First(x => x.ViewFamily == ViewFamily.FloorPlan).Id, Id(t["level"])) : ViewDrafting.Create(d, d.Elements.OfType<ViewFamilyType>().First(x => x.ViewFamily == ViewFamily.Drafting).Id);
+                var plan = (string)t["kind"] == "plan" ? ViewFamily.FloorPlan : (string)t["kind"] == "rcp" ? ViewFamily.CeilingPlan : ViewFamily.Drafting;
+                View v = plan != ViewFamily.Drafting ? ViewPlan.Create(d, d.Elements.OfType<ViewFamilyType>().First(x => x.ViewFamily == plan).Id, Id(t["level"])) : ViewDrafting.Create(d, d.Elements.OfType<ViewFamilyType>().First(x => x.ViewFamily == ViewFamily.Drafting).Id);
                 if (t["name"] != null) v.Name = (string)t["name"];
                 Reid(d, v, t);
             }
@@ -149,8 +171,14 @@ namespace Autodesk.Revit.DB
                 })),
                 ["floors"] = new JArray(d.Elements.OfType<Floor>().Select(f => Slab(f))),
                 ["ceilings"] = new JArray(d.Elements.OfType<Ceiling>().Select(f => Slab(f))),
-                ["views"] = new JArray(d.Elements.OfType<View>().Where(v => v is ViewPlan || v is ViewDrafting).Select(v => new JObject
-                { ["id"] = v.Id.Value, ["name"] = v.Name, ["kind"] = v is ViewPlan ? "plan" : "drafting", ["level"] = v.GenLevelId?.Value ?? -1 })),
+                ["grids"] = new JArray(d.Elements.OfType<Grid>().Where(g => g.Curve is Line).Select(g => new JObject { ["id"] = g.Id.Value, ["name"] = g.Name, ["from"] = Xy(g.Curve.GetEndPoint(0)), ["to"] = Xy(g.Curve.GetEndPoint(1)) })),
+                ["rooms"] = new JArray(d.Elements.OfType<Architecture.Room>().Where(r => r.Boundary != null).Select(r => new JObject
+                { ["id"] = r.Id.Value, ["name"] = r.Name, ["number"] = r.Number, ["level"] = r.LevelId.Value, ["points"] = new JArray(r.Boundary.Select(c => Xy(c.GetEndPoint(0)))) })),
+                ["inserts"] = new JArray(d.Elements.OfType<FamilyInstance>().Where(f => f.Host is Wall && f.Location is LocationPoint && (f.Category?.Id.Value == (long)BuiltInCategory.OST_Doors || f.Category?.Id.Value == (long)BuiltInCategory.OST_Windows)).Select(f => new JObject
+                { ["id"] = f.Id.Value, ["kind"] = f.Category.Id.Value == (long)BuiltInCategory.OST_Doors ? "door" : "window", ["wall"] = f.Host.Id.Value, ["at"] = Xy(((LocationPoint)f.Location).Point) })),
+                ["views"] = new JArray(d.Elements.OfType<View>().Where(v => !v.IsTemplate && (v is ViewPlan || v is ViewDrafting)).Select(v => new JObject
+                { ["id"] = v.Id.Value, ["name"] = v.Name, ["kind"] = v is ViewPlan ? (v.ViewType == ViewType.CeilingPlan ? "rcp" : "plan") : "drafting", ["level"] = v.GenLevelId?.Value ?? -1 })),
+                ["drawings"] = Drawings(d),
                 ["regionTypes"] = new JArray(d.Elements.OfType<FilledRegionType>().Select(t => new JObject { ["id"] = t.Id.Value, ["name"] = t.Name, ["pattern"] = t.ForegroundPatternId.Value })),
                 ["details"] = new JArray(d.Elements.OfType<DetailCurve>().Select(c => Detail(c, "line", new[] { c.GeometryCurve.GetEndPoint(0), c.GeometryCurve.GetEndPoint(1) }))
                     .Concat(d.Elements.OfType<FilledRegion>().Select(r => Detail(r, "region", r.Boundaries[0].Items.Select(c => c.GetEndPoint(0)))))
@@ -175,6 +203,39 @@ namespace Autodesk.Revit.DB
             File.WriteAllText(path, j.ToString());
         }
 
+        /// <summary>What drawing jobs made: the views beside plans and drafting views (templates too) with
+        /// their template, scale, filters and hidden categories; the filters' rules; dimensions with
+        /// their references and segment lengths, spot elevations, tags and room tags; viewports and
+        /// schedule placements; schedules' fields.</summary>
+        static JObject Drawings(Document d)
+        {
+            JArray Ids(IEnumerable<long> x) => new JArray(x);
+            return new JObject
+            {
+                ["views"] = new JArray(d.Elements.OfType<View>().Where(v => v.IsTemplate || !(v is ViewPlan || v is ViewDrafting || v is ViewSheet)).Select(v => new JObject
+                {
+                    ["id"] = v.Id.Value, ["name"] = v.Name, ["type"] = v.ViewType.ToString(), ["template"] = v.IsTemplate, ["viewTemplate"] = v.ViewTemplateId.Value,
+                    ["scale"] = v.Scale, ["detail"] = v.DetailLevel.ToString(), ["filters"] = Ids(v.FilterOverrides.Keys), ["hidden"] = Ids(v.HiddenCategories),
+                    ["fields"] = v is ViewSchedule s ? new JArray(s.Definition.Fields.Select(f => f.GetName())) : null
+                }).Concat(d.Elements.OfType<View>().Where(v => !v.IsTemplate && v is ViewPlan && (v.ViewTemplateId != ElementId.InvalidElementId || v.FilterOverrides.Count > 0))
+                    .Select(v => new JObject { ["id"] = v.Id.Value, ["name"] = v.Name, ["type"] = v.ViewType.ToString(), ["viewTemplate"] = v.ViewTemplateId.Value, ["filters"] = Ids(v.FilterOverrides.Keys) }))),
+                ["filters"] = new JArray(d.Elements.OfType<ParameterFilterElement>().Select(f => new JObject
+                {
+                    ["id"] = f.Id.Value, ["name"] = f.Name, ["cats"] = Ids(f.Categories.Select(c => c.Value)),
+                    ["rules"] = new JArray(((f.Filter as ElementParameterFilter)?.Rules ?? new List<FilterRule>()).OfType<FilterStringRule>().Select(r => new JObject { ["param"] = r.Param.Value, ["equals"] = r.Value }))
+                })),
+                ["annotation"] = new JArray(d.Elements.Where(e => e is Dimension || e is IndependentTag || e is Architecture.RoomTag).Select(e => new JObject
+                {
+                    ["id"] = e.Id.Value, ["view"] = e.OwnerViewId.Value, ["type"] = e.TypeId.Value,
+                    ["kind"] = e is SpotDimension ? "spot" : e is Dimension ? "dimension" : e is IndependentTag ? "tag" : "roomTag",
+                    ["refs"] = e is Dimension dm ? Ids(dm.References.Items.Select(r => r.ElementId.Value)) : Ids(new[] { e is IndependentTag t ? t.Ref.ElementId.Value : ((Architecture.RoomTag)e).Room.Id.Value }),
+                    ["mm"] = e is Dimension dd && !(e is SpotDimension) ? new JArray(dd.Segments.Select(s => System.Math.Round((s.Value ?? 0) * 304.8))) : null
+                })),
+                ["placed"] = new JArray(d.Elements.OfType<Viewport>().Select(v => new JObject { ["sheet"] = v.SheetId.Value, ["view"] = v.ViewId.Value })
+                    .Concat(d.Elements.OfType<ScheduleSheetInstance>().Select(s => new JObject { ["sheet"] = s.OwnerViewId.Value, ["view"] = s.ScheduleId.Value })))
+            };
+        }
+
         /// <summary>What every project holds: a view type per family the jobs create views of, and a
         /// piping and an air system type with a pipe type, round and rectangular duct types and a round flex duct type.</summary>
         static void Standard(Document d)
@@ -183,8 +244,24 @@ namespace Autodesk.Revit.DB
             d.Add(new Mechanical.MechanicalSystemType { Name = "Supply Air" });
             d.Add(new Mechanical.DuctType { Name = "Round Duct" }); d.Add(new Mechanical.DuctType { Name = "Rectangular Duct", Shape = ConnectorProfileType.Rectangular });
             d.Add(new Mechanical.FlexDuctType { Name = "Flex - Round" });
-            foreach (var f in new[] { ViewFamily.FloorPlan, ViewFamily.CeilingPlan, ViewFamily.Drafting, ViewFamily.ThreeDimensional, ViewFamily.Sheet })
+            foreach (var f in new[] { ViewFamily.FloorPlan, ViewFamily.CeilingPlan, ViewFamily.Drafting, ViewFamily.ThreeDimensional, ViewFamily.Sheet, ViewFamily.Elevation, ViewFamily.Section })
                 d.Add(new ViewFamilyType { ViewFamily = f, Name = f.ToString() });
+            // The annotation styles, a viewport type, a title block and a window and a door type.
+            Families.TextType(d, "2.5mm Arial", 2.5 / 304.8, "Arial", false, false);
+            d.Add(new DimensionType { Name = "Linear - 2.5mm Arial" }); d.Add(new SpotDimensionType { Name = "Spot Elevation" });
+            d.Add(new ElementType { Name = "Title w Line", FamilyName = "Viewport", Category = Category.Of(BuiltInCategory.OST_Viewports) });
+            Symbol(d, "A1 metric", BuiltInCategory.OST_TitleBlocks, "A1", BuiltInParameter.INVALID, 0, 0);
+            Symbol(d, "M_Fixed", BuiltInCategory.OST_Windows, "0915 x 1220mm", BuiltInParameter.WINDOW_WIDTH, 915, 1220);
+            Symbol(d, "M_Single-Flush", BuiltInCategory.OST_Doors, "0915 x 2134mm", BuiltInParameter.DOOR_WIDTH, 915, 2134);
+        }
+
+        /// <summary>A family of one type loaded into the project; width and height in mm.</summary>
+        static FamilySymbol Symbol(Document d, string fam, BuiltInCategory cat, string type, BuiltInParameter width, double w, double h)
+        {
+            var f = Families.Load(d, "", Families.FromJson(d.Application, new JObject { ["name"] = fam, ["category"] = cat.ToString(), ["types"] = new JArray(new JObject { ["name"] = type }) }, ""));
+            var s = d.Elements.OfType<FamilySymbol>().First(x => x.Family == f);
+            if (width != BuiltInParameter.INVALID) { s.SetParam("Width", StorageType.Double, w / 304.8, width, SpecTypeId.Length); s.SetParam("Height", StorageType.Double, h / 304.8, BuiltInParameter.INVALID, SpecTypeId.Length); }
+            return s;
         }
 
         /// <summary>A new project as a template gives it (whatever the template's name): two levels, a

@@ -86,6 +86,7 @@ namespace Autodesk.Revit.DB
         public static string GetLabelFor(BuiltInParameter p)
         {
             if (p == BuiltInParameter.INVALID) throw new Exceptions.ArgumentException("Invalid parameter.");
+            if (Parameter.Kinds.TryGetValue(p, out var k)) return k.Name;
             return CultureInfo.InvariantCulture.TextInfo.ToTitleCase(p.ToString().ToLowerInvariant().Replace('_', ' '));
         }
         public static string GetLabelFor(BuiltInCategory c) => Category.Of(c)?.Name ?? c.ToString();
@@ -208,11 +209,9 @@ namespace Autodesk.Revit.DB
     public class InstanceBinding : ElementBinding { public InstanceBinding(CategorySet c) : base(c) { } }
     public class TypeBinding : ElementBinding { public TypeBinding(CategorySet c) : base(c) { } }
 
-    public class SharedParameterElement : Element
+    public class SharedParameterElement : ParameterElement
     {
-        internal InternalDefinition Def;
         public Guid GuidValue { get; internal set; }
-        public InternalDefinition GetDefinition() => Def;
         public static SharedParameterElement Lookup(Document d, Guid g) => d.Elements.OfType<SharedParameterElement>().FirstOrDefault(e => e.GuidValue == g);
     }
     public class ParameterElement : Element

@@ -39,11 +39,20 @@ namespace Autodesk.Revit.DB
         public bool CanBePrinted => !IsTemplate && ViewType != ViewType.Schedule || this is ViewSchedule;
         public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Architectural;
         public bool HasViewDiscipline() => true;
-        internal readonly HashSet<long> HiddenCategories = new HashSet<long>();
-        internal readonly HashSet<long> HiddenElements = new HashSet<long>();
-        internal readonly Dictionary<long, OverrideGraphicSettings> FilterOverrides = new Dictionary<long, OverrideGraphicSettings>();
-        internal readonly Dictionary<long, OverrideGraphicSettings> ElementOverrides = new Dictionary<long, OverrideGraphicSettings>();
+        internal HashSet<long> HiddenCategories = new HashSet<long>();
+        internal HashSet<long> HiddenElements = new HashSet<long>();
+        internal Dictionary<long, OverrideGraphicSettings> FilterOverrides = new Dictionary<long, OverrideGraphicSettings>();
+        internal Dictionary<long, OverrideGraphicSettings> ElementOverrides = new Dictionary<long, OverrideGraphicSettings>();
+        /// <summary>A copy's own settings (a duplicate or a template starts with the view's).</summary>
+        internal void Unshare()
+        {
+            HiddenCategories = new HashSet<long>(HiddenCategories); HiddenElements = new HashSet<long>(HiddenElements);
+            FilterOverrides = new Dictionary<long, OverrideGraphicSettings>(FilterOverrides); ElementOverrides = new Dictionary<long, OverrideGraphicSettings>(ElementOverrides);
+            CategoryOverrides = new Dictionary<long, OverrideGraphicSettings>(CategoryOverrides);
+        }
         public bool GetCategoryHidden(ElementId c) => HiddenCategories.Contains(c.Value);
+        internal Dictionary<long, OverrideGraphicSettings> CategoryOverrides = new Dictionary<long, OverrideGraphicSettings>();
+        public void SetCategoryOverrides(ElementId c, OverrideGraphicSettings o) => CategoryOverrides[c.Value] = o;
         public void SetCategoryHidden(ElementId c, bool hide) { if (hide) HiddenCategories.Add(c.Value); else HiddenCategories.Remove(c.Value); }
         public void HideElements(ICollection<ElementId> ids) { foreach (var i in ids) HiddenElements.Add(i.Value); }
         public void UnhideElements(ICollection<ElementId> ids) { foreach (var i in ids) HiddenElements.Remove(i.Value); }
@@ -85,13 +94,16 @@ namespace Autodesk.Revit.DB
         public void ConvertToIndependent() => PrimaryViewId = ElementId.InvalidElementId;
         public SunAndShadowSettings SunAndShadowSettings => null;
         public ViewCropRegionShapeManager GetCropRegionShapeManager() => new ViewCropRegionShapeManager(this);
-        /// <summary>What the view shows, for collectors made with a view: model elements on its level
-        /// or above, and annotation owned by it.</summary>
+        /// <summary>What the view shows, for collectors made with a view: model elements (a plan's
+        /// rooms on its level), levels and grids, and annotation owned by it.</summary>
         internal bool Shows(Element e)
         {
             if (e is ElementType || e is View || HiddenElements.Contains(e.Id.Value)) return false;
             if (e.Category != null && HiddenCategories.Contains(e.Category.Id.Value)) return false;
             if (e.OwnerViewId != ElementId.InvalidElementId) return e.OwnerViewId == Id;
+            if (e is Grid || e is Level) return !(this is ViewSheet || this is ViewDrafting || this is ViewSchedule);
+            // A plan shows the rooms of its own level.
+            if (this is ViewPlan && e is SpatialElement && e.LevelId != GenLevelId) return false;
             return e.Category != null && e.Category.CategoryType == CategoryType.Model;
         }
         void Touch() => Document?.Touch(this);
@@ -220,6 +232,8 @@ namespace Autodesk.Revit.DB
             return v;
         }
         public ElementId CategoryIdOfSchedule { get; private set; } = ElementId.InvalidElementId;
+        public ScheduleDefinition Definition => definition ??= new ScheduleDefinition(this);
+        ScheduleDefinition definition;
         public bool IsTitleblockRevisionSchedule => false;
         public bool IsInternalKeynoteSchedule => false;
     }
@@ -329,6 +343,8 @@ namespace Autodesk.Revit.DB
         public XYZ Coord { get; set; } = XYZ.Zero;
         public double Width { get; set; }
         public TextNoteType TextNoteType => Document?.GetElement(TypeId) as TextNoteType;
+        internal readonly List<Leader> Leaders = new List<Leader>();
+        public Leader AddLeader(TextNoteLeaderTypes t) { var l = new Leader { Anchor = Coord, End = Coord }; Leaders.Add(l); return l; }
         public static TextNote Create(Document d, ElementId view, XYZ at, string text, ElementId type) => Make(d, view, at, 0, text, type);
         public static TextNote Create(Document d, ElementId view, XYZ at, string text, TextNoteOptions o) => Make(d, view, at, 0, text, o.TypeId);
         public static TextNote Create(Document d, ElementId view, XYZ at, double width, string text, ElementId type) => Make(d, view, at, width, text, type);
@@ -395,6 +411,8 @@ namespace Autodesk.Revit.DB
     {
         public Grid() { Category = Category.Of(BuiltInCategory.OST_Grids); }
         public Curve Curve { get; internal set; }
+        public bool IsCurved => Curve is Arc;
+        public IList<Curve> GetCurvesInView(DatumExtentType t, View v) => new List<Curve> { Curve };
         public static Grid Create(Document d, Line l)
         {
             var g = d.Add(new Grid { Curve = l });
@@ -405,15 +423,31 @@ namespace Autodesk.Revit.DB
         public static Grid Create(Document d, Arc a) { var g = d.Add(new Grid { Curve = a }); g.Name = d.Unique("A"); return g; }
     }
 
-    public class DimensionType : ElementType { public DimensionType() { Category = null; } }
+    public class DimensionType : ElementType
+    {
+        public DimensionType() { Category = null; }
+        public DimensionStyleType StyleType { get; internal set; } = DimensionStyleType.Linear;
+    }
     public class Dimension : Element
     {
         public Dimension() { Category = Category.Of(BuiltInCategory.OST_Dimensions); }
         public Curve Curve { get; internal set; }
         public ReferenceArray References { get; internal set; }
         public DimensionType DimensionType => Document?.GetElement(TypeId) as DimensionType;
-        public double? Value => Curve is Line l && References?.Size == 2 ? (double?)l.Length : null;
-        public int NumberOfSegments => Math.Max(0, (References?.Size ?? 0) - 1);
+        // The distance between neighbouring references along the line; one dimension of two references has no segments.
+        public double? Value => NumberOfSegments == 0 && Segments.Count == 1 ? Segments[0].Value : null;
+        public int NumberOfSegments => (References?.Size ?? 0) > 2 ? References.Size - 1 : 0;
+        public DimensionSegmentArray Segments
+        {
+            get
+            {
+                var a = new DimensionSegmentArray();
+                if (!(Curve is Line l) || References == null) return a;
+                var s = References.Items.Select(r => Document.PointOf(r).DotProduct(l.Direction)).OrderBy(x => x).ToList();
+                for (int i = 1; i < s.Count; i++) a.Add(new DimensionSegment { Value = s[i] - s[i - 1], Origin = l.Origin + l.Direction * ((s[i] + s[i - 1]) / 2 - l.Origin.DotProduct(l.Direction)) });
+                return a;
+            }
+        }
         public View View => Document?.GetElement(OwnerViewId) as View;
     }
     public class SpotDimension : Dimension { public SpotDimension() { Category = Category.Of(BuiltInCategory.OST_SpotElevations); } public XYZ Origin { get; internal set; } }
@@ -426,6 +460,9 @@ namespace Autodesk.Revit.DB
         public bool HasLeader { get; set; }
         public TagOrientation TagOrientation { get; set; }
         public bool IsMaterialTag { get; internal set; }
+        public LeaderEndCondition LeaderEndCondition { get; set; }
+        internal XYZ LeaderEnd;
+        public void SetLeaderEnd(Reference r, XYZ p) { if (!HasLeader || LeaderEndCondition != LeaderEndCondition.Free) throw new Exceptions.InvalidOperationException("The leader end is not free."); LeaderEnd = p; }
         public string TagText => Document?.GetElement(Ref?.ElementId)?.Name ?? "";
         public ISet<ElementId> GetTaggedLocalElementIds() => new HashSet<ElementId> { Ref.ElementId };
         public ICollection<Element> GetTaggedLocalElements() => new List<Element> { Document.GetElement(Ref.ElementId) };
@@ -646,7 +683,20 @@ namespace Autodesk.Revit.DB
         public double Area => Boundary == null ? 0 : Shape.AreaOf(Boundary);
         public double Perimeter => Boundary?.Sum(c => c.Length) ?? 0;
         public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions o)
-            => Boundary == null ? new List<IList<BoundarySegment>>() : new List<IList<BoundarySegment>> { Boundary.Select(c => new BoundarySegment(c, ElementId.InvalidElementId)).ToList() };
+            => Boundary == null ? new List<IList<BoundarySegment>>() : new List<IList<BoundarySegment>> { Boundary.Select(c => new BoundarySegment(c, WallAlong(c))).ToList() };
+        /// <summary>The straight wall whose face or centre line the segment runs along.</summary>
+        ElementId WallAlong(Curve c)
+        {
+            XYZ m = c.Evaluate(0.5, true), cd = (c.GetEndPoint(1) - c.GetEndPoint(0)).Normalize();
+            foreach (var w in Document.Elements.OfType<Wall>())
+            {
+                if (!((w.Location as LocationCurve)?.Curve is Line l) || Math.Abs(cd.DotProduct(l.Direction)) < 0.999) continue;
+                var q = m - l.GetEndPoint(0);
+                double along = q.DotProduct(l.Direction), off = Math.Abs(q.DotProduct(new XYZ(-l.Direction.Y, l.Direction.X, 0)));
+                if (along > -0.01 && along < l.Length + 0.01 && (Math.Abs(off - w.Width / 2) < 0.01 || off < 0.01)) return w.Id;
+            }
+            return ElementId.InvalidElementId;
+        }
     }
     public class Area : SpatialElement { public Area() { Category = Category.Of(BuiltInCategory.OST_Areas); } }
     public class SpatialElementTag : Element { public XYZ TagHeadPosition { get; set; } }

@@ -1,0 +1,89 @@
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Newtonsoft.Json.Linq;
+using RalreTec;
+using Xunit;
+
+// The Sheet Maker through Router.Reply on stubs/Host/building.json: rooms 40 (101 OFFICE) and 41
+// (102 MEETING) between four 200 mm walls (20-23) and a 100 mm partition (24) on grids A-C / 1-2,
+// doors 50-51, windows 52-54, floor 30, ceilings 31-32 at 2700 mm; plans 70 (Level 1), 72 (Level 2).
+public class DrawingTests
+{
+    static UIApplication Open(out Document doc)
+    {
+        var app = new UIApplication(new Application());
+        doc = ModelFile.Load(app.Application, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "building.json"));
+        app.ActiveUIDocument = new UIDocument(doc);
+        app.Application.LibraryPaths["Metric Library"] = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tags");
+        return app;
+    }
+    static JObject Ask(UIApplication app, string q) { var j = JObject.Parse(q); j["app"] = "finish-detailer"; j["v"] = 3; return Router.Reply(app, j.ToString()); }
+    static JObject Run(UIApplication app, string job) { var r = Ask(app, "{'op':'dwRun','job':" + job + "}"); Assert.True((bool)r["ok"], (string)r["text"] + " " + r["data"]); return r; }
+    static JToken Saved(Document doc) { var f = Path.GetTempFileName(); ModelFile.Save(doc, f); return JObject.Parse(File.ReadAllText(f)); }
+    static string Mm(JToken a) => a["mm"] == null || a["mm"].Type == JTokenType.Null ? "" : string.Join("+", a["mm"].Select(x => (long)x));
+
+    [Fact]
+    public void AFinishPlanJobLeavesItsTemplateFiltersAnnotationLegendScheduleAndSheetInTheSavedModel()
+    {
+        var app = Open(out var doc);
+        var r = Run(app, @"{'title':'FINISH PLAN','views':[70],'scheme':{'cat':'OST_Walls','param':'Finish'},
+            'tpl':{'mode':'new','name':'FINISH','detail':'coarse','hide':['OST_Ceilings']},
+            'ann':[{'k':'roomTag'},{'k':'gridDims'},{'k':'roomDims'},{'k':'openDims'},{'k':'spot'},{'k':'schemeTag','mode':'tag'}],
+            'legend':{'on':true},'schedules':[{'title':'FINISHES'}],'sheet':{'num':'A-101'}}");
+        Assert.StartsWith("FINISH PLAN: 1 view(s) on 1 sheet(s) (A-101)", (string)r["text"]);
+        // The wall types got marks, the new Finish parameter took them, and the wall tag came from the library.
+        Assert.Contains("Loaded Wall Tag.rfa for the tags.", r["data"]["log"].Select(x => (string)x));
+        var d = Saved(doc)["drawings"];
+        var tpl = d["views"].Single(v => (string)v["name"] == "FINISH");
+        Assert.Equal("Coarse", (string)tpl["detail"]);
+        Assert.Equal((long)BuiltInCategory.OST_Ceilings, (long)tpl["hidden"].Single());
+        Assert.Equal(new[] { "AQ Finish = WL-01", "AQ Finish = WL-02" }, d["filters"].Select(f => (string)f["name"]));
+        Assert.Equal(d["filters"].Select(f => (long)f["id"]), tpl["filters"].Select(x => (long)x));
+        var plan = d["views"].Single(v => (string)v["name"] == "FINISH PLAN - Level 1");
+        Assert.Equal((long)tpl["id"], (long)plan["viewTemplate"]);
+        var ann = d["annotation"].Where(a => (long)a["view"] == (long)plan["id"]).ToList();
+        Assert.Equal(2, ann.Count(a => (string)a["kind"] == "roomTag"));
+        Assert.Equal(5, ann.Count(a => (string)a["kind"] == "tag"));          // one per wall
+        Assert.Equal(2, ann.Count(a => (string)a["kind"] == "spot"));         // on the floor in each room
+        var dims = ann.Where(a => (string)a["kind"] == "dimension").Select(Mm).ToList();
+        Assert.Contains("6000+6000", dims);                                   // grids A-C
+        Assert.Contains("5850", dims);                                        // room 101's width, face to face
+        Assert.Contains("7800", dims);                                        // its depth
+        Assert.Contains("2543+915+5085+915+2543", dims);                      // door 50 and window 52 in wall 20
+        // On the sheet: the plan, the legend and the schedule of the finishes.
+        var sched = d["views"].Single(v => (string)v["type"] == "Schedule");
+        Assert.Equal(new[] { "Finish", "Count" }, sched["fields"].Select(x => (string)x));
+        var legend = doc.GetElement(new ElementId((long)d["placed"][1]["view"])) as View;
+        Assert.Equal("FINISH LEGEND - A-101", legend.Name);
+        Assert.Equal(new[] { (long)plan["id"], legend.Id.Value, (long)sched["id"] }, d["placed"].Select(p => (long)p["view"]));
+    }
+
+    [Fact]
+    public void ARoomJobMakesTheEnlargementAndItsInteriorElevationsOnOneSheet()
+    {
+        var app = Open(out var doc);
+        var r = Run(app, "{'title':'ENLARGED','src':'rooms','rooms':[40],'make':'callout+elev','scale':50,'ann':[{'k':'elevDims'}],'sheet':{'num':'A-401','per':5}}");
+        Assert.StartsWith("ENLARGED: 5 view(s) on 1 sheet(s) (A-401)", (string)r["text"]);
+        var views = r["data"]["views"].Select(x => (View)doc.GetElement(new ElementId((long)x))).ToList();
+        Assert.Equal(new[] { "101 OFFICE - ENLARGED", "101 OFFICE - ELEVATION 01", "101 OFFICE - ELEVATION 02", "101 OFFICE - ELEVATION 03", "101 OFFICE - ELEVATION 04" },
+            views.Select(v => v.Name));
+        // Each elevation: floor to the underside of the 20 mm ceiling (its top at 2700), and the
+        // room's width between its walls.
+        var d = Saved(doc)["drawings"]["annotation"];
+        foreach (var v in views.Skip(1))
+        {
+            var dims = d.Where(a => (long)a["view"] == v.Id.Value).Select(Mm).ToList();
+            Assert.Contains("2680", dims);
+            Assert.Contains(Math.Abs(v.ViewDirection.X) > 0.5 ? "7800" : "5850", dims);
+        }
+        Assert.Equal(5, ((ViewSheet)doc.GetElement(new ElementId((long)r["data"]["sheets"][0]["id"]))).GetAllPlacedViews().Count);
+    }
+
+    [Fact]
+    public void TheExteriorSelfTestPasses()
+    {
+        var report = Drawings.SelfTestExterior(new Application(), "DefaultMetric.rte");
+        Assert.True(report.StartsWith("ALL PASS"), report);
+    }
+}

@@ -86,4 +86,74 @@ public class DrawingTests
         var report = Drawings.SelfTestExterior(new Application(), "DefaultMetric.rte");
         Assert.True(report.StartsWith("ALL PASS"), report);
     }
+
+    [Fact]
+    public void TheListsReadViewsStylesParametersValuesAndRooms()
+    {
+        var app = Open(out var doc);
+        var info = Ask(app, "{'op':'dwInfo'}")["data"];
+        Assert.Equal(new[] { "Level 1", "Level 1 Ceiling", "Level 2" }, info["views"].Select(v => (string)v["n"]));
+        Assert.Equal("Linear - 2.5mm Arial", (string)info["dim"].Single()["n"]);
+        Assert.Equal("Spot Elevation", (string)info["spot"].Single()["n"]);
+        Assert.Equal("A1 metric: A1", (string)info["tb"].Single()["n"]);
+        Assert.Contains("Type Mark", Ask(app, "{'op':'dwParams','cat':'OST_Walls'}")["data"].Select(p => (string)p["n"]));
+        // Walls by type name: the wall type's width stands in for a missing description.
+        var vals = Ask(app, "{'op':'dwValues','cat':'OST_Walls','param':'Type Name'}")["data"];
+        Assert.Equal(new[] { "Ext 200:4:200 mm", "Partition 100:1:100 mm" }, vals["values"].Select(v => v["v"] + ":" + v["n"] + ":" + v["d"]));
+        Assert.Equal(new[] { "101 OFFICE", "102 MEETING" }, Ask(app, "{'op':'dwRooms'}")["data"].Select(x => x["num"] + " " + x["n"]));
+    }
+
+    [Fact]
+    public void AssignStampsTheSelectedWallsAndFillGivesTheRestTheirTypeName()
+    {
+        var app = Open(out var doc);
+        app.ActiveUIDocument.Selection.SetElementIds(new List<ElementId> { new ElementId(20), new ElementId(21), new ElementId(30) });
+        var r = Ask(app, "{'op':'dwAssign','cat':'OST_Walls','param':'Finish','value':' WF-01 ','desc':'Paint'}");
+        Assert.True((bool)r["ok"], (string)r["text"]);
+        Assert.StartsWith("Finish = “WF-01” on 2 element(s).", (string)r["text"]);
+        Assert.Equal("Paint", doc.GetElement(new ElementId(21)).LookupParameter("Finish Description").AsString());
+        Assert.Equal("3 element(s) filled from type.", (string)Ask(app, "{'op':'dwFill','cat':'OST_Walls','param':'Finish','src':'type'}")["text"]);
+        Assert.Equal(new[] { "WF-01", "WF-01", "Ext 200", "Ext 200", "Partition 100" },
+            new long[] { 20, 21, 22, 23, 24 }.Select(i => doc.GetElement(new ElementId(i)).LookupParameter("Finish").AsString()));
+    }
+
+    [Fact]
+    public void SheetNumbersAndViewNamesStepPastTheOnesTaken()
+    {
+        var app = Open(out var doc);
+        const string job = "{'title':'T','views':[70,72],'sheet':{'num':'A-101','per':1}}";
+        Assert.StartsWith("T: 2 view(s) on 2 sheet(s) (A-101, A-102)", (string)Run(app, job)["text"]);
+        var r = Run(app, job);
+        Assert.StartsWith("T: 2 view(s) on 2 sheet(s) (A-103, A-104)", (string)r["text"]);
+        Assert.Equal(new[] { "T - Level 1 (2)", "T - Level 2 (2)" }, r["data"]["views"].Select(x => doc.GetElement(new ElementId((long)x)).Name));
+    }
+
+    [Fact]
+    public void AJobWithoutViewsUndoesItsSchemeStep()
+    {
+        var app = Open(out var doc);
+        var r = Ask(app, "{'op':'dwRun','job':{'title':'T','views':[],'scheme':{'cat':'OST_Walls','param':'Finish'}}}");
+        Assert.False((bool)r["ok"]);
+        Assert.StartsWith("No views to work on.", (string)r["text"]);
+        Assert.Equal("", doc.GetElement(new ElementId(10)).LookupParameter("Type Mark").AsString());
+    }
+
+    [Fact]
+    public void RoomsAreTaggedInTheirOwnLevelsPlanAndOnlyOnce()
+    {
+        var app = Open(out var doc);
+        const string job = "{'title':'T','views':[70,72],'dup':false,'ann':[{'k':'roomTag'}]}";
+        Assert.EndsWith(", 2 annotation(s).", (string)Run(app, job)["text"]);
+        Assert.EndsWith(", 0 annotation(s).", (string)Run(app, job)["text"]);
+    }
+
+    [Fact]
+    public void DesignDevelopmentKeepsOnlyTheOverallExteriorDimensionsAndFloorsAreTaggedOncePerRoom()
+    {
+        var app = Open(out var doc);
+        var r = Run(app, "{'title':'GA','stage':'dd','views':[70],'ann':[{'k':'extDims'},{'k':'tag','cats':['OST_Floors']}]}");
+        var ann = Saved(doc)["drawings"]["annotation"].Where(a => (long)a["view"] == (long)r["data"]["views"][0]).ToList();
+        Assert.Equal(new[] { "12200", "12200", "8200", "8200" }, ann.Where(a => (string)a["kind"] == "dimension").Select(Mm).OrderByDescending(x => x.Length).ThenBy(x => x));
+        Assert.Equal(new long[] { 30, 30 }, ann.Where(a => (string)a["kind"] == "tag").Select(a => (long)a["refs"][0]));
+    }
 }

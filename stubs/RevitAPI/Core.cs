@@ -170,8 +170,9 @@ namespace Autodesk.Revit.DB
 
     public class Parameter
     {
-        // The name and storage of each built-in parameter, as its label and storage type read them.
-        internal static readonly Dictionary<BuiltInParameter, (string Name, StorageType St)> Kinds = new Dictionary<BuiltInParameter, (string, StorageType)>
+        // The name and storage of each built-in parameter, as its label and storage type read them;
+        // shared by every document, which may be built on several threads at once.
+        internal static readonly System.Collections.Concurrent.ConcurrentDictionary<BuiltInParameter, (string Name, StorageType St)> Kinds = new System.Collections.Concurrent.ConcurrentDictionary<BuiltInParameter, (string, StorageType)>
         {
             [BuiltInParameter.SYMBOL_NAME_PARAM] = ("Type Name", StorageType.String), [BuiltInParameter.ALL_MODEL_TYPE_MARK] = ("Type Mark", StorageType.String),
             [BuiltInParameter.ALL_MODEL_MARK] = ("Mark", StorageType.String), [BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS] = ("Comments", StorageType.String),

@@ -206,7 +206,7 @@ namespace RalreTec
             foreach (Grid g in new FilteredElementCollector(c.Doc, v.Id).OfClass(typeof(Grid)).Cast<Grid>())
             {
                 // Only grids that run straight into the view cross its width.
-                if (!(g.Curve is Line l) || Math.Abs(l.Direction.DotProduct(v.RightDirection)) > 0.001) continue;
+                if (!(g.Curve is Line l) || Math.Abs(l.Direction.DotProduct(fr.R)) > 0.001) continue;
                 double x = l.Origin.DotProduct(fr.R);
                 if (x >= fr.xL - 1e-6 && x <= fr.xR + 1e-6) hits.Add(new KeyValuePair<double, Reference>(x, new Reference(g)));
             }
@@ -236,7 +236,8 @@ namespace RalreTec
             foreach (Element w in new FilteredElementCollector(c.Doc, v.Id).OfClass(typeof(Wall)))
                 hs.AddRange(Faces(w, v, fr.R).Where(h => h.Pos > fr.xL - 20 * MM && h.Pos < fr.xR + 20 * MM));
             if (hs.Count < 2) return 0;
-            FaceHit lo = hs.OrderBy(h => h.Pos).First(), hi = hs.OrderBy(h => h.Pos).Last();
+            hs.Sort((a, b) => a.Pos.CompareTo(b.Pos));
+            FaceHit lo = hs[0], hi = hs[hs.Count - 1];
             if (hi.Pos - lo.Pos < 300 * MM) return 0;
             double y = fr.yB - Pap(v, 8);
             try { return Dim(c, v, fr.At(lo.Pos - .1, y), fr.At(hi.Pos + .1, y), new List<Reference> { lo.R, hi.R }) != null ? 1 : 0; }

@@ -12,9 +12,7 @@ public class DrawingTests
 {
     static UIApplication Open(out Document doc)
     {
-        var app = new UIApplication(new Application());
-        doc = ModelFile.Load(app.Application, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "building.json"));
-        app.ActiveUIDocument = new UIDocument(doc);
+        var app = RouterTests.Open(out doc, "building.json");
         app.Application.LibraryPaths["Metric Library"] = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tags");
         return app;
     }

@@ -7,10 +7,10 @@ using Xunit;
 
 public class RouterTests
 {
-    internal static UIApplication Open(out Document doc)
+    internal static UIApplication Open(out Document doc, string model = "sample.json")
     {
         var app = new UIApplication(new Application());
-        doc = ModelFile.Load(app.Application, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample.json"));
+        doc = ModelFile.Load(app.Application, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, model));
         app.ActiveUIDocument = new UIDocument(doc);
         return app;
     }

@@ -300,9 +300,10 @@ namespace RalreTec
             // The end cap is applied on a best-effort basis; a refusal keeps the structure's
             // default.
             try { cs.EndCap = cap; } catch { }
-            // Shell counts are the layers before and after the core: with n=4, first=1 and last=2,
-            // that is one interior and one exterior. Level 2 has no shells.
-            if (n > 1 && level < 2) { cs.SetNumberOfShellLayers(ShellLayerType.Interior, first); cs.SetNumberOfShellLayers(ShellLayerType.Exterior, n - 1 - last); }
+            // Shell counts are the layers before and after the core, counted from layer 0 (the
+            // exterior, or a floor's top): with n=4, first=1 and last=2, that is one exterior and
+            // one interior. Level 2 has no shells.
+            if (n > 1 && level < 2) { cs.SetNumberOfShellLayers(ShellLayerType.Exterior, first); cs.SetNumberOfShellLayers(ShellLayerType.Interior, n - 1 - last); }
             return cs;
         }
 

@@ -26,7 +26,8 @@ static class Program
         app.Application.FamilyTemplatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "templates");
         // Revit's family library, where the Sheet Maker looks for a tag family a project lacks.
         app.Application.LibraryPaths["Metric Library"] = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tags");
-        // As App.OnStartup does: the family library's hooks, and the licence checked again in the background.
+        // As App.OnStartup does: the Revit version, the family library's hooks, and the licence checked again in the background.
+        Api.RevitVersion = app.Application.VersionNumber;
         Features.FamiliesNeedPro = FamCloud.NeedsPro;
         FamCloud.PreviewFromFile = FamLib.Preview;
         LicenseManager.RefreshInBackground();

@@ -85,6 +85,8 @@ public class CommandTests
         var t = ((Floor)doc.GetElement(new ElementId(41))).FloorType;
         Assert.Equal("FD - Floor - Tile", t.Name);
         Assert.Equal(60, t.GetCompoundStructure().GetWidth() * 304.8, 6);
+        // The core is the screed: the tile above it is the top (exterior) shell.
+        Assert.Equal(1, t.GetCompoundStructure().GetFirstCoreLayerIndex());
     }
 
     [Fact]

@@ -79,6 +79,8 @@ public class TagTests
         Assert.Equal("CL C1", ceiling.LookupParameter(TagEdit.LineNames[0]).AsString());
         Assert.Equal("C1-C1", ceiling.LookupParameter(TagEdit.LineNames[1]).AsString());
         Assert.Null(doc.GetElement(new ElementId(40)).LookupParameter(TagEdit.LineNames[0]));
+        Assert.True((bool)Ask(app, JObject.Parse("{\"op\":\"tagSmart\",\"act\":\"delete\",\"cats\":[\"OST_Ceilings\"]}"))["ok"]);
+        Assert.Equal("", ceiling.LookupParameter(TagEdit.LineNames[1]).AsString());
         Assert.Equal("Choose at least one category.", (string)Ask(app, JObject.Parse("{\"op\":\"tagSmart\",\"act\":\"delete\",\"cats\":[]}"))["text"]);
     }
 

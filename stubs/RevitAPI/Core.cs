@@ -182,6 +182,8 @@ namespace Autodesk.Revit.DB
         {
             Element = owner; Definition = d; StorageType = st; Val = v;
             if (d is InternalDefinition i && i.BuiltInParameter != BuiltInParameter.INVALID) Id = new ElementId(i.BuiltInParameter);
+            // A bound (project or shared) parameter's id is its parameter element's.
+            else if (d is InternalDefinition b && b.Id.Value > 0) Id = b.Id;
             else Id = new ElementId(-1000000L - Math.Abs((long)(d.Name ?? "").GetHashCode()));
         }
         public Element Element { get; }

@@ -283,9 +283,17 @@ namespace Autodesk.Revit.DB
         public Outline GetBoxOutline()
         {
             var v = Document.GetElement(ViewId) as View; var b = v?.CropBox;
+            // A drafting view or legend has no crop: its box is what it draws.
+            var drawn = v?.ViewType == ViewType.DraftingView || v?.ViewType == ViewType.Legend ? Drawn(Document, ViewId).ToList() : null;
+            if (drawn?.Count > 0) b = new BoundingBoxXYZ(new XYZ(drawn.Min(p => p.X), drawn.Min(p => p.Y), 0), new XYZ(drawn.Max(p => p.X), drawn.Max(p => p.Y), 0));
             double w = b == null ? 0.3 : (b.Max.X - b.Min.X) / v.Scale / 2, h = b == null ? 0.2 : (b.Max.Y - b.Min.Y) / v.Scale / 2;
             return new Outline(new XYZ(center.X - w, center.Y - h, 0), new XYZ(center.X + w, center.Y + h, 0));
         }
+        static IEnumerable<XYZ> Drawn(Document d, ElementId view) => d.Elements.Where(e => e.OwnerViewId == view).SelectMany(e =>
+            e is CurveElement c && c.GeometryCurve != null ? new[] { c.GeometryCurve.GetEndPoint(0), c.GeometryCurve.GetEndPoint(1) }
+            : e is FilledRegion r ? r.Boundaries.SelectMany(l => l).Select(k => k.GetEndPoint(0))
+            : e is TextNote t ? new[] { t.Coord, t.Coord + new XYZ(t.Width, 0, 0) } : new XYZ[0]);
+        internal override void Apply(Transform t) => SetBoxCenter(t.OfPoint(center));
         public Outline GetLabelOutline() { var o = GetBoxOutline(); return new Outline(new XYZ(o.MinimumPoint.X, o.MinimumPoint.Y - 0.03, 0), new XYZ(o.MaximumPoint.X, o.MinimumPoint.Y, 0)); }
         public XYZ LabelOffset { get; set; } = XYZ.Zero;
         public ViewportRotation Rotation { get; set; }
@@ -317,6 +325,16 @@ namespace Autodesk.Revit.DB
             s.OwnerViewId = sheet;
             return s;
         }
+        // Its top left corner stands at Point: a 25 mm column a field, a 7 mm row for the title,
+        // the headings and each element of its category.
+        public override BoundingBoxXYZ get_BoundingBox(View v)
+        {
+            var s = (ViewSchedule)Document.GetElement(ScheduleId);
+            int rows = Document.Elements.Count(e => !(e is ElementType) && e.Category != null && e.Category.Id == s.CategoryIdOfSchedule);
+            double w = Math.Max(1, s.Definition.GetFieldCount()) * 25 / 304.8, h = (2 + rows) * 7 / 304.8;
+            return new BoundingBoxXYZ(new XYZ(Point.X, Point.Y - h, 0), new XYZ(Point.X + w, Point.Y, 0));
+        }
+        internal override void Apply(Transform t) { Point = t.OfPoint(Point); Document?.Touch(this); }
     }
 
     // ------------------------------------------------------------------ annotation

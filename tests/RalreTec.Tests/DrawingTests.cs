@@ -55,6 +55,12 @@ public class DrawingTests
         var legend = doc.GetElement(new ElementId((long)d["placed"][1]["view"])) as View;
         Assert.Equal("FINISH LEGEND - A-101", legend.Name);
         Assert.Equal(new[] { (long)plan["id"], legend.Id.Value, (long)sched["id"] }, d["placed"].Select(p => (long)p["view"]));
+        // The legend and below it the schedule stand on the A1 sheet (841 × 594 mm).
+        var lo = new FilteredElementCollector(doc).OfClass(typeof(Viewport)).Cast<Viewport>().Single(v => v.ViewId == legend.Id).GetBoxOutline();
+        var sb = new FilteredElementCollector(doc).OfClass(typeof(ScheduleSheetInstance)).Single().get_BoundingBox(null);
+        foreach (var (min, max) in new[] { (lo.MinimumPoint, lo.MaximumPoint), (sb.Min, sb.Max) })
+            Assert.True(min.X >= 0 && min.Y >= 0 && max.X <= 841 / 304.8 && max.Y <= 594 / 304.8, min + " " + max);
+        Assert.True(sb.Max.Y < lo.MinimumPoint.Y);
     }
 
     [Fact]

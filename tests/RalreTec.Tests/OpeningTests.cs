@@ -67,6 +67,16 @@ public class OpeningTests
     }
 
     [Fact]
+    public void ABoxSizedVoidTakesTheDuctsWidthAcrossAndHeightUp()
+    {
+        var app = PanelTests.Open(out var doc);
+        Assert.True((bool)Ask(app, Run("'OST_DuctCurves':{'m':'b','s':'auto','off':25}"))["ok"]);
+        var v = Voids(doc).Single();
+        Assert.Equal(1.312 + 50 * MM, D(v, "Width"), 6);
+        Assert.Equal(0.656 + 50 * MM, D(v, "Height"), 6);
+    }
+
+    [Fact]
     public void AVoidWhoseElementLeftIsListedClearAndGoesWithDel()
     {
         var app = PanelTests.Open(out var doc);

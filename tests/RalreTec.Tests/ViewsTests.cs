@@ -24,7 +24,7 @@ public class ViewsTests
     public void SharedParameterIsWrittenToTheFileAndBoundToItsCategories()
     {
         var app = OpenWithSharedFile(out var doc, out var file);
-        var r = Ask(app, "\"op\":\"spCreate\",\"fgroup\":\"Fire\",\"params\":[{\"name\":\"Fire Rating\",\"cats\":[-2000034,-2000012]}]");
+        var r = Ask(app, "\"op\":\"spCreate\",\"fgroup\":\"Fire\",\"params\":[{\"name\":\"Fire Rating\",\"cats\":[-2000011,-2000032]}]");
         Assert.True((bool)r["ok"], (string)r["text"]);
         Assert.Contains("\tFire Rating\tTEXT\t", File.ReadAllText(file));
         Assert.NotNull(doc.GetElement(new ElementId(40)).LookupParameter("Fire Rating"));
@@ -39,7 +39,7 @@ public class ViewsTests
     public void SharedParameterRowsWithoutCategoriesOrWithBadNamesAreRefused()
     {
         var app = OpenWithSharedFile(out _, out _);
-        var r = Ask(app, "\"op\":\"spCreate\",\"params\":[{\"name\":\"No Cats\"},{\"name\":\"A:B\",\"cats\":[-2000034]}]");
+        var r = Ask(app, "\"op\":\"spCreate\",\"params\":[{\"name\":\"No Cats\"},{\"name\":\"A:B\",\"cats\":[-2000011]}]");
         Assert.False((bool)r["ok"]);
         Assert.StartsWith("Nothing created. Problems: No Cats: choose at least one category; A:B:", (string)r["text"]);
         Assert.Equal("Nothing to remove.", (string)Ask(app, "\"op\":\"spRemove\",\"names\":[\"No Cats\"]")["text"]);
@@ -97,6 +97,10 @@ public class ViewsTests
         Assert.True((bool)r["ok"], (string)r["text"]);
         Assert.Equal("Issued", doc.GetElement(new ElementId(50)).LookupParameter("Status").AsString());
         Assert.Equal("Issued", doc.GetElement(new ElementId(60)).LookupParameter("Status").AsString());
+        // The lists show it as a column, with its value on the view.
+        var info = Ask(app, "\"op\":\"vsInfo\"")["data"];
+        Assert.Contains("Status", info["pv"].Select(x => (string)x));
+        Assert.Equal("Issued", (string)info["views"].Single(v => (long)v["id"] == 50)["p"]["Status"]);
         Assert.Equal("Tick views or sheets first.", (string)Ask(app, "\"op\":\"vsOrg\",\"ids\":[40]")["text"]);
     }
 

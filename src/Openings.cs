@@ -476,10 +476,12 @@ namespace RalreTec
                         var sizes = round ? new[] { "Diameter", "Total Depth" } : wall ? new[] { "Width", "Height", "Total Height", "Total Depth" } : new[] { "Width", "Length", "Total Depth" };
                         foreach (var n in sizes) fm.AddParameter(n, GroupTypeId.Geometry, SpecTypeId.Length, true);
                         foreach (var n in new[] { "MatchKey", "HostKey", "LinkKey", "Rule" }) fm.AddParameter(n, GroupTypeId.Data, SpecTypeId.String.Text, true);
-                        // A 100 mm profile, extruded 100 mm along the void's axis.
+                        // A 100 mm profile on its sketch plane (a round wall void's upright), extruded
+                        // 100 mm along the void's axis.
                         var prof = new CurveArray();
                         double r = 50 * MM;
-                        if (round) { prof.Append(Arc.Create(XYZ.Zero, r, 0, Math.PI, XYZ.BasisX, XYZ.BasisY)); prof.Append(Arc.Create(XYZ.Zero, r, Math.PI, 2 * Math.PI, XYZ.BasisX, XYZ.BasisY)); }
+                        XYZ up = wall && round ? XYZ.BasisZ : XYZ.BasisY;
+                        if (round) { prof.Append(Arc.Create(XYZ.Zero, r, 0, Math.PI, XYZ.BasisX, up)); prof.Append(Arc.Create(XYZ.Zero, r, Math.PI, 2 * Math.PI, XYZ.BasisX, up)); }
                         else
                         {
                             var c = new[] { new XYZ(-r, -r, 0), new XYZ(r, -r, 0), new XYZ(r, r, 0), new XYZ(-r, r, 0) };
@@ -487,7 +489,22 @@ namespace RalreTec
                         }
                         var arr = new CurveArrArray(); arr.Append(prof);
                         var plane = SketchPlane.Create(fd, Plane.CreateByNormalAndOrigin(wall && round ? XYZ.BasisY : XYZ.BasisZ, XYZ.Zero));
-                        fd.FamilyCreate.NewExtrusion(false, arr, plane, 100 * MM);
+                        var ext = fd.FamilyCreate.NewExtrusion(false, arr, plane, 100 * MM);
+                        // The void takes its size from its parameters: the extrusion's end is its depth
+                        // (a rectangular wall void's height), labelled dimensions size the profile.
+                        fm.AssociateElementParameterToFamilyParameter(ext.get_Parameter(BuiltInParameter.EXTRUSION_END_PARAM), fm.get_Parameter(wall && !round ? "Total Height" : "Total Depth"));
+                        fd.Regenerate();
+                        var views = new FilteredElementCollector(fd).OfClass(typeof(View)).Cast<View>().Where(v => !v.IsTemplate).ToList();
+                        var plan = views.First(v => v.ViewType == ViewType.FloorPlan);
+                        var solid = ext.get_Geometry(new Options { ComputeReferences = true }).OfType<Solid>().First();
+                        if (round)
+                            fd.FamilyCreate.NewDiameterDimension(wall ? views.First(v => v.ViewType == ViewType.Elevation) : plan,
+                                solid.Edges.Cast<Edge>().First(e => e.AsCurve() is Arc).Reference, XYZ.Zero).FamilyLabel = fm.get_Parameter("Diameter");
+                        else
+                        {
+                            Label(fd, plan, solid, XYZ.BasisX, fm.get_Parameter("Width"), "Center (Left/Right)");
+                            Label(fd, plan, solid, XYZ.BasisY, fm.get_Parameter(wall ? "Total Depth" : "Length"), "Center (Front/Back)");
+                        }
                         t.Commit();
                     }
                     fd.SaveAs(Path.Combine(dir, Fam + kind + ".rfa"), new SaveAsOptions { OverwriteExistingFile = true });
@@ -497,6 +514,21 @@ namespace RalreTec
                 finally { fd.Close(false); }
             }
             return fam.GetFamilySymbolIds().Select(doc.GetElement).OfType<FamilySymbol>().FirstOrDefault();
+        }
+
+        /// <summary>A dimension across the solid's two faces that face along the axis, labelled with
+        /// the parameter, and one through the template's centre plane that keeps them equal, so the
+        /// form flexes about it.</summary>
+        static void Label(Document fd, View v, Solid s, XYZ axis, FamilyParameter p, string centre)
+        {
+            var faces = s.Faces.OfType<PlanarFace>().Where(f => Math.Abs(f.FaceNormal.DotProduct(axis)) > 0.99).OrderBy(f => f.Origin.DotProduct(axis)).ToList();
+            var line = Line.CreateBound(faces[0].Origin, faces[0].Origin + axis);
+            var size = new ReferenceArray(); size.Append(faces[0].Reference); size.Append(faces[1].Reference);
+            fd.FamilyCreate.NewDimension(v, line, size).FamilyLabel = p;
+            var mid = new FilteredElementCollector(fd).OfClass(typeof(ReferencePlane)).Cast<ReferencePlane>().FirstOrDefault(x => x.Name == centre);
+            if (mid == null) return;
+            var eq = new ReferenceArray(); eq.Append(faces[0].Reference); eq.Append(mid.GetReference()); eq.Append(faces[1].Reference);
+            fd.FamilyCreate.NewDimension(v, line, eq).AreSegmentsEqual = true;
         }
 
         class Overwrite : IFamilyLoadOptions

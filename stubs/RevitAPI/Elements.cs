@@ -497,6 +497,15 @@ namespace Autodesk.Revit.DB
         public override BoundingBoxXYZ get_BoundingBox(View v)
         {
             if (Box != null) return Box;
+            // A family whose forms follow its parameters: the forms sized by this instance's values.
+            var forms = Symbol?.Family?.Source?.Elements.OfType<GenericForm>().Where(g => g.Ties.Count > 0 && g.Box != null).ToList();
+            if (forms?.Count > 0 && Location is LocationPoint)
+            {
+                var t = GetTransform();
+                var pts = forms.Select(g => g.Sized(n => (LookupParameter(n) ?? Symbol.LookupParameter(n))?.AsDouble()))
+                    .SelectMany(b => new[] { b.Min.X, b.Max.X }.SelectMany(x => new[] { b.Min.Y, b.Max.Y }.SelectMany(y => new[] { b.Min.Z, b.Max.Z }.Select(z => t.OfPoint(new XYZ(x, y, z)))))).ToList();
+                return Shape.Around(pts, pts.Min(p => p.Z), pts.Max(p => p.Z), 0);
+            }
             if (Location is LocationPoint lp)
             {
                 var w = LookupParameter("Width")?.AsDouble() ?? 1;

@@ -131,7 +131,19 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB
 {
-    public class Extrusion : GenericForm { internal CurveArrArray Sketch; }
+    public class Extrusion : GenericForm
+    {
+        internal CurveArrArray Sketch;
+        // The axis it runs along: its sketch plane's normal.
+        internal int Axis = 2;
+        public override GeometryElement get_Geometry(Options o)
+        {
+            var g = base.get_Geometry(o);
+            foreach (var s in g?.OfType<Solid>() ?? Enumerable.Empty<Solid>())
+                s.Arcs = Sketch.Items.SelectMany(a => a.Cast<Curve>()).OfType<Arc>().Select(c => new Edge(c) { Reference = new Reference(this) }).ToList();
+            return g;
+        }
+    }
 
     /// <summary>Which family instances' voids cut which elements.</summary>
     public static class InstanceVoidCutUtils
@@ -192,12 +204,24 @@ namespace Autodesk.Revit.Creation
 
         public Form NewFormByCap(bool solid, ReferenceArray profile) => Form(solid, profile.Items);
 
-        /// <summary>A solid or void extrusion of the profile, up from its sketch plane.</summary>
+        /// <summary>A solid or void extrusion of the profile, along its sketch plane's normal.</summary>
         public Extrusion NewExtrusion(bool solid, CurveArrArray profile, SketchPlane sp, double end)
         {
             var pts = profile.Items.SelectMany(a => a.Cast<Curve>()).SelectMany(c => c.Tessellate()).ToList();
             if (pts.Count < 3) throw new Exceptions.ArgumentException("The profile is empty.");
-            return doc.Add(new Extrusion { IsSolid = solid, Box = Shape.Around(pts, pts.Min(p => p.Z), pts.Min(p => p.Z) + end, 0), Sketch = profile });
+            var n = sp?.GetPlane()?.Normal ?? XYZ.BasisZ;
+            pts.AddRange(pts.Select(p => p + n * end).ToList());
+            var x = doc.Add(new Extrusion { IsSolid = solid, Box = Shape.Around(pts, pts.Min(p => p.Z), pts.Max(p => p.Z), 0), Sketch = profile, Axis = Math.Abs(n.X) > 0.5 ? 0 : Math.Abs(n.Y) > 0.5 ? 1 : 2 });
+            x.SetParam("Extrusion End", StorageType.Double, end, BuiltInParameter.EXTRUSION_END_PARAM, SpecTypeId.Length);
+            return x;
+        }
+
+        public Dimension NewDimension(View v, Line l, ReferenceArray refs) => doc.Create.NewDimension(v, l, refs);
+        public Dimension NewDiameterDimension(View v, Reference arc, XYZ origin)
+        {
+            var d = doc.Add(new Dimension { Curve = Line.CreateBound(origin, origin + XYZ.BasisX), References = new ReferenceArray { arc }, Diameter = true });
+            d.OwnerViewId = v.Id;
+            return d;
         }
 
         Form Form(bool solid, IEnumerable<Reference> edges)

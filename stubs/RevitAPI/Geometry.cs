@@ -222,20 +222,21 @@ namespace Autodesk.Revit.DB
     {
         public XYZ Center { get; private set; }
         public double Radius { get; private set; }
-        public XYZ Normal => XYZ.BasisZ;
+        public XYZ Normal => x.CrossProduct(y);
         double a0, a1;
+        XYZ x = XYZ.BasisX, y = XYZ.BasisY;
         public static Arc Create(XYZ c, double r, double start, double end, XYZ xAxis, XYZ yAxis)
         {
-            var arc = new Arc { Center = c, Radius = r, a0 = start, a1 = end };
+            var arc = new Arc { Center = c, Radius = r, a0 = start, a1 = end, x = xAxis.Normalize(), y = yAxis.Normalize() };
             arc.p0 = arc.At(start); arc.p1 = arc.At(end);
             return arc;
         }
-        XYZ At(double a) => Center + new XYZ(Math.Cos(a), Math.Sin(a), 0) * Radius;
+        XYZ At(double a) => Center + (x * Math.Cos(a) + y * Math.Sin(a)) * Radius;
         public override double Length => Math.Abs(a1 - a0) * Radius;
         public override XYZ Evaluate(double t, bool n) => At(n ? a0 + (a1 - a0) * t : a0 + t / Radius);
         public override Curve CreateTransformed(Transform t)
         {
-            var arc = Create(t.OfPoint(Center), Radius, a0, a1, XYZ.BasisX, XYZ.BasisY);
+            var arc = Create(t.OfPoint(Center), Radius, a0, a1, t.OfVector(x), t.OfVector(y));
             arc.p0 = t.OfPoint(p0); arc.p1 = t.OfPoint(p1);
             return arc;
         }
@@ -472,6 +473,8 @@ namespace Autodesk.Revit.DB
         internal Transform T = Transform.Identity;
         // The element the solid belongs to: its faces then carry references to it.
         internal ElementId Owner;
+        // Round edges beside the box's own (an extrusion's circle).
+        internal List<Edge> Arcs = new List<Edge>();
         internal Solid(BoundingBoxXYZ b) { Box = b; }
         public double Volume => Box == null ? 0 : Math.Abs((Box.Max.X - Box.Min.X) * (Box.Max.Y - Box.Min.Y) * (Box.Max.Z - Box.Min.Z));
         public double SurfaceArea => Faces.Cast<Face>().Sum(f => f.Area);
@@ -496,7 +499,7 @@ namespace Autodesk.Revit.DB
                 return fa;
             }
         }
-        public EdgeArray Edges { get { var ea = new EdgeArray(); foreach (Face f in Faces) ea.AddRange(f.EdgeLoops[0]); return ea; } }
+        public EdgeArray Edges { get { var ea = new EdgeArray(); foreach (Face f in Faces) ea.AddRange(f.EdgeLoops[0]); ea.AddRange(Arcs); return ea; } }
         /// <summary>Where a line runs inside the solid (the box in its own frame, the frame an affine map).</summary>
         public SolidCurveIntersection IntersectWithCurve(Curve c, SolidCurveIntersectionOptions o)
         {

@@ -38,6 +38,11 @@ namespace Autodesk.Revit.ApplicationServices
             d.FamilyManager = new FamilyManager(d);
             var cat = Families.CategoryFromTemplate(template);
             d.OwnerFamily = d.Add(new Family { Name = d.Title, FamilyCategory = Category.Of(cat) });
+            // What a template holds: its centre reference planes, the Ref. Level plan and the Front elevation.
+            d.Add(new ReferencePlane { Name = "Center (Left/Right)", Plane = Plane.CreateByNormalAndOrigin(XYZ.BasisX, XYZ.Zero) });
+            d.Add(new ReferencePlane { Name = "Center (Front/Back)", Plane = Plane.CreateByNormalAndOrigin(XYZ.BasisY, XYZ.Zero) });
+            d.Add(new ViewPlan { Name = "Ref. Level" });
+            d.Add(new ViewSection { Name = "Front", ViewType = ViewType.Elevation, ViewDirection = -XYZ.BasisY, UpDirection = XYZ.BasisZ });
             if (d.Title.IndexOf("Pattern Based", StringComparison.OrdinalIgnoreCase) >= 0) PatternGrids.Make(d);
             Documents.Add(d);
             return d;

@@ -417,6 +417,12 @@ namespace Autodesk.Revit.DB
     public class ModelLine : ModelCurve { }
     public class CurveByPoints : CurveElement { }
 
+    public class ReferencePlane : Element
+    {
+        internal Plane Plane;
+        public Reference GetReference() => new Reference(this) { GlobalPoint = Plane.Origin };
+    }
+
     public class SketchPlane : Element
     {
         public Plane GetPlane() => plane;
@@ -467,6 +473,23 @@ namespace Autodesk.Revit.DB
             }
         }
         public View View => Document?.GetElement(OwnerViewId) as View;
+        internal bool Diameter;
+        public bool AreSegmentsEqual { get; set; }
+        /// <summary>A label on a family's form flexes the form: across the two faces the dimension
+        /// measures, or both ways in the plane of the circle whose edge it measures.</summary>
+        public FamilyParameter FamilyLabel
+        {
+            get => label;
+            set
+            {
+                label = value;
+                var r = References?.Items.FirstOrDefault();
+                if (value == null || r == null || r.Face < 0 && !Diameter || !(Document?.GetElement(r.ElementId) is GenericForm f)) return;
+                foreach (var a in Diameter ? new[] { 0, 1, 2 }.Where(x => x != (f as Extrusion)?.Axis) : new[] { 2 - r.Face / 2 })
+                    f.Ties[a] = (value.Definition.Name, false);
+            }
+        }
+        FamilyParameter label;
     }
     public class SpotDimension : Dimension { public SpotDimension() { Category = Category.Of(BuiltInCategory.OST_SpotElevations); } public XYZ Origin { get; internal set; } }
 

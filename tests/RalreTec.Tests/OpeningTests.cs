@@ -42,6 +42,13 @@ public class OpeningTests
         Assert.Equal(0.205, D(v, "Total Depth"), 3);
         Assert.True(((LocationPoint)v.Location).Point.IsAlmostEqualTo(new XYZ(10, 7, 8.795)));
         Assert.Equal(42, InstanceVoidCutUtils.GetElementsBeingCut(v).Single().Value);
+        // The family's form follows those parameters: the void is the diameter across and the ceiling's depth up.
+        var b = v.get_BoundingBox(null);
+        Assert.Equal(0.328 + 50 * MM, b.Max.Y - b.Min.Y, 6);
+        Assert.Equal(8.795, b.Min.Z, 3);
+        Assert.Equal(9, b.Max.Z, 3);
+        var saved = JObject.Parse(File.ReadAllText(Path.Combine(RalreTec.Licensing.Paths.FamiliesDir, "Openings", "RALRETEC Void Floor Round.rfa")));
+        Assert.Equal(new[] { "Diameter", "Diameter", "Total Depth" }, saved["forms"].Single()["ties"].Select(t => (string)t["p"]).OrderBy(n => n));
 
         Move(doc, 47, new XYZ(2, 0, 0), true);
         Assert.True(((LocationPoint)v.Location).Point.IsAlmostEqualTo(new XYZ(12, 7, 8.795)));
@@ -60,6 +67,10 @@ public class OpeningTests
         Assert.True(duct.GetTransform().BasisY.IsAlmostEqualTo(new XYZ(0, -1, 0)) || duct.GetTransform().BasisY.IsAlmostEqualTo(XYZ.BasisY));
         var at = ((LocationPoint)duct.Location).Point + duct.GetTransform().BasisY * (D(duct, "Total Depth") / 2);
         Assert.True(at.IsAlmostEqualTo(new XYZ(5, 0, 4)));
+        var box = duct.get_BoundingBox(null);
+        Assert.Equal(D(duct, "Total Depth"), box.Max.Y - box.Min.Y, 6);
+        Assert.Equal(D(duct, "Diameter"), box.Max.Z - box.Min.Z, 6);
+        Assert.Equal(4, (box.Min.Z + box.Max.Z) / 2, 6);
         // The square around the pipe.
         var pipe = Voids(doc).Single(v => v.Symbol.FamilyName == "RALRETEC Void Floor Rect");
         Assert.Equal(0.328, D(pipe, "Width"), 6);
@@ -74,6 +85,11 @@ public class OpeningTests
         var v = Voids(doc).Single();
         Assert.Equal(1.312 + 50 * MM, D(v, "Width"), 6);
         Assert.Equal(0.656 + 50 * MM, D(v, "Height"), 6);
+        // Its box: the width along the wall, the height up from the sill, through the wall's depth.
+        var b = v.get_BoundingBox(null);
+        Assert.Equal(1.312 + 50 * MM, b.Max.X - b.Min.X, 6);
+        Assert.Equal(0.656 + 50 * MM, b.Max.Z - b.Min.Z, 6);
+        Assert.Equal(D(v, "Total Depth"), b.Max.Y - b.Min.Y, 6);
     }
 
     [Fact]

@@ -48,6 +48,20 @@ public class LicenceTests
     }
 
     [Fact]
+    public void TheFreeMaterialCountIsKeptInTheProtectedLicenceFile()
+    {
+        var before = Store.Load();
+        try
+        {
+            int left = LicenseManager.MaterialsLeft();
+            LicenseManager.CountMaterial();
+            Assert.Equal(left - 1, LicenseManager.MaterialsLeft());
+            Assert.Equal(LicenseManager.FreeMaterialsPerMonth - left + 1, Store.Load().MatCount);
+        }
+        finally { Store.Save(before); }
+    }
+
+    [Fact]
     public void TheStandInServerRefusesEveryKeyAndTrial()
     {
         Assert.False(LicenseManager.Activate("ABCD-EFGH-IJKL", out string m));

@@ -14,7 +14,6 @@ namespace Autodesk.Revit.DB
         public ElementId(BuiltInCategory c) { Value = (long)c; }
         public ElementId(BuiltInParameter p) { Value = (long)p; }
         public long Value { get; }
-        public int IntegerValue => (int)Value;
         public bool Equals(ElementId o) => o is not null && o.Value == Value;
         public override bool Equals(object o) => Equals(o as ElementId);
         public override int GetHashCode() => Value.GetHashCode();
@@ -49,10 +48,8 @@ namespace Autodesk.Revit.DB
         public CategoryType CategoryType { get; internal set; } = CategoryType.Model;
         public bool IsTagCategory { get; internal set; }
         public bool AllowsBoundParameters => true;
-        public bool CanAddSubcategory => true;
         public Category Parent { get; internal set; }
         public Material Material { get; set; }
-        public Color LineColor { get; set; } = new Color(0, 0, 0);
         public BuiltInCategory BuiltInCategory => (BuiltInCategory)Id.Value;
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
 
@@ -117,13 +114,6 @@ namespace Autodesk.Revit.DB
         internal Categories(Document d) { doc = d; }
         public Category get_Item(BuiltInCategory bic) => Category.Of(bic);
         public Category get_Item(string name) => this.FirstOrDefault(c => c.Name == name);
-        public Category NewSubcategory(Category parent, string name)
-        {
-            var c = new Category { Id = new ElementId(doc.NextId()), Name = name, Parent = parent, CategoryType = parent.CategoryType };
-            lock (Category.All) Category.All[c.Id.Value] = c;
-            parent.SubCategories.Add(c);
-            return c;
-        }
         public IEnumerator<Category> GetEnumerator()
         {
             foreach (BuiltInCategory b in Enum.GetValues(typeof(BuiltInCategory)))
@@ -164,7 +154,6 @@ namespace Autodesk.Revit.DB
         public BuiltInParameter BuiltInParameter { get; internal set; } = BuiltInParameter.INVALID;
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         internal Guid Guid;
-        public bool VariesAcrossGroups => false;
         public bool SetAllowVaryBetweenGroups(Document d, bool v) => v;
     }
 
@@ -191,7 +180,6 @@ namespace Autodesk.Revit.DB
         public StorageType StorageType { get; }
         public ElementId Id { get; internal set; }
         public bool IsReadOnly { get; internal set; }
-        public bool IsShared => GUID != Guid.Empty;
         public Guid GUID { get; internal set; }
         public bool UserModifiable => !IsReadOnly;
         public bool HasValue => Val != null;
@@ -220,19 +208,6 @@ namespace Autodesk.Revit.DB
         public bool Set(double v) { if (IsReadOnly) return false; Val = StorageType == StorageType.Integer ? (object)(int)v : v; return true; }
         public bool Set(int v) { if (IsReadOnly) return false; Val = StorageType == StorageType.Double ? (object)(double)v : v; return true; }
         public bool Set(ElementId v) { if (IsReadOnly) return false; Val = v; return true; }
-        public bool SetValueString(string s)
-        {
-            if (IsReadOnly) return false;
-            switch (StorageType)
-            {
-                case StorageType.String: Val = s; return true;
-                case StorageType.Integer: if (!int.TryParse(s, out var i)) return false; Val = i; return true;
-                case StorageType.Double:
-                    if (!double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d)) return false;
-                    Val = Definition.GetDataType() == SpecTypeId.Length ? d / 304.8 : d; return true;
-            }
-            return false;
-        }
     }
 
     public class ParameterSet : IEnumerable<Parameter>
@@ -263,14 +238,9 @@ namespace Autodesk.Revit.DB
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
-        public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
-        public bool Pinned { get; set; }
         public virtual Location Location { get; set; }
         public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
-        public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
-        public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
         public ParameterSet Parameters => new ParameterSet(Params);
-        public ParameterMap ParametersMap => new ParameterMap(Params);
         internal BoundingBoxXYZ Box;
         internal List<ElementId> MaterialIds = new List<ElementId>();
 
@@ -285,7 +255,6 @@ namespace Autodesk.Revit.DB
             return p ?? Document?.Bound(this, n);
         }
         public IList<Parameter> GetParameters(string n) => Params.Where(x => x.Definition.Name == n).ToList();
-        public IList<Parameter> GetOrderedParameters() => Params.ToList();
         public Parameter get_Parameter(BuiltInParameter b) => Params.FirstOrDefault(x => x.Definition is InternalDefinition i && i.BuiltInParameter == b) ?? Computed(b);
         public Parameter get_Parameter(Guid g) => Params.FirstOrDefault(x => x.GUID == g) ?? Document?.Bound(this, g);
         public Parameter get_Parameter(Definition d) => d == null ? null : d is InternalDefinition i && i.BuiltInParameter != BuiltInParameter.INVALID ? get_Parameter(i.BuiltInParameter) : LookupParameter(d.Name);
@@ -298,13 +267,10 @@ namespace Autodesk.Revit.DB
             return s == null ? null : r.Face >= 0 && r.Face < s.Faces.Size ? s.Faces[r.Face] : (GeometryObject)s;
         }
         public ICollection<ElementId> GetMaterialIds(bool paint) => paint ? new List<ElementId>() : MaterialIds.ToList();
-        public double GetMaterialArea(ElementId m, bool paint) => 0;
         public ICollection<ElementId> GetDependentElements(ElementFilter f) =>
             Document.Elements.Where(e => e.Host == this || e.OwnerViewId == Id && this is View).Where(e => f == null || f.PassesFilter(e)).Select(e => e.Id).ToList();
         public void SetEntity(ExtensibleStorage.Entity e) => Entities[e.Schema.GUID] = e;
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema s) => Entities.TryGetValue(s.GUID, out var e) ? e : new ExtensibleStorage.Entity();
-        public bool DeleteEntity(ExtensibleStorage.Schema s) => Entities.Remove(s.GUID);
-        public IList<Guid> GetEntitySchemaGuids() => Entities.Keys.ToList();
         public void Dispose() { }
         internal Element Host;
 
@@ -322,7 +288,6 @@ namespace Autodesk.Revit.DB
         public static ChangeType GetChangeTypeAny() => ChangeType.Any;
         public static ChangeType GetChangeTypeGeometry() => ChangeType.Geometry;
         public static ChangeType GetChangeTypeElementAddition() => ChangeType.Addition;
-        public static ChangeType GetChangeTypeParameter(ElementId p) => ChangeType.Any;
 
         /// <summary>Adds (or replaces) a parameter; the model loader and the stand-in's own types use it.</summary>
         public Parameter SetParam(string name, StorageType st, object v, BuiltInParameter bip = BuiltInParameter.INVALID, ForgeTypeId spec = null, bool ro = false)
@@ -364,17 +329,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ParameterMap : IEnumerable<Parameter>
-    {
-        readonly List<Parameter> p;
-        internal ParameterMap(List<Parameter> l) { p = l; }
-        public bool Contains(string n) => p.Any(x => x.Definition.Name == n);
-        public Parameter get_Item(string n) => p.FirstOrDefault(x => x.Definition.Name == n);
-        public int Size => p.Count;
-        public IEnumerator<Parameter> GetEnumerator() => p.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
     public enum ChangeType { Any, Geometry, Addition, Deletion }
 
     public class ElementType : Element
@@ -392,9 +346,6 @@ namespace Autodesk.Revit.DB
                 base.Name = value;
             }
         }
-        public virtual bool CanBeRenamed => true;
-        public virtual bool CanBeDeleted => true;
-        public virtual bool CanBeCopied => true;
         public virtual ElementType Duplicate(string name)
         {
             if (Document.Elements.Any(e => e is ElementType t && t.GetType() == GetType() && t.FamilyName == FamilyName && t.Name == name))
@@ -403,8 +354,6 @@ namespace Autodesk.Revit.DB
             copy.Name = name;
             return copy;
         }
-        public ElementId GetSimilarTypes() => Id;
-        public System.Drawing.Bitmap GetPreviewImage(System.Drawing.Size s) => null;
     }
 
     public abstract class Location { }
@@ -420,14 +369,8 @@ namespace Autodesk.Revit.DB
     {
         public LocationCurve(Curve c) { Curve = c; }
         public Curve Curve { get; set; }
-        public ElementArray get_ElementsAtJoin(int end) => new ElementArray();
-        public void set_JoinType(int end, JoinType t) { }
-        public JoinType get_JoinType(int end) => JoinType.Abut;
     }
 
-    public enum JoinType { Abut, Miter, SquareOff }
-
-    public class ElementArray : List<Element> { public int Size => Count; public bool IsEmpty => Count == 0; }
     public class ElementSet : IEnumerable
     {
         readonly List<Element> items = new List<Element>();
@@ -466,9 +409,6 @@ namespace Autodesk.Revit.DB
         BindingMap bindings;
         public ProjectLocation ActiveProjectLocation { get; } = new ProjectLocation();
         public ProjectInfo ProjectInformation => Elements.OfType<ProjectInfo>().FirstOrDefault() ?? Add(new ProjectInfo());
-        public PhaseArray Phases => new PhaseArray(Elements.OfType<Phase>());
-        public DocumentPreviewSettings GetDocumentPreviewSettings() => new DocumentPreviewSettings();
-        public Units GetUnits() => new Units();
         public event EventHandler<Events.DocumentChangedEventArgs> DocumentChanged;
 
         internal long NextId() => ++next;
@@ -483,14 +423,6 @@ namespace Autodesk.Revit.DB
         {
             int i = 101; while (Elements.OfType<ViewSheet>().Any(s => s.SheetNumber == "A" + i)) i++;
             return "A" + i;
-        }
-        /// <summary>Copies an element of another document into this one.</summary>
-        internal Element CopyIn(Element src)
-        {
-            var d = src.Document; var c = d.Clone(src);
-            d.Elements.Remove(c); d.Forget(c);
-            c.Document = null;
-            return Add(c);
         }
         internal void Forget(Element e) => byId.Remove(e.Id.Value);
 
@@ -587,12 +519,6 @@ namespace Autodesk.Revit.DB
         public bool LoadFamily(string path, out Family f) => (f = Families.Load(this, path, null)) != null;
         public bool LoadFamily(string path) => Families.Load(this, path, null) != null;
         public bool LoadFamily(string path, IFamilyLoadOptions o, out Family f) => (f = Families.Load(this, path, null)) != null;
-        public bool LoadFamilySymbol(string path, string typeName, out FamilySymbol s)
-        {
-            var f = Families.Load(this, path, null);
-            s = f == null ? null : f.GetFamilySymbolIds().Select(GetElement).OfType<FamilySymbol>().FirstOrDefault(x => x.Name == typeName);
-            return s != null;
-        }
         public Document EditFamily(Family f) => Families.Edit(this, f);
         public bool Export(string folder, string name, ICollection<ElementId> views, DWGExportOptions o) => Exporting.Write(this, folder, name, views, "dwg");
         public bool Export(string folder, string name, ICollection<ElementId> views, DXFExportOptions o) => Exporting.Write(this, folder, name, views, "dxf");
@@ -601,8 +527,6 @@ namespace Autodesk.Revit.DB
         public void ExportImage(ImageExportOptions o) => Exporting.Image(this, o);
         public PrintManager PrintManager => print ??= new PrintManager(this);
         PrintManager print;
-        public ICollection<ElementId> GetWorksetIds() => new List<ElementId>();
-        public IList<ElementId> GetPaintedMaterials() => new List<ElementId>();
 
         // change tracking for DocumentChanged and the updaters
         internal List<ElementId> Added, Deleted, Modified;
@@ -641,12 +565,7 @@ namespace Autodesk.Revit.DB
     }
 
     public class SaveAsOptions { public bool OverwriteExistingFile { get; set; } public int MaximumBackups { get; set; } = 20; }
-    public class DocumentPreviewSettings { public ElementId PreviewViewId { get; set; } = ElementId.InvalidElementId; public bool IsViewIdValidForPreview(ElementId id) => true; }
-    public class Units { public FormatOptions GetFormatOptions(ForgeTypeId spec) => new FormatOptions(); }
-    public class FormatOptions { public ForgeTypeId GetUnitTypeId() => UnitTypeId.Millimeters; }
     public class ProjectInfo : Element { public ProjectInfo() { Category = Category.Of(BuiltInCategory.OST_ProjectInformation); Name = "Project Information"; } }
-    public class Phase : Element { }
-    public class PhaseArray : List<Phase> { public PhaseArray(IEnumerable<Phase> p) : base(p) { } public int Size => Count; public Phase get_Item(int i) => this[i]; }
 
     // -------------------------------------------------------------- transactions
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
@@ -772,8 +691,6 @@ namespace Autodesk.Revit.DB
         public IFailuresPreprocessor Preprocessor { get; private set; }
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor p) { Preprocessor = p; return this; }
         public FailureHandlingOptions SetClearAfterRollback(bool b) => this;
-        public FailureHandlingOptions SetForcedModalHandling(bool b) => this;
-        public FailureHandlingOptions SetDelayedMiniWarnings(bool b) => this;
     }
 
     public interface IFailuresPreprocessor { FailureProcessingResult PreprocessFailures(FailuresAccessor a); }
@@ -784,7 +701,6 @@ namespace Autodesk.Revit.DB
         internal readonly List<FailureMessageAccessor> Messages = new List<FailureMessageAccessor>();
         public IList<FailureMessageAccessor> GetFailureMessages() => Messages.ToList();
         public void DeleteWarning(FailureMessageAccessor m) => Messages.Remove(m);
-        public void DeleteAllWarnings() => Messages.RemoveAll(m => m.GetSeverity() == FailureSeverity.Warning);
         public void ResolveFailure(FailureMessageAccessor m) => Messages.Remove(m);
         public FailureSeverity GetSeverity() => Messages.Count == 0 ? FailureSeverity.None : Messages.Max(m => m.GetSeverity());
     }
@@ -793,7 +709,6 @@ namespace Autodesk.Revit.DB
         internal FailureSeverity Sev = FailureSeverity.Warning;
         internal string Text = "";
         public FailureSeverity GetSeverity() => Sev;
-        public string GetDescriptionText() => Text;
         public bool HasResolutions() => true;
     }
 
@@ -892,11 +807,7 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector WhereElementIsNotElementType() { q = q.Where(e => !(e is ElementType)); return this; }
         public FilteredElementCollector WhereElementIsElementType() { q = q.Where(e => e is ElementType); return this; }
         public FilteredElementCollector WherePasses(ElementFilter f) { q = q.Where(f.PassesFilter); return this; }
-        public FilteredElementCollector WhereElementIsViewIndependent() { q = q.Where(e => !e.ViewSpecific); return this; }
-        public FilteredElementCollector OwnedByView(ElementId v) { q = q.Where(e => e.OwnerViewId == v); return this; }
-        public FilteredElementCollector Excluding(ICollection<ElementId> ids) { var s = new HashSet<ElementId>(ids); q = q.Where(e => !s.Contains(e.Id)); return this; }
         public IList<Element> ToElements() => q.ToList();
-        public ICollection<ElementId> ToElementIds() => q.Select(e => e.Id).ToList();
         public Element FirstElement() => q.FirstOrDefault();
         public ElementId FirstElementId() => q.FirstOrDefault()?.Id;
         public int GetElementCount() => q.Count();

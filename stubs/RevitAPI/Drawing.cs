@@ -16,10 +16,8 @@ namespace Autodesk.Revit.DB
         internal XYZ Point;
         internal int Scale;
         readonly ElementId[] views = { ElementId.InvalidElementId, ElementId.InvalidElementId, ElementId.InvalidElementId, ElementId.InvalidElementId };
-        public int MaximumViewCount => 4;
         public int CurrentViewCount => views.Count(v => Document?.GetElement(v) != null);
         public bool IsAvailableIndex(int i) => i >= 0 && i < 4 && Document.GetElement(views[i]) == null;
-        public ElementId GetViewId(int i) => views[i];
         public static ElevationMarker CreateElevationMarker(Document d, ElementId vft, XYZ at, int scale)
         {
             if (!(d.GetElement(vft) is ViewFamilyType t) || t.ViewFamily != ViewFamily.Elevation) throw new Exceptions.ArgumentException("viewFamilyTypeId is not an elevation type.");
@@ -61,7 +59,6 @@ namespace Autodesk.Revit.DB
     public class Leader
     {
         public XYZ End { get; set; }
-        public XYZ Elbow { get; set; }
         public XYZ Anchor { get; internal set; }
     }
 
@@ -111,8 +108,6 @@ namespace Autodesk.Revit.DB
     public class FilterStringRule : FilterRule
     {
         internal ElementId Param; internal string Value;
-        public string RuleString => Value;
-        public ElementId GetRuleParameter() => Param;
         internal override bool Passes(Element e)
         {
             Parameter P(Element x) => x == null ? null : Param.Value < 0 ? x.get_Parameter((BuiltInParameter)Param.Value)
@@ -130,7 +125,6 @@ namespace Autodesk.Revit.DB
         public ElementParameterFilter(FilterRule r) { Rules = new List<FilterRule> { r }; }
         public ElementParameterFilter(IList<FilterRule> r) { Rules = r.ToList(); }
         internal List<FilterRule> Rules;
-        public IList<FilterRule> GetRules() => Rules.ToList();
         public override bool PassesFilter(Element e) => e != null && Rules.All(r => r.Passes(e));
     }
 
@@ -166,8 +160,6 @@ namespace Autodesk.Revit.DB
             return f;
         }
         public ScheduleField AddField(SchedulableField f) { var x = new ScheduleField(f); Fields.Add(x); s.Document?.Touch(s); return x; }
-        public int GetFieldCount() => Fields.Count;
         public ScheduleField GetField(int i) => Fields[i];
-        public bool IsItemized { get; set; } = true;
     }
 }

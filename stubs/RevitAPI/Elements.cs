@@ -27,7 +27,6 @@ namespace Autodesk.Revit.DB
         public ElementId MaterialId { get; set; } = ElementId.InvalidElementId;
         public int LayerId { get; internal set; }
         public bool LayerCapFlag { get; set; }
-        public bool IsCore { get; internal set; }
     }
 
     public class CompoundStructure
@@ -47,23 +46,17 @@ namespace Autodesk.Revit.DB
         }
         public int LayerCount => layers.Count;
         public double GetWidth() => layers.Sum(l => l.Width);
-        public double GetLayerWidth(int i) => layers[i].Width;
-        public void SetLayerWidth(int i, double w) => layers[i].Width = w;
         public ElementId GetMaterialId(int i) => layers[i].MaterialId;
         public void SetMaterialId(int i, ElementId m) => layers[i].MaterialId = m;
-        public MaterialFunctionAssignment GetLayerFunction(int i) => layers[i].Function;
-        public void SetLayerFunction(int i, MaterialFunctionAssignment f) => layers[i].Function = f;
         public bool IsVerticallyCompound { get; internal set; }
         public bool IsVerticallyHomogeneous() => !IsVerticallyCompound;
         public int VariableLayerIndex { get; set; } = -1;
-        public void SetVariableLayerIndex(int i) => VariableLayerIndex = i;
         public EndCapCondition EndCap { get; set; } = EndCapCondition.NoEndCap;
         public OpeningWrappingCondition OpeningWrapping { get; set; } = OpeningWrappingCondition.None;
         public int StructuralMaterialIndex { get; set; } = -1;
         int FirstCore = 0, LastCore = 0;
         public int GetFirstCoreLayerIndex() => FirstCore;
         public int GetLastCoreLayerIndex() => LastCore;
-        public int GetNumberOfShellLayers(ShellLayerType t) => t == ShellLayerType.Exterior ? FirstCore : Math.Max(0, layers.Count - 1 - LastCore);
         public void SetNumberOfShellLayers(ShellLayerType t, int n)
         {
             if (t == ShellLayerType.Exterior) FirstCore = n; else LastCore = layers.Count - 1 - n;
@@ -76,7 +69,6 @@ namespace Autodesk.Revit.DB
                 if (layers[i].Width < 0 || layers[i].Width > 0 && layers[i].Width < 1.0 / 256 / 12) errs[i] = CompoundStructureError.WidthTooSmall;
             return errs.Count == 0 && layers.Count > 0;
         }
-        public double MinimumSampleHeight => 0;
         internal CompoundStructure Copy()
         {
             var c = CreateSimpleCompoundStructure(layers);
@@ -176,8 +168,6 @@ namespace Autodesk.Revit.DB
             }
         }
         public CurtainGrid CurtainGrid => null;
-        public bool IsStackedWall => false;
-        public bool IsStackedWallMember => false;
         public WallKind Kind => WallType?.Kind ?? WallKind.Basic;
         public double Height => Double(BuiltInParameter.WALL_USER_HEIGHT_PARAM);
         double Double(BuiltInParameter b) => get_Parameter(b)?.AsDouble() ?? 0;
@@ -254,8 +244,6 @@ namespace Autodesk.Revit.DB
             SetParam(offsetName, StorageType.Double, off, OffsetParam, SpecTypeId.Length);
             Document.Add(new Sketch()).Host = this;
         }
-        public SketchEditScope GetSketch() => null;
-        public ElementId SketchId => ElementId.InvalidElementId;
         internal IList<CurveLoop> Profile() => Loops.Select(CurveLoop.CreateViaCopy).ToList();
         // A slab moves up and down through its offset from the level, sideways through its sketch.
         internal override void Move(XYZ v)
@@ -268,8 +256,6 @@ namespace Autodesk.Revit.DB
         protected override Parameter Computed(BuiltInParameter b) => b == BuiltInParameter.FLOOR_PARAM_STRUCTURE_THICKNESS
             ? new Parameter(this, new InternalDefinition { Name = "Thickness", BuiltInParameter = b }, StorageType.Double, Thick) { IsReadOnly = true } : base.Computed(b);
     }
-
-    public class SketchEditScope { }
 
     /// <summary>The outline of a floor or ceiling; it stands among the slab's dependents.</summary>
     public class Sketch : Element
@@ -329,7 +315,6 @@ namespace Autodesk.Revit.DB
         public Level() { Category = Category.Of(BuiltInCategory.OST_Levels); }
         double elev;
         public double Elevation { get => elev; set { elev = value; Document?.Touch(this); } }
-        public double ProjectElevation => elev;
         public static Level Create(Document d, double elevation)
         {
             var l = d.Add(new Level { elev = elevation });
@@ -351,12 +336,8 @@ namespace Autodesk.Revit.DB
         public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
         public ElementId SurfaceForegroundPatternId { get; set; } = ElementId.InvalidElementId;
         public Color SurfaceForegroundPatternColor { get; set; } = new Color(0, 0, 0);
-        public ElementId SurfaceBackgroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public Color SurfaceBackgroundPatternColor { get; set; } = new Color(255, 255, 255);
         public ElementId CutForegroundPatternId { get; set; } = ElementId.InvalidElementId;
         public Color CutForegroundPatternColor { get; set; } = new Color(0, 0, 0);
-        public ElementId CutBackgroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public Color CutBackgroundPatternColor { get; set; } = new Color(255, 255, 255);
         public bool UseRenderAppearanceForShading { get; set; }
         public static ElementId Create(Document d, string name)
         {
@@ -408,8 +389,6 @@ namespace Autodesk.Revit.DB
         public int GridCount => grids.Count;
         public IList<FillGrid> GetFillGrids() => grids.ToList();
         public void SetFillGrids(IList<FillGrid> g) => grids = g.ToList();
-        public FillGrid GetFillGrid(int i) => grids[i];
-        public void SetFillGrid(int i, FillGrid g) { while (grids.Count <= i) grids.Add(new FillGrid()); grids[i] = g; }
         public static FillPattern CreateSolidFill(FillPatternTarget t) => new FillPattern("<Solid fill>", t, FillPatternHostOrientation.ToView) { solid = true };
     }
 
@@ -434,8 +413,6 @@ namespace Autodesk.Revit.DB
         public Family() { }
         public Category FamilyCategory { get; set; }
         public bool IsInPlace { get; set; }
-        public bool IsEditable => true;
-        public bool IsUserCreated => true;
         public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.OneLevelBased;
         public ISet<ElementId> GetFamilySymbolIds() => new HashSet<ElementId>(Document.Elements.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id));
         internal string Path;
@@ -461,14 +438,8 @@ namespace Autodesk.Revit.DB
         public FamilySymbol Symbol { get => Document.GetElement(TypeId) as FamilySymbol; set => TypeId = value.Id; }
         public Element Host { get => base.Host; internal set => base.Host = value; }
         public Architecture.Room Room => null;
-        public Architecture.Room FromRoom => null;
-        public Architecture.Room ToRoom => null;
-        public bool Mirrored => false;
         public bool FacingFlipped { get; private set; }
         public bool HandFlipped { get; private set; }
-        public bool CanFlipFacing => true;
-        public bool flipFacing() { FacingFlipped = !FacingFlipped; return true; }
-        public bool flipHand() { HandFlipped = !HandFlipped; return true; }
         public XYZ FacingOrientation { get; internal set; } = XYZ.BasisY;
         public XYZ HandOrientation { get; internal set; } = XYZ.BasisX;
         public StructuralType StructuralType { get; internal set; }
@@ -483,7 +454,6 @@ namespace Autodesk.Revit.DB
             var s = t == FamilyInstanceReferenceType.Left ? -0.5 : t == FamilyInstanceReferenceType.Right ? 0.5 : 0;
             return new List<Reference> { new Reference(Id) { GlobalPoint = p + HandOrientation * (w * s) } };
         }
-        public ICollection<ElementId> GetSubComponentIds() => new List<ElementId>();
         internal override void Apply(Transform t)
         {
             base.Apply(t);

@@ -165,8 +165,6 @@ namespace Autodesk.Revit.DB
         public static bool InstanceVoidCutExists(Element e, Element cutting) => Of(e.Document).Any(c => c.Host == e.Id.Value && c.Void == cutting.Id.Value);
         public static ICollection<ElementId> GetElementsBeingCut(Element cutting) =>
             Of(cutting.Document).Where(c => c.Void == cutting.Id.Value && cutting.Document.GetElement(new ElementId(c.Host)) != null).Select(c => new ElementId(c.Host)).ToList();
-        public static ICollection<ElementId> GetCuttingVoidInstances(Element e) =>
-            Of(e.Document).Where(c => c.Host == e.Id.Value && e.Document.GetElement(new ElementId(c.Void)) != null).Select(c => new ElementId(c.Void)).ToList();
     }
 }
 
@@ -209,7 +207,7 @@ namespace Autodesk.Revit.Creation
         {
             var pts = profile.Items.SelectMany(a => a.Cast<Curve>()).SelectMany(c => c.Tessellate()).ToList();
             if (pts.Count < 3) throw new Exceptions.ArgumentException("The profile is empty.");
-            var n = sp?.GetPlane()?.Normal ?? XYZ.BasisZ;
+            var n = sp?.plane?.Normal ?? XYZ.BasisZ;
             pts.AddRange(pts.Select(p => p + n * end).ToList());
             var x = doc.Add(new Extrusion { IsSolid = solid, Box = Shape.Around(pts, pts.Min(p => p.Z), pts.Max(p => p.Z), 0), Sketch = profile, Axis = Math.Abs(n.X) > 0.5 ? 0 : Math.Abs(n.Y) > 0.5 ? 1 : 2 });
             x.SetParam("Extrusion End", StorageType.Double, end, BuiltInParameter.EXTRUSION_END_PARAM, SpecTypeId.Length);

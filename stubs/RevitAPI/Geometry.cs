@@ -15,28 +15,15 @@ namespace Autodesk.Revit.DB
         public double this[int i] => i == 0 ? X : i == 1 ? Y : Z;
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
         public XYZ Normalize() { var l = GetLength(); return l < 1e-12 ? Zero : new XYZ(X / l, Y / l, Z / l); }
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
         public double DistanceTo(XYZ o) => (this - o).GetLength();
         public XYZ Add(XYZ o) => this + o;
-        public XYZ Subtract(XYZ o) => this - o;
         public XYZ Multiply(double s) => this * s;
         public XYZ Divide(double s) => this / s;
-        public XYZ Negate() => -this;
         public bool IsAlmostEqualTo(XYZ o) => DistanceTo(o) < 1e-9;
         public bool IsAlmostEqualTo(XYZ o, double tol) => DistanceTo(o) < tol;
-        public double AngleTo(XYZ o)
-        {
-            var c = DotProduct(o) / (GetLength() * o.GetLength());
-            return Math.Acos(Math.Max(-1, Math.Min(1, c)));
-        }
-        public double AngleOnPlaneTo(XYZ o, XYZ n)
-        {
-            var a = Math.Atan2(n.DotProduct(CrossProduct(o)), DotProduct(o));
-            return a < 0 ? a + 2 * Math.PI : a;
-        }
         public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static XYZ operator -(XYZ a) => new XYZ(-a.X, -a.Y, -a.Z);
@@ -76,8 +63,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisX { get; set; } = XYZ.BasisX;
         public XYZ BasisY { get; set; } = XYZ.BasisY;
         public XYZ BasisZ { get; set; } = XYZ.BasisZ;
-        public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
-        public bool IsTranslation => BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
         public double Scale => BasisX.GetLength();
         public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
         public static Transform CreateTranslation(XYZ v) => new Transform { Origin = v };
@@ -117,9 +102,6 @@ namespace Autodesk.Revit.DB
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
-        public bool get_BoundEnabled(int bound, int dim) => true;
-        public void set_BoundEnabled(int bound, int dim, bool v) { }
         internal bool Overlaps(BoundingBoxXYZ o, double tol = 1e-9)
             => Min.X <= o.Max.X + tol && o.Min.X <= Max.X + tol && Min.Y <= o.Max.Y + tol && o.Min.Y <= Max.Y + tol && Min.Z <= o.Max.Z + tol && o.Min.Z <= Max.Z + tol;
     }
@@ -134,7 +116,6 @@ namespace Autodesk.Revit.DB
 
     public abstract class GeometryObject
     {
-        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
         public bool Visibility => true;
         public int Id { get; internal set; }
     }
@@ -154,7 +135,6 @@ namespace Autodesk.Revit.DB
         public bool IsBound { get; protected set; } = true;
         public virtual XYZ GetEndPoint(int i) => i == 0 ? p0 : p1;
         public virtual double Length => p0.DistanceTo(p1);
-        public double ApproximateLength => Length;
         public abstract XYZ Evaluate(double t, bool normalized);
         public abstract Curve CreateTransformed(Transform t);
         public virtual Curve CreateReversed() => CreateTransformed(Transform.Identity);
@@ -178,13 +158,6 @@ namespace Autodesk.Revit.DB
             return new IntersectionResult { XYZPoint = q, Parameter = t * Length, Distance = q.DistanceTo(p) };
         }
         public double Distance(XYZ p) => Project(p).Distance;
-        public void MakeUnbound() { IsBound = false; }
-        public void MakeBound(double a, double b)
-        {
-            var d = (p1 - p0).Normalize();
-            var s = p0;
-            p0 = s + d * a; p1 = s + d * b; IsBound = true;
-        }
         public SetComparisonResult Intersect(Curve o) => Intersect(o, out _);
         public SetComparisonResult Intersect(Curve o, out IntersectionResultArray r)
         {
@@ -210,7 +183,6 @@ namespace Autodesk.Revit.DB
             if (a.DistanceTo(b) < 1.0 / 256 / 12) throw new Exceptions.ArgumentsInconsistentException("Curve length is too small for Revit's tolerance.");
             return new Line { p0 = a, p1 = b };
         }
-        public static Line CreateUnbound(XYZ o, XYZ d) => new Line { p0 = o, p1 = o + d, IsBound = false };
         public XYZ Direction => (p1 - p0).Normalize();
         public XYZ Origin => p0;
         public override XYZ Evaluate(double t, bool n) => n ? p0 + (p1 - p0) * t : p0 + Direction * t;
@@ -280,7 +252,6 @@ namespace Autodesk.Revit.DB
     public class IntersectionResult
     {
         public XYZ XYZPoint { get; internal set; }
-        public UV UVPoint { get; internal set; }
         public double Parameter { get; internal set; }
         public double Distance { get; internal set; }
     }
@@ -311,18 +282,6 @@ namespace Autodesk.Revit.DB
         internal readonly List<Curve> Items = new List<Curve>();
         public CurveLoop() { }
         public void Append(Curve c) => Items.Add(c);
-        public int NumberOfCurves() => Items.Count;
-        public bool IsOpen() => Items.Count == 0 || !Items[0].GetEndPoint(0).IsAlmostEqualTo(Items[Items.Count - 1].GetEndPoint(1), 1e-6);
-        public bool HasPlane() => true;
-        public Plane GetPlane() => Plane.CreateByNormalAndOrigin(XYZ.BasisZ, Items.Count > 0 ? Items[0].GetEndPoint(0) : XYZ.Zero);
-        public double GetExactLength() => Items.Sum(c => c.Length);
-        public bool IsCounterclockwise(XYZ n) => SignedArea() * n.Z > 0;
-        internal double SignedArea()
-        {
-            double a = 0;
-            foreach (var c in Items) { var p = c.GetEndPoint(0); var q = c.GetEndPoint(1); a += p.X * q.Y - q.X * p.Y; }
-            return a / 2;
-        }
         public void Flip()
         {
             var r = Items.AsEnumerable().Reverse().Select(c => c.CreateReversed()).ToList();
@@ -331,26 +290,6 @@ namespace Autodesk.Revit.DB
         public static CurveLoop Create(IList<Curve> cs) { var l = new CurveLoop(); l.Items.AddRange(cs); return l; }
         public static CurveLoop CreateViaCopy(CurveLoop o) => Create(o.Items);
         public static CurveLoop CreateViaTransform(CurveLoop o, Transform t) => Create(o.Items.Select(c => c.CreateTransformed(t)).ToList());
-        public static CurveLoop CreateViaOffset(CurveLoop o, double d, XYZ n)
-        {
-            // rectangles and other convex loops: move every vertex outward along its bisector
-            var pts = o.Items.Select(c => c.GetEndPoint(0)).ToList();
-            var ccw = o.SignedArea() * n.Z > 0;
-            var k = pts.Count;
-            var res = new List<XYZ>();
-            for (var i = 0; i < k; i++)
-            {
-                var a = pts[(i + k - 1) % k]; var b = pts[i]; var c = pts[(i + 1) % k];
-                XYZ Out(XYZ p, XYZ q) { var dir = (q - p).Normalize(); var left = n.CrossProduct(dir); return ccw ? -left : left; }
-                var n1 = Out(a, b); var n2 = Out(b, c);
-                var bis = (n1 + n2).Normalize();
-                var len = d / Math.Max(1e-9, bis.DotProduct(n1));
-                res.Add(b + bis * len);
-            }
-            var l = new CurveLoop();
-            for (var i = 0; i < k; i++) l.Append(Line.CreateBound(res[i], res[(i + 1) % k]));
-            return l;
-        }
         public IEnumerator<Curve> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -367,8 +306,6 @@ namespace Autodesk.Revit.DB
             var x = Math.Abs(nn.Z) > 0.9 ? XYZ.BasisX : XYZ.BasisZ.CrossProduct(nn).Normalize();
             return new Plane { Normal = nn, Origin = o, XVec = x, YVec = nn.CrossProduct(x) };
         }
-        public static Plane CreateByOriginAndBasis(XYZ o, XYZ x, XYZ y) => new Plane { Origin = o, XVec = x, YVec = y, Normal = x.CrossProduct(y).Normalize() };
-        public static Plane CreateByThreePoints(XYZ a, XYZ b, XYZ c) => CreateByNormalAndOrigin((b - a).CrossProduct(c - a), a);
         public void Project(XYZ p, out UV uv, out double dist)
         {
             var d = p - Origin;
@@ -384,7 +321,6 @@ namespace Autodesk.Revit.DB
         internal Edge(Curve c) { this.c = c; }
         public Curve AsCurve() => c;
         public Reference Reference { get; internal set; }
-        public double ApproximateLength => c.Length;
         public IList<XYZ> Tessellate() => c.Tessellate();
     }
 
@@ -415,12 +351,6 @@ namespace Autodesk.Revit.DB
                 return new EdgeArrayArray { ea };
             }
         }
-        public IList<CurveLoop> GetEdgesAsCurveLoops()
-        {
-            var l = new CurveLoop();
-            foreach (var e in EdgeLoops[0]) l.Append(e.AsCurve());
-            return new List<CurveLoop> { l };
-        }
         public XYZ ComputeNormal(UV uv) => (Pts[1] - Pts[0]).CrossProduct(Pts[2] - Pts[1]).Normalize();
         public XYZ Evaluate(UV uv) => Pts[0] + (Pts[1] - Pts[0]).Normalize() * uv.U + (Pts[Pts.Count - 1] - Pts[0]).Normalize() * uv.V;
         public BoundingBoxUV GetBoundingBox() => new BoundingBoxUV(0, 0, Pts[0].DistanceTo(Pts[1]), Pts[0].DistanceTo(Pts[Pts.Count - 1]));
@@ -446,16 +376,12 @@ namespace Autodesk.Revit.DB
         public XYZ FaceNormal => ComputeNormal(null);
         public XYZ Origin => Pts[0];
         public XYZ XVector => (Pts[1] - Pts[0]).Normalize();
-        public XYZ YVector => FaceNormal.CrossProduct(XVector);
     }
 
     public class Mesh : GeometryObject
     {
         internal readonly List<XYZ> Vertices = new List<XYZ>();
         internal readonly List<MeshTriangle> Triangles = new List<MeshTriangle>();
-        public int NumTriangles => Triangles.Count;
-        public MeshTriangle get_Triangle(int i) => Triangles[i];
-        public IList<XYZ> Vertices_ => Vertices;
         public ElementId MaterialElementId { get; internal set; } = ElementId.InvalidElementId;
     }
 
@@ -463,8 +389,6 @@ namespace Autodesk.Revit.DB
     {
         readonly Mesh m; readonly int[] ix;
         internal MeshTriangle(Mesh m, int a, int b, int c) { this.m = m; ix = new[] { a, b, c }; }
-        public XYZ get_Vertex(int i) => m.Vertices[ix[i]];
-        public int get_Index(int i) => ix[i];
     }
 
     public class Solid : GeometryObject
@@ -477,9 +401,7 @@ namespace Autodesk.Revit.DB
         internal List<Edge> Arcs = new List<Edge>();
         internal Solid(BoundingBoxXYZ b) { Box = b; }
         public double Volume => Box == null ? 0 : Math.Abs((Box.Max.X - Box.Min.X) * (Box.Max.Y - Box.Min.Y) * (Box.Max.Z - Box.Min.Z));
-        public double SurfaceArea => Faces.Cast<Face>().Sum(f => f.Area);
         public BoundingBoxXYZ GetBoundingBox() => Box;
-        public XYZ ComputeCentroid() => T.OfPoint((Box.Min + Box.Max) / 2);
         public FaceArray Faces
         {
             get
@@ -538,40 +460,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum BooleanOperationsType { Union, Difference, Intersect }
-
-    public static class BooleanOperationsUtils
-    {
-        /// <summary>Boxes only: the intersection of two world boxes is a box; union and difference keep the first box's extent.</summary>
-        public static Solid ExecuteBooleanOperation(Solid a, Solid b, BooleanOperationsType t)
-        {
-            var x = a.World(); var y = b.World();
-            if (x == null || y == null) return new Solid(null);
-            if (t == BooleanOperationsType.Intersect)
-            {
-                var mn = new XYZ(Math.Max(x.Min.X, y.Min.X), Math.Max(x.Min.Y, y.Min.Y), Math.Max(x.Min.Z, y.Min.Z));
-                var mx = new XYZ(Math.Min(x.Max.X, y.Max.X), Math.Min(x.Max.Y, y.Max.Y), Math.Min(x.Max.Z, y.Max.Z));
-                return mn.X < mx.X && mn.Y < mx.Y && mn.Z < mx.Z ? new Solid(new BoundingBoxXYZ(mn, mx)) : new Solid(null);
-            }
-            if (t == BooleanOperationsType.Union)
-                return new Solid(new BoundingBoxXYZ(new XYZ(Math.Min(x.Min.X, y.Min.X), Math.Min(x.Min.Y, y.Min.Y), Math.Min(x.Min.Z, y.Min.Z)),
-                                                    new XYZ(Math.Max(x.Max.X, y.Max.X), Math.Max(x.Max.Y, y.Max.Y), Math.Max(x.Max.Z, y.Max.Z))));
-            return new Solid(x);
-        }
-    }
-
-    public static class GeometryCreationUtilities
-    {
-        /// <summary>An extrusion of the loops' bounding rectangle along the direction.</summary>
-        public static Solid CreateExtrusionGeometry(IList<CurveLoop> loops, XYZ dir, double d)
-        {
-            var ps = loops.SelectMany(l => l.Items.SelectMany(c => new[] { c.GetEndPoint(0), c.GetEndPoint(1) })).ToList();
-            var end = ps.Select(p => p + dir.Normalize() * d).ToList();
-            var all = ps.Concat(end).ToList();
-            return new Solid(new BoundingBoxXYZ(new XYZ(all.Min(p => p.X), all.Min(p => p.Y), all.Min(p => p.Z)), new XYZ(all.Max(p => p.X), all.Max(p => p.Y), all.Max(p => p.Z))));
-        }
-    }
-
     public static class SolidUtils
     {
         public static Solid CreateTransformed(Solid s, Transform t) => new Solid(s.Box) { T = t.Multiply(s.T), Owner = s.Owner };
@@ -597,7 +485,6 @@ namespace Autodesk.Revit.DB
         internal GeometryElement Symbol = new GeometryElement();
         public Transform Transform { get; internal set; } = Transform.Identity;
         public GeometryElement GetInstanceGeometry() => Symbol.GetTransformed(Transform);
-        public GeometryElement GetSymbolGeometry() => Symbol;
         public GeometryElement GetInstanceGeometry(Transform t) => Symbol.GetTransformed(t);
     }
 
@@ -614,8 +501,6 @@ namespace Autodesk.Revit.DB
         public ElementReferenceType ElementReferenceType { get; internal set; } = ElementReferenceType.REFERENCE_TYPE_NONE;
         // Which face of the element's solid, for a face reference.
         internal int Face = -1;
-        public string ConvertToStableRepresentation(Document d) => d.GetElement(ElementId)?.UniqueId ?? ElementId.ToString();
-        public Reference CreateLinkReference(RevitLinkInstance l) => new Reference(l.Id) { LinkedElementId = ElementId, GlobalPoint = GlobalPoint };
     }
 
     public class ReferenceArray : IEnumerable

@@ -10,8 +10,6 @@ namespace Autodesk.Revit.ApplicationServices
     public class Application
     {
         public string VersionNumber { get; set; } = "2025";
-        public string VersionName => "Autodesk Revit " + VersionNumber;
-        public string Username { get; set; } = Environment.UserName;
         public string SharedParametersFilename { get; set; } = "";
         public string FamilyTemplatePath { get; set; } = "";
         public Dictionary<string, string> LibraryPaths { get; } = new Dictionary<string, string>();
@@ -79,7 +77,6 @@ namespace Autodesk.Revit.DB.Events
         public ICollection<ElementId> GetAddedElementIds() => a.ToList();
         public ICollection<ElementId> GetModifiedElementIds() => m.ToList();
         public ICollection<ElementId> GetDeletedElementIds() => d.ToList();
-        public ICollection<string> GetTransactionNames() => new List<string> { tx };
     }
 
     public class DocumentClosingEventArgs : RevitAPIEventArgs
@@ -97,7 +94,6 @@ namespace Autodesk.Revit.DB
         public UpdaterId(UI.AddInId a, Guid g) { AddInId = a; Guid = g; }
         public UI.AddInId AddInId { get; }
         public Guid Guid { get; }
-        public Guid GetGUID() => Guid;
     }
 
     public interface IUpdater
@@ -137,7 +133,6 @@ namespace Autodesk.Revit.DB
         public static void UnregisterUpdater(UpdaterId id, Document d) => UnregisterUpdater(id);
         public static void AddTrigger(UpdaterId id, ElementFilter f, ChangeType c) => regs.First(r => r.U.GetUpdaterId().Guid == id.Guid).Triggers.Add((f, c));
         public static void AddTrigger(UpdaterId id, Document d, ElementFilter f, ChangeType c) => AddTrigger(id, f, c);
-        public static void RemoveAllTriggers(UpdaterId id) { foreach (var r in regs.Where(r => r.U.GetUpdaterId().Guid == id.Guid)) r.Triggers.Clear(); }
         /// <summary>What the host's ribbon log reads: the names of the registered updaters.</summary>
         public static IList<string> Names => regs.Select(r => r.U.GetUpdaterName()).ToList();
 
@@ -195,7 +190,6 @@ namespace Autodesk.Revit.UI
     {
         public AddInId(Guid g) { Guid = g; }
         public Guid Guid { get; }
-        public Guid GetGUID() => Guid;
     }
 
     public interface IExternalCommand { Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements); }
@@ -218,7 +212,6 @@ namespace Autodesk.Revit.UI
         public event EventHandler<Events.IdlingEventArgs> Idling;
         /// <summary>The host calls this between requests, as Revit does when it is idle.</summary>
         public void RaiseIdling() => Idling?.Invoke(this, new Events.IdlingEventArgs());
-        public UIDocument OpenAndActivateDocument(string path) => ActiveUIDocument = new UIDocument(Application.OpenDocumentFile(path));
     }
 
     public class UIDocument
@@ -227,9 +220,6 @@ namespace Autodesk.Revit.UI
         public Document Document { get; }
         public Selection.Selection Selection { get; }
         public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
-        public void ShowElements(ICollection<ElementId> ids) { }
-        public void ShowElements(ElementId id) { }
-        public void RefreshActiveView() { }
         /// <summary>The user clicks once: an instance at the origin, on the active view's level.</summary>
         public void PromptForFamilyInstancePlacement(FamilySymbol s)
         {
@@ -241,17 +231,6 @@ namespace Autodesk.Revit.UI
                 t.Commit();
             }
         }
-        public IList<UIView> GetOpenUIViews() => Document.ActiveView == null ? new List<UIView>() : new List<UIView> { new UIView(Document.ActiveView) };
-        public void RequestViewChange(View v) => Document.ActiveView = v;
-    }
-
-    public class UIView
-    {
-        internal UIView(View v) { ViewId = v.Id; }
-        public ElementId ViewId { get; }
-        public void ZoomToFit() { }
-        public void ZoomAndCenterRectangle(XYZ a, XYZ b) { }
-        public IList<XYZ> GetZoomCorners() => new List<XYZ> { XYZ.Zero, new XYZ(1, 1, 0) };
     }
 
     /// <summary>Records the tabs, panels and buttons that an add-in puts on the ribbon.</summary>
@@ -351,7 +330,5 @@ namespace Autodesk.Revit.UI.Selection
             return r;
         }
         public IList<Reference> PickObjects(ObjectType t, string prompt) => PickObjects(t, null, prompt);
-        public Reference PickObject(ObjectType t, ISelectionFilter f, string prompt) => PickObjects(t, f, prompt)[0];
-        public Reference PickObject(ObjectType t, string prompt) => PickObjects(t, null, prompt)[0];
     }
 }

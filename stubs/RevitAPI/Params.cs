@@ -75,7 +75,6 @@ namespace Autodesk.Revit.DB
         }
         public static double Convert(double v, ForgeTypeId from, ForgeTypeId to) => v / UnitTypeId.PerFoot(from) * UnitTypeId.PerFoot(to);
         public static double ConvertToInternalUnits(double v, ForgeTypeId u) => v / UnitTypeId.PerFoot(u);
-        public static double ConvertFromInternalUnits(double v, ForgeTypeId u) => v * UnitTypeId.PerFoot(u);
     }
 
     public static class LabelUtils
@@ -225,7 +224,6 @@ namespace Autodesk.Revit.DB
         readonly List<KeyValuePair<InternalDefinition, ElementBinding>> list; int i = -1;
         internal DefinitionBindingMapIterator(List<KeyValuePair<InternalDefinition, ElementBinding>> l) { list = l; }
         public bool MoveNext() => ++i < list.Count;
-        public void Reset() => i = -1;
         public Definition Key => list[i].Key;
         public object Current => list[i].Value;
     }
@@ -289,8 +287,6 @@ namespace Autodesk.Revit.Creation
     {
         public InstanceBinding NewInstanceBinding(CategorySet c) => new InstanceBinding(c);
         public TypeBinding NewTypeBinding(CategorySet c) => new TypeBinding(c);
-        public CategorySet NewCategorySet() => new CategorySet();
-        public XYZ NewXYZ(double x, double y, double z) => new XYZ(x, y, z);
     }
 }
 

@@ -54,17 +54,9 @@ namespace Autodesk.Revit.DB
         internal Dictionary<long, OverrideGraphicSettings> CategoryOverrides = new Dictionary<long, OverrideGraphicSettings>();
         public void SetCategoryOverrides(ElementId c, OverrideGraphicSettings o) => CategoryOverrides[c.Value] = o;
         public void SetCategoryHidden(ElementId c, bool hide) { if (hide) HiddenCategories.Add(c.Value); else HiddenCategories.Remove(c.Value); }
-        public void HideElements(ICollection<ElementId> ids) { foreach (var i in ids) HiddenElements.Add(i.Value); }
-        public void UnhideElements(ICollection<ElementId> ids) { foreach (var i in ids) HiddenElements.Remove(i.Value); }
-        public ICollection<ElementId> GetFilters() => FilterOverrides.Keys.Select(k => new ElementId(k)).ToList();
         public void AddFilter(ElementId f) { if (!FilterOverrides.ContainsKey(f.Value)) FilterOverrides[f.Value] = new OverrideGraphicSettings(); }
         public void SetFilterOverrides(ElementId f, OverrideGraphicSettings o) => FilterOverrides[f.Value] = o;
-        public OverrideGraphicSettings GetFilterOverrides(ElementId f) => FilterOverrides.TryGetValue(f.Value, out var o) ? o : new OverrideGraphicSettings();
-        public void SetFilterVisibility(ElementId f, bool v) { }
         public bool IsFilterApplied(ElementId f) => FilterOverrides.ContainsKey(f.Value);
-        public void SetElementOverrides(ElementId e, OverrideGraphicSettings o) => ElementOverrides[e.Value] = o;
-        public OverrideGraphicSettings GetElementOverrides(ElementId e) => ElementOverrides.TryGetValue(e.Value, out var o) ? o : new OverrideGraphicSettings();
-        public bool AreGraphicsOverridesAllowed() => !IsTemplate || true;
         public bool CanViewBeDuplicated(ViewDuplicateOption o) => !IsTemplate && ViewType != ViewType.DrawingSheet;
         public ElementId Duplicate(ViewDuplicateOption o)
         {
@@ -79,21 +71,14 @@ namespace Autodesk.Revit.DB
         }
         internal ElementId PrimaryViewId = ElementId.InvalidElementId;
         public ElementId GetPrimaryViewId() => PrimaryViewId;
-        public ICollection<ElementId> GetDependentViewIds() => Document.Elements.OfType<View>().Where(v => v.PrimaryViewId == Id).Select(v => v.Id).ToList();
         public View CreateViewTemplate()
         {
             var t = (View)Document.Clone(this); t.IsTemplate = true; t.Name = Document.Unique("Template of " + Name); return t;
         }
-        public void ApplyViewTemplateParameters(View t) { Scale = t.Scale; DetailLevel = t.DetailLevel; }
         public SketchPlane SketchPlane { get; set; }
         public bool IsPerspective => false;
         public bool IsSectionBoxActive { get; set; }
-        public bool IsAssemblyView => false;
-        public ViewPlacementOnSheetStatus GetPlacementOnSheetStatus()
-            => Document.Elements.OfType<Viewport>().Any(v => v.ViewId == Id) ? ViewPlacementOnSheetStatus.CompletelyPlaced : ViewPlacementOnSheetStatus.NotPlaced;
-        public void ConvertToIndependent() => PrimaryViewId = ElementId.InvalidElementId;
         public SunAndShadowSettings SunAndShadowSettings => null;
-        public ViewCropRegionShapeManager GetCropRegionShapeManager() => new ViewCropRegionShapeManager(this);
         /// <summary>What the view shows, for collectors made with a view: model elements (a plan's
         /// rooms on its level), levels and grids, and annotation owned by it.</summary>
         internal bool Shows(Element e)
@@ -110,25 +95,11 @@ namespace Autodesk.Revit.DB
     }
 
     public enum ViewDiscipline { Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 4095, Coordination = 4096 }
-    public enum ViewPlacementOnSheetStatus { NotPlaced, CompletelyPlaced, PartiallyPlaced, NotApplicable }
-
-    public class ViewCropRegionShapeManager
-    {
-        readonly View v;
-        internal ViewCropRegionShapeManager(View v) { this.v = v; }
-        public bool CanHaveShape => true;
-        public bool ShapeSet => shape != null;
-        CurveLoop shape;
-        public void SetCropShape(CurveLoop l) => shape = l;
-        public IList<CurveLoop> GetCropShape() => shape == null ? new List<CurveLoop>() : new List<CurveLoop> { shape };
-        public void RemoveCropRegionShape() => shape = null;
-    }
 
     public class ViewFamilyType : ElementType
     {
         public ViewFamilyType() { Category = null; }
         public ViewFamily ViewFamily { get; internal set; }
-        public ElementId DefaultTemplateId { get; set; } = ElementId.InvalidElementId;
     }
 
     public class ViewPlan : View
@@ -141,36 +112,10 @@ namespace Autodesk.Revit.DB
             v.Name = d.Unique(lv.Name);
             return v;
         }
-        public PlanViewRange GetViewRange() => range ??= new PlanViewRange(GenLevelId);
-        public void SetViewRange(PlanViewRange r) => range = r;
-        PlanViewRange range;
-    }
-
-    public enum PlanViewPlane { TopClipPlane, CutPlane, BottomClipPlane, UnderlayBottom, ViewDepthPlane }
-    public class PlanViewRange
-    {
-        readonly Dictionary<PlanViewPlane, (ElementId L, double O)> planes = new Dictionary<PlanViewPlane, (ElementId, double)>();
-        internal PlanViewRange(ElementId lv)
-        {
-            planes[PlanViewPlane.TopClipPlane] = (lv, 7.5); planes[PlanViewPlane.CutPlane] = (lv, 4);
-            planes[PlanViewPlane.BottomClipPlane] = (lv, 0); planes[PlanViewPlane.ViewDepthPlane] = (lv, 0);
-        }
-        public ElementId GetLevelId(PlanViewPlane p) => planes[p].L;
-        public double GetOffset(PlanViewPlane p) => planes[p].O;
-        public void SetLevelId(PlanViewPlane p, ElementId l) => planes[p] = (l, planes[p].O);
-        public void SetOffset(PlanViewPlane p, double o) => planes[p] = (planes[p].L, o);
     }
 
     public class ViewSection : View
     {
-        public static ViewSection CreateSection(Document d, ElementId typeId, BoundingBoxXYZ box)
-        {
-            var v = d.Add(new ViewSection { TypeId = typeId, ViewType = ViewType.Section, CropBox = box, CropBoxActive = true });
-            var t = box.Transform;
-            v.Origin = t.Origin; v.RightDirection = t.BasisX; v.UpDirection = t.BasisY; v.ViewDirection = t.BasisZ;
-            v.Name = d.Unique("Section 1");
-            return v;
-        }
         public static View CreateCallout(Document d, ElementId parent, ElementId typeId, XYZ a, XYZ b)
         {
             var p = d.GetElement(parent) as View ?? throw new Exceptions.ArgumentException("parent is not a view.");
@@ -199,17 +144,12 @@ namespace Autodesk.Revit.DB
             v.orientation = new ViewOrientation3D(new XYZ(-100, -100, 100), new XYZ(1, 1, 2).Normalize(), new XYZ(1, 1, -1).Normalize());
             return v;
         }
-        public static View3D CreatePerspective(Document d, ElementId typeId) { var v = CreateIsometric(d, typeId); v.perspective = true; return v; }
         bool perspective;
         ViewOrientation3D orientation = new ViewOrientation3D(new XYZ(-100, -100, 100), new XYZ(0.408, 0.408, 0.816), new XYZ(0.577, 0.577, -0.577));
         public new bool IsPerspective => perspective;
         public ViewOrientation3D GetOrientation() => orientation;
-        public void SetOrientation(ViewOrientation3D o) => orientation = o;
         public bool AreAnnotationCategoriesHidden { get; set; }
         public bool CanCategoryBeHidden(ElementId id) => true;
-        BoundingBoxXYZ section;
-        public BoundingBoxXYZ GetSectionBox() => section ?? new BoundingBoxXYZ(new XYZ(-100, -100, -100), new XYZ(100, 100, 100));
-        public void SetSectionBox(BoundingBoxXYZ b) { section = b; IsSectionBoxActive = true; }
     }
 
     public class ViewDrafting : View
@@ -253,7 +193,6 @@ namespace Autodesk.Revit.DB
         }
         public bool IsPlaceholder { get; internal set; }
         public ISet<ElementId> GetAllPlacedViews() => new HashSet<ElementId>(Document.Elements.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.ViewId));
-        public ICollection<ElementId> GetAllViewports() => Document.Elements.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.Id).ToList();
         public BoundingBoxUV Outline => new BoundingBoxUV(0, 0, 841 / 304.8, 594 / 304.8);
 
         public static ViewSheet Create(Document d, ElementId titleBlock)
@@ -294,8 +233,6 @@ namespace Autodesk.Revit.DB
             : e is FilledRegion r ? r.Boundaries.SelectMany(l => l).Select(k => k.GetEndPoint(0))
             : e is TextNote t ? new[] { t.Coord, t.Coord + new XYZ(t.Width, 0, 0) } : new XYZ[0]);
         internal override void Apply(Transform t) => SetBoxCenter(t.OfPoint(center));
-        public Outline GetLabelOutline() { var o = GetBoxOutline(); return new Outline(new XYZ(o.MinimumPoint.X, o.MinimumPoint.Y - 0.03, 0), new XYZ(o.MaximumPoint.X, o.MinimumPoint.Y, 0)); }
-        public XYZ LabelOffset { get; set; } = XYZ.Zero;
         public ViewportRotation Rotation { get; set; }
         public static bool CanAddViewToSheet(Document d, ElementId sheet, ElementId view)
         {
@@ -331,7 +268,7 @@ namespace Autodesk.Revit.DB
         {
             var s = (ViewSchedule)Document.GetElement(ScheduleId);
             int rows = Document.Elements.Count(e => !(e is ElementType) && e.Category != null && e.Category.Id == s.CategoryIdOfSchedule);
-            double w = Math.Max(1, s.Definition.GetFieldCount()) * 25 / 304.8, h = (2 + rows) * 7 / 304.8;
+            double w = Math.Max(1, s.Definition.Fields.Count) * 25 / 304.8, h = (2 + rows) * 7 / 304.8;
             return new BoundingBoxXYZ(new XYZ(Point.X, Point.Y - h, 0), new XYZ(Point.X + w, Point.Y, 0));
         }
         internal override void Apply(Transform t) { Point = t.OfPoint(Point); Document?.Touch(this); }
@@ -384,15 +321,12 @@ namespace Autodesk.Revit.DB
         public ElementId ForegroundPatternId { get; set; } = ElementId.InvalidElementId;
         public Color ForegroundPatternColor { get; set; } = new Color(0, 0, 0);
         public ElementId BackgroundPatternId { get; set; } = ElementId.InvalidElementId;
-        public Color BackgroundPatternColor { get; set; } = new Color(255, 255, 255);
-        public bool IsMasking { get; set; }
     }
 
     public class FilledRegion : Element
     {
         public FilledRegion() { Category = Category.Of(BuiltInCategory.OST_DetailComponents); }
         public IList<CurveLoop> Boundaries { get; internal set; }
-        public IList<CurveLoop> GetBoundaries() => Boundaries;
         public static FilledRegion Create(Document d, ElementId type, ElementId view, IList<CurveLoop> loops)
         {
             if (!(d.GetElement(type) is FilledRegionType)) throw new Exceptions.ArgumentException("typeId is not a filled region type.");
@@ -406,8 +340,6 @@ namespace Autodesk.Revit.DB
     public class CurveElement : Element
     {
         public Curve GeometryCurve { get; internal set; }
-        public void SetGeometryCurve(Curve c, bool overrideJoins) => GeometryCurve = c;
-        public Element LineStyle { get; set; }
         public bool IsReferenceLine { get; set; }
         public SketchPlane SketchPlane { get; set; }
     }
@@ -425,7 +357,6 @@ namespace Autodesk.Revit.DB
 
     public class SketchPlane : Element
     {
-        public Plane GetPlane() => plane;
         internal Plane plane;
         public static SketchPlane Create(Document d, Plane p) => d.Add(new SketchPlane { plane = p });
         public static SketchPlane Create(Document d, ElementId level) => d.Add(new SketchPlane { plane = Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, (d.GetElement(level) as Level)?.Elevation ?? 0)) });
@@ -506,7 +437,6 @@ namespace Autodesk.Revit.DB
         public void SetLeaderEnd(Reference r, XYZ p) { if (!HasLeader || LeaderEndCondition != LeaderEndCondition.Free) throw new Exceptions.InvalidOperationException("The leader end is not free."); LeaderEnd = p; }
         public string TagText => Document?.GetElement(Ref?.ElementId)?.Name ?? "";
         public ISet<ElementId> GetTaggedLocalElementIds() => new HashSet<ElementId> { Ref.ElementId };
-        public ICollection<Element> GetTaggedLocalElements() => new List<Element> { Document.GetElement(Ref.ElementId) };
         public ICollection<Reference> GetTaggedReferences() => new List<Reference> { Ref };
         public static IndependentTag Create(Document d, ElementId view, Reference r, bool leader, TagMode mode, TagOrientation o, XYZ at)
         {
@@ -549,22 +479,17 @@ namespace Autodesk.Revit.DB
         public int Transparency { get; private set; }
         public bool Halftone { get; private set; }
         public int ProjectionLineWeight { get; private set; } = -1;
-        public OverrideGraphicSettings SetProjectionLineColor(Color c) { ProjectionLineColor = c; return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color c) { SurfaceForegroundPatternColor = c; return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId i) { SurfaceForegroundPatternId = i; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternColor(Color c) { CutForegroundPatternColor = c; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternId(ElementId i) { CutForegroundPatternId = i; return this; }
-        public OverrideGraphicSettings SetSurfaceTransparency(int t) { Transparency = t; return this; }
         public OverrideGraphicSettings SetHalftone(bool h) { Halftone = h; return this; }
-        public OverrideGraphicSettings SetProjectionLineWeight(int w) { ProjectionLineWeight = w; return this; }
     }
 
     public class ParameterFilterElement : Element
     {
         public ICollection<ElementId> Categories { get; private set; }
         public ElementFilter Filter { get; private set; }
-        public ICollection<ElementId> GetCategories() => Categories.ToList();
-        public ElementFilter GetElementFilter() => Filter;
         public void SetElementFilter(ElementFilter f) => Filter = f;
         public bool SetCategories(ICollection<ElementId> c) { Categories = c.ToList(); return true; }
         public static bool IsNameUnique(Document d, string n) => !d.Elements.OfType<ParameterFilterElement>().Any(e => e.Name == n);
@@ -586,27 +511,12 @@ namespace Autodesk.Revit.DB
             var e = d.GetElement(id) ?? throw new Exceptions.ArgumentException("The element does not exist.");
             e.Move(v);
         }
-        public static void MoveElements(Document d, ICollection<ElementId> ids, XYZ v) { foreach (var i in ids) MoveElement(d, i, v); }
         public static void RotateElement(Document d, ElementId id, Line axis, double angle)
         {
             var e = d.GetElement(id) ?? throw new Exceptions.ArgumentException("The element does not exist.");
             e.Rotate(axis, angle);
         }
-        public static ICollection<ElementId> CopyElement(Document d, ElementId id, XYZ v)
-        {
-            var c = d.Clone(d.GetElement(id)); c.Move(v); return new List<ElementId> { c.Id };
-        }
-        public static ICollection<ElementId> CopyElements(Document src, ICollection<ElementId> ids, Document dst, Transform t, CopyPasteOptions o)
-        {
-            var r = new List<ElementId>();
-            foreach (var i in ids) { var e = src.GetElement(i); if (e == null) continue; var c = dst.CopyIn(e); r.Add(c.Id); }
-            return r;
-        }
     }
-    public class CopyPasteOptions { public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler h) { } }
-    public interface IDuplicateTypeNamesHandler { DuplicateTypeAction OnDuplicateTypeNamesFound(DuplicateTypeNamesHandlerArgs a); }
-    public class DuplicateTypeNamesHandlerArgs { }
-    public enum DuplicateTypeAction { Abort, UseDestinationTypes }
 
     public static class JoinGeometryUtils
     {
@@ -638,8 +548,6 @@ namespace Autodesk.Revit.DB
             int i = Find(d, a, b); if (i < 0) throw new Exceptions.ArgumentException("The elements are not joined.");
             return Of(d)[i].A == a.Id.Value;
         }
-        public static ICollection<ElementId> GetJoinedElements(Document d, Element a)
-            => Of(d).Where(j => j.A == a.Id.Value || j.B == a.Id.Value).Select(j => new ElementId(j.A == a.Id.Value ? j.B : j.A)).ToList();
     }
 
     // ------------------------------------------------------------------ links and locations
@@ -688,7 +596,6 @@ namespace Autodesk.Revit.DB
     public class ProjectLocation
     {
         public ProjectPosition GetProjectPosition(XYZ p) => Position;
-        public void SetProjectPosition(XYZ p, ProjectPosition pp) => Position = pp;
         public ProjectPosition Position { get; set; } = new ProjectPosition(0, 0, 0, 0);
         public Transform GetTotalTransform() => Transform.CreateRotation(XYZ.BasisZ, Position.Angle);
         public string Name { get; set; } = "Internal";
@@ -706,7 +613,6 @@ namespace Autodesk.Revit.DB
     public class SpatialElementBoundaryOptions
     {
         public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; } = SpatialElementBoundaryLocation.Finish;
-        public bool StoreFreeBoundaryFaces { get; set; }
     }
     public class BoundarySegment
     {
@@ -722,7 +628,6 @@ namespace Autodesk.Revit.DB
         public Level Level => Document?.GetElement(LevelId) as Level;
         public string Number { get => get_Parameter(BuiltInParameter.ROOM_NUMBER)?.AsString() ?? ""; set => SetParam("Number", StorageType.String, value, BuiltInParameter.ROOM_NUMBER); }
         public double Area => Boundary == null ? 0 : Shape.AreaOf(Boundary);
-        public double Perimeter => Boundary?.Sum(c => c.Length) ?? 0;
         public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions o)
             => Boundary == null ? new List<IList<BoundarySegment>>() : new List<IList<BoundarySegment>> { Boundary.Select(c => new BoundarySegment(c, WallAlong(c))).ToList() };
         /// <summary>The straight wall whose face or centre line the segment runs along.</summary>

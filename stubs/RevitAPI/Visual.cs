@@ -30,7 +30,6 @@ namespace Autodesk.Revit.DB.Visual
         public int NumberOfConnectedProperties => Connected.Count;
         public void AddConnectedAsset(string schema) => Connected.Add(Asset.OfSchema(schema));
         public Asset GetSingleConnectedAsset() => Connected.FirstOrDefault();
-        public IList<AssetProperty> GetAllConnectedProperties() => Connected.Cast<AssetProperty>().ToList();
         internal virtual AssetProperty Copy() { var c = (AssetProperty)MemberwiseClone(); c.Connected.Clear(); return c; }
     }
     public class AssetPropertyDouble : AssetProperty
@@ -49,7 +48,6 @@ namespace Autodesk.Revit.DB.Visual
     {
         internal AssetPropertyDoubleArray4d(string n, double[] v) : base(n) { values = v; }
         readonly double[] values;
-        public IList<double> GetValueAsDoubles() => values.ToList();
         public Color GetValueAsColor() => new Color((byte)(values[0] * 255), (byte)(values[1] * 255), (byte)(values[2] * 255));
         internal override AssetProperty Copy() { var c = new AssetPropertyDoubleArray4d(Name, values.ToArray()); foreach (var a in Connected) c.Connected.Add(a.Copy()); return c; }
     }
@@ -122,7 +120,6 @@ namespace Autodesk.Revit.DB
     {
         internal Asset Asset;
         public Asset GetRenderingAsset() => Asset;
-        public void SetRenderingAsset(Asset a) => Asset = a.Copy();
         public AppearanceAssetElement Duplicate(string name)
         {
             if (Document.Elements.OfType<AppearanceAssetElement>().Any(e => e.Name == name)) throw new Exceptions.ArgumentException("The name is in use.");
@@ -135,6 +132,5 @@ namespace Autodesk.Revit.DB
             var e = d.Add(new AppearanceAssetElement { Asset = a.Copy() }); e.Name = name;
             return e;
         }
-        public static AppearanceAssetElement GetAppearanceAssetElementByName(Document d, string name) => d.Elements.OfType<AppearanceAssetElement>().FirstOrDefault(e => e.Name == name);
     }
 }

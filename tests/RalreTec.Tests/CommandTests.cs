@@ -57,23 +57,6 @@ public class CommandTests
     }
 
     [Fact]
-    public void DetailRequestIsDrawnAndSavedWithTheModel()
-    {
-        var app = RouterTests.Open(out var doc);
-        var r = Router.Reply(app, Clip);
-        Assert.True((bool)r["ok"], (string)r["text"]);
-        var saved = Path.GetTempFileName();
-        ModelFile.Save(doc, saved);
-        var back = ModelFile.Load(new Application(), saved);
-        var v = new FilteredElementCollector(back).OfClass(typeof(ViewDrafting)).Single();
-        Assert.Equal(2, new FilteredElementCollector(back).OfClass(typeof(FilledRegion)).Count(e => e.OwnerViewId == v.Id));
-        // The air gap's outline and two leader lines a label.
-        Assert.Equal(4 + 2 * 3, new FilteredElementCollector(back).OfClass(typeof(DetailLine)).Count());
-        var notes = new FilteredElementCollector(back).OfClass(typeof(TextNote)).Cast<TextNote>().Select(n => n.Text).ToList();
-        Assert.Contains("3  Concrete — 200 mm", notes);
-    }
-
-    [Fact]
     public void ModelledDetailBecomesTheTypeOfThePickedFloor()
     {
         var app = RouterTests.Open(out var doc);

@@ -472,8 +472,8 @@ namespace Autodesk.Revit.DB
             if (forms?.Count > 0 && Location is LocationPoint)
             {
                 var t = GetTransform();
-                var pts = forms.Select(g => g.Sized(n => (LookupParameter(n) ?? Symbol.LookupParameter(n))?.AsDouble()))
-                    .SelectMany(b => new[] { b.Min.X, b.Max.X }.SelectMany(x => new[] { b.Min.Y, b.Max.Y }.SelectMany(y => new[] { b.Min.Z, b.Max.Z }.Select(z => t.OfPoint(new XYZ(x, y, z)))))).ToList();
+                var pts = forms.Select(g => new Solid(g.Sized(n => (LookupParameter(n) ?? Symbol.LookupParameter(n))?.AsDouble())) { T = t }.World())
+                    .SelectMany(w => new[] { w.Min, w.Max }).ToList();
                 return Shape.Around(pts, pts.Min(p => p.Z), pts.Max(p => p.Z), 0);
             }
             if (Location is LocationPoint lp)

@@ -74,14 +74,16 @@ static partial class Drawings
             bool ceiling = want.Contains(BuiltInCategory.OST_Ceilings);
             List<HostObject> host = new FilteredElementCollector(doc, v.Id).OfCategory(ceiling ? BuiltInCategory.OST_Ceilings : BuiltInCategory.OST_Floors)
                 .WhereElementIsNotElementType().OfType<HostObject>().ToList();
-            // The key joins host and room ids, so a host spanning two rooms gets one tag in each.
+            // The key joins host and room ids, so a host spanning two rooms gets one tag in each;
+            // a host tagged in the view before this run gets none.
             var seen = new HashSet<string>();
+            var before = new HashSet<long>(done);
             foreach (Room r in RoomsIn(doc, v))
             {
                 XYZ rp = ((LocationPoint)r.Location).Point;
                 XYZ tgt;
                 HostObject h = HostAt(host, rp, ceiling, out tgt);
-                if (h == null) continue;
+                if (h == null || before.Contains(h.Id.Value)) continue;
                 if (!seen.Add(h.Id.Value + "|" + r.Id.Value)) continue;     // one per host-room pair
                 // The head sits Pap(v, 7) below the room point, flattened to the view height, plus
                 // the user offset, with no leader; a tagged host goes into done so the next loop
@@ -261,7 +263,7 @@ static partial class Drawings
             XYZ d = gr[0].Item2.Direction.Normalize();
             // the dimension goes to the bottom or left end of the grids
             XYZ outDir = Math.Abs(d.DotProduct(up)) > 0.7 ? (d.DotProduct(up) > 0 ? -d : d)
-                                                          : (d.DotProduct(right) > 0 ? d : -d);
+                                                          : (d.DotProduct(right) > 0 ? -d : d);
             // Crossing with Z gives the horizontal axis at right angles to the grids, along which
             // their positions are compared.
             XYZ along = outDir.CrossProduct(XYZ.BasisZ).Normalize();   // dimension line axis

@@ -82,8 +82,8 @@ namespace RalreTec
                         g.Name = (j + 1).ToString();
                     }
                     var wallTypes = new FilteredElementCollector(doc).OfClass(typeof(WallType)).Cast<WallType>().ToList();
-                    var basic = wallTypes.First(w => w.Kind == WallKind.Basic
-                        && Math.Abs(w.Width - 200 * MM) < 1e-6 || w.Kind == WallKind.Basic);
+                    var basic = wallTypes.FirstOrDefault(w => w.Kind == WallKind.Basic
+                        && Math.Abs(w.Width - 200 * MM) < 1e-6) ?? wallTypes.First(w => w.Kind == WallKind.Basic);
                     wallThk = basic.Width; // read off the real type
                     // The corners run counter-clockwise from the origin. The first wall is
                     // therefore the south edge (y = 0) and the third is the north edge (y =

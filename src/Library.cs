@@ -223,7 +223,7 @@ namespace RalreTec
             string folder = Path.Combine(TexDir, id + "_" + res);
             // A folder that already holds a colour map is reused without downloading; a folder
             // that exists without one is downloaded again.
-            if (!Directory.Exists(folder) || Maps(folder)["color"] == null)
+            if (!Directory.Exists(folder) || (string)Maps(folder)["color"] == null)
             {
                 Directory.CreateDirectory(TexDir);
                 string zip = Path.Combine(TexDir, id + "_" + res + ".zip");
@@ -255,7 +255,7 @@ namespace RalreTec
             var maps = Maps(folder);
             // If the archive had no colour map, the folder is left on disk but the fetch fails,
             // and the next Fetch downloads it again.
-            if (maps["color"] == null) { msg = "The download has no colour map."; return null; }
+            if ((string)maps["color"] == null) { msg = "The download has no colour map."; return null; }
             return new JObject { ["id"] = id, ["res"] = res, ["folder"] = folder, ["maps"] = maps };
         }
 
@@ -295,7 +295,7 @@ namespace RalreTec
             foreach (var f in Directory.GetDirectories(TexDir).OrderBy(x => x))
             {
                 var maps = Maps(f);
-                if (maps["color"] == null) continue;
+                if ((string)maps["color"] == null) continue;
                 string name = Path.GetFileName(f);
                 // The name splits at the last underscore: Bricks076C_1K-JPG gives id Bricks076C
                 // and res 1K-JPG; a name without an underscore keeps the whole name as id and an

@@ -102,6 +102,8 @@ namespace RalreTec
             // The extraction session, with its texture and material state, survives a reopen of
             // the same project and is replaced only for a new one.
             if (projectChanged || session == null) session = new LiveExportContext.Session();
+            // Edits still pending from another project are not this one's.
+            if (projectChanged) { dirty.Clear(); dirtyTypes.Clear(); }
             // Does nothing after the first call until Unhook resets the flag.
             Hook(app);
 

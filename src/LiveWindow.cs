@@ -618,9 +618,9 @@ namespace RalreTec
         /// <summary>Run JS in the page and get its JSON result.</summary>
         public Task<string> Eval(string js)
         {
-            // Unlike Post, this calls CoreWebView2 directly, so it must run on the window thread
-            // and after Init has run.
-            return wv.CoreWebView2.ExecuteScriptAsync(js);
+            // Like Post, the call is marshalled to the window's own thread, so any thread may call
+            // it; it still needs Init to have run.
+            return Dispatcher.Invoke(() => wv.CoreWebView2.ExecuteScriptAsync(js));
         }
 
         /// <summary>Send a message to the page.</summary>
@@ -633,8 +633,8 @@ namespace RalreTec
         /// <summary>Capture the live viewport exactly as rendered, to a PNG stream.</summary>
         public Task Capture(System.IO.Stream png)
         {
-            // The same precondition as Eval: window thread, after the browser is ready.
-            return wv.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, png);
+            // The same as Eval: run on the window thread, after the browser is ready.
+            return Dispatcher.Invoke(() => wv.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, png));
         }
 
         public void Post(string json)

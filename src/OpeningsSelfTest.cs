@@ -152,7 +152,7 @@ namespace RalreTec
                     // Same floor type, but with a slope arrow along y = 4000 mm from x = 12000 to
                     // 20000 and a slope of 0.12, so the slab is tilted where the vertical pipe at
                     // (15000, 3000) passes.
-                    slopedFloor = Floor.Create(document2, (IList<CurveLoop>)new List<CurveLoop> { OpeningsSelfTest.Rect(12000.0, 0.0, 20000.0, 8000.0, 3000.0) }, ((Element)floorType).Id, ((Element)l3).Id, false, (Curve)Line.CreateBound(OpeningsSelfTest.P(12000.0, 4000.0, 3000.0), OpeningsSelfTest.P(20000.0, 4000.0, 3000.0)), 0.12);
+                    slopedFloor = Floor.Create(document2, (IList<CurveLoop>)new List<CurveLoop> { OpeningsSelfTest.Rect(12000.0, 0.0, 20000.0, 8000.0, 3000.0) }, ((Element)floorType).Id, ((Element)l3).Id, false, Line.CreateBound(OpeningsSelfTest.P(12000.0, 4000.0, 3000.0), OpeningsSelfTest.P(20000.0, 4000.0, 3000.0)), 0.12);
                     // Receives the three linked elements. After the link transform they land at X
                     // 37000–38500 mm, which lies inside this 30000–45000 by −2000–10000 mm
                     // outline.

@@ -757,8 +757,8 @@ namespace RalreTec
             private ReferencePoint On(CurveByPoints c, double t, string param)
             {
                 // t is a normalised position from the line's start, so 0.5 is the midpoint. With a
-                // parameter name, the point's offset is associated with that family parameter; if
-                // either parameter is absent, the point stays at t.
+                // parameter name, the point's position along the line is associated with that
+                // family parameter; if either parameter is absent, the point stays at t.
                 var pl = new PointLocationOnCurve(PointOnCurveMeasurementType.NormalizedCurveParameter, t,
                     PointOnCurveMeasureFrom.Beginning);
                 var rp = f.FamilyCreate.NewReferencePoint(
@@ -766,7 +766,7 @@ namespace RalreTec
                 if (param != null)
                 {
                     var fp = Par(param);
-                    var dp = rp.get_Parameter(BuiltInParameter.REF_PLANE_PARAM_OFFSET);
+                    var dp = rp.get_Parameter(BuiltInParameter.POINT_ELEMENT_NORMALIZED_CURVE_PARAMETER);
                     if (fp != null && dp != null) fm.AssociateElementParameterToFamilyParameter(dp, fp);
                 }
                 f.Regenerate(); return rp;
@@ -889,8 +889,8 @@ namespace RalreTec
                 if (!pts.TryGetValue(ks, out q))
                 {
                     // The scaled point starts at the default ratio along the line from the centre,
-                    // and its offset is tied to the scale parameter. A centre point (r = 0) has no
-                    // direction to scale along and is returned unscaled.
+                    // and its position along it is tied to the scale parameter. A centre point
+                    // (r = 0) has no direction to scale along and is returned unscaled.
                     q = On(Ln(Ctr(l), p), pat.Def(v.Scale), v.Scale); pts[ks] = q;
                 }
                 return q;

@@ -232,6 +232,7 @@ public static class Params
         // file unchanged.
         data = null; msg = "";
         var a = app.Application;
+        string prev = a.SharedParametersFilename;
         if (mode == "new")
         {
             // The "new" mode writes an empty file at the chosen path, which replaces the contents
@@ -260,13 +261,13 @@ public static class Params
                 a.SharedParametersFilename = d.FileName;
             }
         }
-        // The filename is already switched when this check runs, so a failure here leaves the
-        // application pointing at the chosen file.
+        // The filename is already switched when this check runs, so a failure here puts the
+        // application back on the file it had.
         try
         {
-            if (a.OpenSharedParameterFile() == null) { msg = "That file is not a valid shared parameter file."; return false; }
+            if (a.OpenSharedParameterFile() == null) { a.SharedParametersFilename = prev; msg = "That file is not a valid shared parameter file."; return false; }
         }
-        catch (Exception ex) { msg = "That file is not a valid shared parameter file: " + ex.Message; return false; }
+        catch (Exception ex) { a.SharedParametersFilename = prev; msg = "That file is not a valid shared parameter file: " + ex.Message; return false; }
         msg = "Shared parameter file: " + a.SharedParametersFilename;
         data = a.SharedParametersFilename;
         return true;

@@ -26,11 +26,11 @@ public static class Router
         catch { msg = "Not a Finish Detailer payload."; return false; }
         if ((string?)payload["app"] != "finish-detailer") { msg = "Not a Finish Detailer payload."; return false; }
         if (app.ActiveUIDocument == null) { msg = "Open a Revit project first."; return false; }
-        // A missing or null "v" counts as 1; for example v=2 goes to ModelBuilder and v=5 goes to
-        // Tools.
-        int version = (int?)payload["v"] ?? 1;
         try
         {
+            // A missing or null "v" counts as 1; for example v=2 goes to ModelBuilder and v=5 goes
+            // to Tools.
+            int version = (int?)payload["v"] ?? 1;
             if (version >= 3) return Tools.Run(app, payload, out msg, out data);
             return version >= 2 ? ModelBuilder.Run(app, payload, out msg) : DraftBuilder.Run(app, payload, out msg);
         }

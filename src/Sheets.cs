@@ -205,7 +205,7 @@ public static class Sheets{
             // The merge flag follows the combine choice, so a combined DWF holds all the views in
             // one file.
             var d=dir("dwf");var o=new DWFExportOptions{MergedViews=combine,StopOnError=false};
-            if(combine){var vs=new ViewSet();foreach(var v in els)vs.Insert(v);if(doc.Export(d,comb,vs,o))made.Add(Path.Combine(d,comb+".dwf"));}
+            if(combine){var vs=new ViewSet();foreach(var v in els)vs.Insert(v);if(doc.Export(d,comb,vs,o))made.Add(Path.Combine(d,comb+".dwf"));else errs.Add("DWF (combined) failed.");}
             else foreach(var v in els){var vs=new ViewSet();vs.Insert(v);if(doc.Export(d,baseOf[v.Id],vs,o))made.Add(Path.Combine(d,baseOf[v.Id]+".dwf"));else errs.Add("DWF "+baseOf[v.Id]+" failed.");}
         }catch(Exception e){errs.Add("DWF: "+e.Message);}
 
@@ -224,11 +224,15 @@ public static class Sheets{
                     FitDirection=FitDirectionType.Horizontal,HLRandWFViewsFileType=ext==".jpg"?ImageFileType.JPEGLossless:ImageFileType.PNG,
                     ShadowViewsFileType=ext==".jpg"?ImageFileType.JPEGLossless:ImageFileType.PNG,
                     ImageResolution=dpi>=600?ImageResolution.DPI_600:dpi>=300?ImageResolution.DPI_300:dpi>=150?ImageResolution.DPI_150:ImageResolution.DPI_72};
-                o.SetViewsAndSheets(new List<ElementId>{v.Id});
-                doc.ExportImage(o);
-                var f=Directory.GetFiles(tmp).FirstOrDefault();
-                // An existing file at the destination is deleted first so the move can replace it.
-                if(f!=null){string dst=Path.Combine(d,baseOf[v.Id]+Path.GetExtension(f));if(File.Exists(dst))File.Delete(dst);File.Move(f,dst);made.Add(dst);}else errs.Add("Image "+baseOf[v.Id]+" failed.");
+                // A view whose export throws is reported on its own; its temp folder still goes and
+                // the other views go on.
+                try{
+                    o.SetViewsAndSheets(new List<ElementId>{v.Id});
+                    doc.ExportImage(o);
+                    var f=Directory.GetFiles(tmp).FirstOrDefault();
+                    // An existing file at the destination is deleted first so the move can replace it.
+                    if(f!=null){string dst=Path.Combine(d,baseOf[v.Id]+Path.GetExtension(f));if(File.Exists(dst))File.Delete(dst);File.Move(f,dst);made.Add(dst);}else errs.Add("Image "+baseOf[v.Id]+" failed.");
+                }catch(Exception e){errs.Add("Image "+baseOf[v.Id]+": "+e.Message);}
                 // Failures while cleaning up the temp folder are ignored, so cleanup never counts
                 // as an export problem.
                 try{Directory.Delete(tmp,true);}catch{}

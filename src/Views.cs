@@ -560,7 +560,7 @@ namespace RalreTec
             // Repeated errors are collapsed before the first 8 are shown.
             msg = (parts.Count > 0 ? "Updated: " + string.Join(", ", parts) + "." : "Nothing changed.")
                 + made
-                + (errs.Count > 0 ? " Problems: " + string.Join("; ", errs.Distinct().Take(8)) + (errs.Count > 8 ? "…" : "") : "")
+                + (errs.Count > 0 ? " Problems: " + string.Join("; ", errs.Distinct().Take(8)) + (errs.Distinct().Count() > 8 ? "…" : "") : "")
                 + (nPar > 0 ? " Tip: in the Project Browser use Browser Organization (right-click › Browser Organization) to group by this parameter." : "");
             // Success means at least one discipline, parameter value or view type changed.
             return parts.Count > 0;

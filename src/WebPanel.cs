@@ -54,7 +54,12 @@ namespace RalreTec
 
                 JObject reply;
                 try { reply = Router.Reply(app, item.Value); }
-                catch (Exception ex) { reply = new JObject { ["ok"] = false, ["text"] = ex.Message }; }
+                catch (Exception ex)
+                {
+                    // The reply echoes the request's rid and op, so the page can match it.
+                    JObject q = null; try { q = JObject.Parse(item.Value); } catch { }
+                    reply = new JObject { ["ok"] = false, ["text"] = ex.Message, ["rid"] = q?["rid"], ["op"] = q?["op"] };
+                }
 
                 // Count a material only once the call actually created one.
                 if ((string)reply["op"] == "texCreate" && (bool?)reply["ok"] == true)
@@ -336,9 +341,10 @@ namespace RalreTec
                 Task.Run(() => Library.RunBackground(json)).ContinueWith(t =>
                     Dispatcher.BeginInvoke((Action)(() =>
                     {
-                        // A null result from the background call still produces an ok=false reply
-                        // for the page.
-                        JObject r = t.Result ?? new JObject { ["ok"] = false };
+                        // A null result or a failed background call still produces an ok=false
+                        // reply for the page, carrying the request's rid and op.
+                        JObject r = (t.Status == TaskStatus.RanToCompletion ? t.Result : null) ?? new JObject { ["ok"] = false,
+                            ["text"] = t.Exception?.GetBaseException().Message ?? "Failed.", ["rid"] = JObject.Parse(json)["rid"], ["op"] = op };
                         Send(r.ToString(Formatting.None));
                     })));
                 return;

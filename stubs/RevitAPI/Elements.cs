@@ -286,7 +286,7 @@ namespace Autodesk.Revit.DB
             f.SetParam("Structural", StorageType.Integer, 0, BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL);
             return f;
         }
-        public static Floor Create(Document d, IList<CurveLoop> loops, ElementId type, ElementId lvl, bool structural, Curve slopeArrow, double slope)
+        public static Floor Create(Document d, IList<CurveLoop> loops, ElementId type, ElementId lvl, bool structural, Line slopeArrow, double slope)
         {
             var f = Create(d, loops, type, lvl);
             f.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL).Set(structural ? 1 : 0);

@@ -22,7 +22,7 @@ namespace Autodesk.Revit.DB
 
     public class PointOnEdge : PointElementReference
     {
-        readonly Reference edge; readonly PointLocationOnCurve loc;
+        readonly Reference edge; internal readonly PointLocationOnCurve loc;
         internal PointOnEdge(Reference r, PointLocationOnCurve l) { edge = r; loc = l; }
         internal override XYZ At(Document d)
         {
@@ -175,7 +175,14 @@ namespace Autodesk.Revit.Creation
     public partial class FamilyItemFactory
     {
         public ReferencePoint NewReferencePoint(XYZ at) => Point(at);
-        public ReferencePoint NewReferencePoint(PointElementReference r) => Point(r.At(doc));
+        public ReferencePoint NewReferencePoint(PointElementReference r)
+        {
+            var p = Point(r.At(doc));
+            // A point on a line is placed by its position along it.
+            if (r is PointOnEdge e && e.loc.Type == PointOnCurveMeasurementType.NormalizedCurveParameter)
+                p.SetParam("Normalized Curve Parameter", StorageType.Double, e.loc.Value, BuiltInParameter.POINT_ELEMENT_NORMALIZED_CURVE_PARAMETER, SpecTypeId.Number);
+            return p;
+        }
 
         ReferencePoint Point(XYZ at)
         {

@@ -149,6 +149,10 @@ public class DrawingTests
         const string job = "{'title':'T','views':[70,72],'dup':false,'ann':[{'k':'roomTag'}]}";
         Assert.EndsWith(", 2 annotation(s).", (string)Run(app, job)["text"]);
         Assert.EndsWith(", 0 annotation(s).", (string)Run(app, job)["text"]);
+        // The floor in both rooms too: a second run on the same plan adds no tag.
+        const string floors = "{'title':'T','views':[70],'dup':false,'ann':[{'k':'tag','cats':['OST_Floors']}]}";
+        Assert.EndsWith(", 2 annotation(s).", (string)Run(app, floors)["text"]);
+        Assert.EndsWith(", 0 annotation(s).", (string)Run(app, floors)["text"]);
     }
 
     [Fact]

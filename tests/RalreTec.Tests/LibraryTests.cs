@@ -41,6 +41,20 @@ public class LibraryTests
     }
 
     [Fact]
+    public void AFolderWithoutAColourMapIsLeftOutAndFetchedAgain()
+    {
+        string folder = Path.Combine(Library.TexDir, "Concrete002_1K-JPG");
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "Concrete002_1K-JPG_NormalGL.jpg"), "");
+        var local = Bg("\"op\":\"texLocal\"");
+        Assert.True((bool)local["ok"], (string)local["text"]);
+        Assert.DoesNotContain(local["data"], t => (string)t["folder"] == folder);
+        var r = Bg("\"op\":\"texFetch\",\"id\":\"Concrete002\"");
+        Assert.EndsWith("Concrete002_1K-JPG_Color.jpg", (string)r["data"]["maps"]["color"]);
+    }
+
+    [Fact]
     public void FetchRefusesABadOrUnknownId()
     {
         Assert.Equal("Bad material id.", (string)Bg("\"op\":\"texFetch\",\"id\":\"a/b\"")["text"]);

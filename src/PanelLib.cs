@@ -766,7 +766,7 @@ namespace RalreTec
                 if (param != null)
                 {
                     var fp = Par(param);
-                    var dp = rp.get_Parameter(BuiltInParameter.POINT_ELEMENT_NORMALIZED_CURVE_PARAMETER);
+                    var dp = rp.get_Parameter(BuiltInParameter.POINT_ELEMENT_NORMALIZED_CURVE_PARAMATER);
                     if (fp != null && dp != null) fm.AssociateElementParameterToFamilyParameter(dp, fp);
                 }
                 f.Regenerate(); return rp;

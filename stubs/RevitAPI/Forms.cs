@@ -180,7 +180,7 @@ namespace Autodesk.Revit.Creation
             var p = Point(r.At(doc));
             // A point on a line is placed by its position along it.
             if (r is PointOnEdge e && e.loc.Type == PointOnCurveMeasurementType.NormalizedCurveParameter)
-                p.SetParam("Normalized Curve Parameter", StorageType.Double, e.loc.Value, BuiltInParameter.POINT_ELEMENT_NORMALIZED_CURVE_PARAMETER, SpecTypeId.Number);
+                p.SetParam("Normalized Curve Parameter", StorageType.Double, e.loc.Value, BuiltInParameter.POINT_ELEMENT_NORMALIZED_CURVE_PARAMATER, SpecTypeId.Number);
             return p;
         }
 

@@ -15,10 +15,9 @@ using System.Text;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
-using MechSA = Autodesk.Revit.DB.Mechanical.MechanicalSystemType;
-using PipeSA = Autodesk.Revit.DB.Plumbing.PipingSystemType;
 
 namespace RalreTec
 {
@@ -41,7 +40,7 @@ namespace RalreTec
         /// </summary>
         static XYZ P(double x, double y, double z)
         {
-            return new XYZ(x * OpeningsSelfTest.MM, y * OpeningsSelfTest.MM, z * OpeningsSelfTest.MM);
+            return new XYZ(x * MM, y * MM, z * MM);
         }
 
         /// <summary>
@@ -70,14 +69,14 @@ namespace RalreTec
         {
             // Counter-clockwise when viewed from above.
             CurveLoop cl = new CurveLoop();
-            XYZ p = OpeningsSelfTest.P(x0, y0, z);
-            XYZ p2 = OpeningsSelfTest.P(x1, y0, z);
-            XYZ p3 = OpeningsSelfTest.P(x1, y1, z);
-            XYZ p4 = OpeningsSelfTest.P(x0, y1, z);
-            cl.Append((Curve)Line.CreateBound(p, p2));
-            cl.Append((Curve)Line.CreateBound(p2, p3));
-            cl.Append((Curve)Line.CreateBound(p3, p4));
-            cl.Append((Curve)Line.CreateBound(p4, p));
+            XYZ p = P(x0, y0, z);
+            XYZ p2 = P(x1, y0, z);
+            XYZ p3 = P(x1, y1, z);
+            XYZ p4 = P(x0, y1, z);
+            cl.Append(Line.CreateBound(p, p2));
+            cl.Append(Line.CreateBound(p2, p3));
+            cl.Append(Line.CreateBound(p3, p4));
+            cl.Append(Line.CreateBound(p4, p));
             return cl;
         }
 
@@ -88,82 +87,82 @@ namespace RalreTec
         /// </summary>
         public static string Run(Autodesk.Revit.ApplicationServices.Application app, string template)
         {
-            StringBuilder stringBuilder = new StringBuilder();
+            StringBuilder log = new StringBuilder();
             // The folder name uses only the time of day, so two runs in the same second share a
             // folder; the SaveAs below overwrites the existing file in that case.
-            string text = Path.Combine(Path.GetTempPath(), "RALRETEC_selftest_" + DateTime.Now.ToString("HHmmss"));
-            Directory.CreateDirectory(text);
-            Document document = null;
-            Document document2 = null;
+            string dir = Path.Combine(Path.GetTempPath(), "RALRETEC_selftest_" + DateTime.Now.ToString("HHmmss"));
+            Directory.CreateDirectory(dir);
+            Document src = null;
+            Document doc = null;
             try
             {
                 RevitLinkInstance li;
-                document = app.NewProjectDocument(template);
-                Level l2;
-                Level l;
-                using (Transaction transaction = T(document, "levels"))
+                src = app.NewProjectDocument(template);
+                Level srcGround;
+                Level srcUpper;
+                using (Transaction t = T(src, "levels"))
                 {
-                    // Both documents get the same two levels: l2 and l4 at elevation zero and l
-                    // and l3 at the upper elevation.
-                    OpeningsSelfTest.MkLevels(document, out l2, out l);
-                    transaction.Commit();
+                    // Both documents get the same two levels: srcGround and ground at elevation zero
+                    // and srcUpper and upper at the upper elevation.
+                    MkLevels(src, out srcGround, out srcUpper);
+                    t.Commit();
                 }
-                Dictionary<string, Element> dictionary = new Dictionary<string, Element>();
-                using (Transaction transaction2 = T(document, "mep"))
+                Dictionary<string, Element> linked = new Dictionary<string, Element>();
+                using (Transaction t = T(src, "mep"))
                 {
                     // These three elements live only in the link source. The "L-" prefix keeps
                     // their keys apart from the host elements' keys in the report.
-                    dictionary["L-pipe vertical"] = MkPipe(document, l2, P(2000.0, 2000.0, 2000.0), P(2000.0, 2000.0, 4500.0), 100.0);
-                    dictionary["L-pipe sloped"] = MkPipe(document, l2, P(4000.0, 1500.0, 2000.0), P(4000.0, 2500.0, 4500.0), 80.0);
-                    dictionary["L-duct rect vertical"] = MkDuct(document, l2, P(6000.0, 3000.0, 2000.0), P(6000.0, 3000.0, 4500.0), round: false, 0.0, 400.0, 200.0);
-                    transaction2.Commit();
+                    linked["L-pipe vertical"] = MkPipe(src, srcGround, P(2000.0, 2000.0, 2000.0), P(2000.0, 2000.0, 4500.0), 100.0);
+                    linked["L-pipe sloped"] = MkPipe(src, srcGround, P(4000.0, 1500.0, 2000.0), P(4000.0, 2500.0, 4500.0), 80.0);
+                    linked["L-duct rect vertical"] = MkDuct(src, srcGround, P(6000.0, 3000.0, 2000.0), P(6000.0, 3000.0, 4500.0), round: false, 0.0, 400.0, 200.0);
+                    t.Commit();
                 }
-                string path = Path.Combine(text, "aq_link_src.rvt");
-                document.SaveAs(path, new SaveAsOptions
+                string path = Path.Combine(dir, "aq_link_src.rvt");
+                src.SaveAs(path, new SaveAsOptions
                 {
                     OverwriteExistingFile = true
                 });
                 // Only UniqueIds are kept for the linked elements, because the Element objects
                 // belong to the document that is closed next. They are resolved again through the
                 // loaded link document after linking.
-                Dictionary<string, string> dictionary2 = dictionary.ToDictionary((KeyValuePair<string, Element> k) => k.Key, (KeyValuePair<string, Element> k) => k.Value.UniqueId);
-                document.Close(false);
-                document = null;
-                document2 = app.NewProjectDocument(template);
-                Dictionary<string, Element> dictionary3 = new Dictionary<string, Element>();
-                Level l4;
-                Level l3;
+                Dictionary<string, string> linkedUids = linked.ToDictionary(k => k.Key, k => k.Value.UniqueId);
+                src.Close(false);
+                src = null;
+                doc = app.NewProjectDocument(template);
+                Dictionary<string, Element> els = new Dictionary<string, Element>();
+                Level ground;
+                Level upper;
                 Floor flatFloor;
                 Floor slopedFloor;
                 Floor linkHostFloor;
                 Element ceiling;
                 Element straightWall;
                 Element rotatedWall;
-                using (Transaction transaction3 = T(document2, "hosts"))
+                using (Transaction t = T(doc, "hosts"))
                 {
-                    OpeningsSelfTest.MkLevels(document2, out l4, out l3);
+                    MkLevels(doc, out ground, out upper);
                     // The floor type is the non-foundation type that sorts highest by the queried
                     // parameter; a type lacking the parameter counts as 0. First throws if the
                     // template has no such type.
-                    FloorType floorType = Enumerable.OrderByDescending<FloorType, double>(Enumerable.Where<FloorType>(Enumerable.Cast<FloorType>(new FilteredElementCollector(document2).OfClass(typeof(FloorType))), (FloorType x) => !x.IsFoundationSlab), (FloorType x) => ((Element)x).get_Parameter((BuiltInParameter)(-1001902))?.AsDouble() ?? 0.0).First<FloorType>();
+                    FloorType floorType = new FilteredElementCollector(doc).OfClass(typeof(FloorType)).Cast<FloorType>().Where(x => !x.IsFoundationSlab).OrderByDescending(x => x.get_Parameter((BuiltInParameter)(-1001902))?.AsDouble() ?? 0.0).First();
                     // The flat floor sits on the upper level and spans 0–10000 mm in X and Y, so
                     // every host element keyed only with "/ floor" must cross it.
-                    flatFloor = Floor.Create(document2, (IList<CurveLoop>)new List<CurveLoop> { OpeningsSelfTest.Rect(0.0, 0.0, 10000.0, 10000.0, 3000.0) }, ((Element)floorType).Id, ((Element)l3).Id);
+                    flatFloor = Floor.Create(doc, new List<CurveLoop> { Rect(0.0, 0.0, 10000.0, 10000.0, 3000.0) }, floorType.Id, upper.Id);
                     // Same floor type, but with a slope arrow along y = 4000 mm from x = 12000 to
                     // 20000 and a slope of 0.12, so the slab is tilted where the vertical pipe at
                     // (15000, 3000) passes.
-                    slopedFloor = Floor.Create(document2, (IList<CurveLoop>)new List<CurveLoop> { OpeningsSelfTest.Rect(12000.0, 0.0, 20000.0, 8000.0, 3000.0) }, ((Element)floorType).Id, ((Element)l3).Id, false, Line.CreateBound(OpeningsSelfTest.P(12000.0, 4000.0, 3000.0), OpeningsSelfTest.P(20000.0, 4000.0, 3000.0)), 0.12);
+                    slopedFloor = Floor.Create(doc, new List<CurveLoop> { Rect(12000.0, 0.0, 20000.0, 8000.0, 3000.0) }, floorType.Id, upper.Id, false, Line.CreateBound(P(12000.0, 4000.0, 3000.0), P(20000.0, 4000.0, 3000.0)), 0.12);
                     // Receives the three linked elements. After the link transform they land at X
                     // 37000–38500 mm, which lies inside this 30000–45000 by −2000–10000 mm
                     // outline.
-                    linkHostFloor = Floor.Create(document2, (IList<CurveLoop>)new List<CurveLoop> { OpeningsSelfTest.Rect(30000.0, -2000.0, 45000.0, 10000.0, 3000.0) }, ((Element)floorType).Id, ((Element)l3).Id);
+                    linkHostFloor = Floor.Create(doc, new List<CurveLoop> { Rect(30000.0, -2000.0, 45000.0, 10000.0, 3000.0) }, floorType.Id, upper.Id);
                     // The ceiling type with the widest compound structure is chosen. Types without
                     // a structure, or whose structure query throws, count as 0.
-                    CeilingType ceilingType = Enumerable.OrderByDescending<CeilingType, double>(Enumerable.Cast<CeilingType>(new FilteredElementCollector(document2).OfClass(typeof(CeilingType))), delegate (CeilingType x)
+                    CeilingType ceilingType = new FilteredElementCollector(doc).OfClass(typeof(CeilingType)).Cast<CeilingType>().OrderByDescending(delegate (CeilingType x)
                     {
                         try
                         {
-                            return ((HostObjAttributes)x).GetCompoundStructure()?.GetWidth() ?? 0.0;
+                            return x.GetCompoundStructure()?.GetWidth() ?? 0.0;
                         }
                         catch
                         {
@@ -172,35 +171,35 @@ namespace RalreTec
                     }).First();
                     // The ceiling is placed on the lower level, and the parameter set on the next
                     // line moves it up to its final height.
-                    ceiling = Ceiling.Create(document2, (IList<CurveLoop>)new List<CurveLoop> { OpeningsSelfTest.Rect(0.0, 11000.0, 10000.0, 20000.0, 0.0) }, ((Element)ceilingType).Id, ((Element)l4).Id);
-                    ceiling.get_Parameter((BuiltInParameter)(-1002300)).Set(8.858267716535433);
+                    ceiling = Ceiling.Create(doc, new List<CurveLoop> { Rect(0.0, 11000.0, 10000.0, 20000.0, 0.0) }, ceilingType.Id, ground.Id);
+                    ceiling.get_Parameter(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM).Set(2700.0 * MM);
                     // The widest basic wall type is used. Curtain and stacked types are excluded
                     // by the Kind filter.
-                    WallType wt = Enumerable.OrderByDescending<WallType, double>(Enumerable.Where<WallType>(Enumerable.Cast<WallType>(new FilteredElementCollector(document2).OfClass(typeof(WallType))), (WallType x) => x.Kind == WallKind.Basic), (WallType x) => x.Width).First();
+                    WallType wt = new FilteredElementCollector(doc).OfClass(typeof(WallType)).Cast<WallType>().Where(x => x.Kind == WallKind.Basic).OrderByDescending(x => x.Width).First();
                     // Two walls, the second one rotated by 30°, so that the rotation is covered as well.
-                    straightWall = Wall.Create(document2, (Curve)Line.CreateBound(OpeningsSelfTest.P(12000.0, 12000.0, 0.0), OpeningsSelfTest.P(22000.0, 12000.0, 0.0)), wt.Id, ((Element)l4).Id, 9.84251968503937, 0.0, false, false);
+                    straightWall = Wall.Create(doc, Line.CreateBound(P(12000.0, 12000.0, 0.0), P(22000.0, 12000.0, 0.0)), wt.Id, ground.Id, 3000.0 * MM, 0.0, false, false);
                     // The run is (8660, 5000) mm, which is about 10000 mm long at 30° to X, with
                     // its midpoint at (16330, 17500). The rotated-wall pipe below is centred on
                     // that point.
-                    rotatedWall = Wall.Create(document2, (Curve)Line.CreateBound(OpeningsSelfTest.P(12000.0, 15000.0, 0.0), OpeningsSelfTest.P(20660.0, 20000.0, 0.0)), wt.Id, ((Element)l4).Id, 9.84251968503937, 0.0, false, false);
-                    transaction3.Commit();
+                    rotatedWall = Wall.Create(doc, Line.CreateBound(P(12000.0, 15000.0, 0.0), P(20660.0, 20000.0, 0.0)), wt.Id, ground.Id, 3000.0 * MM, 0.0, false, false);
+                    t.Commit();
                 }
-                using (Transaction transaction4 = T(document2, "mep"))
+                using (Transaction t = T(doc, "mep"))
                 {
                     // Host-side elements. Each key decides the host in the expectation loop
                     // further down, so a new key must contain the right host word.
-                    dictionary3["pipe vertical / floor"] = MkPipe(document2, l4, P(2000.0, 2000.0, 2000.0), P(2000.0, 2000.0, 4500.0), 100.0);
-                    dictionary3["duct round vertical / floor"] = MkDuct(document2, l4, P(4000.0, 2000.0, 2000.0), P(4000.0, 2000.0, 4500.0), round: true, 250.0);
-                    dictionary3["duct rect vertical / floor"] = MkDuct(document2, l4, P(6000.0, 2000.0, 2000.0), P(6000.0, 2000.0, 4500.0), round: false, 0.0, 400.0, 200.0);
-                    dictionary3["pipe sloped / floor"] = MkPipe(document2, l4, P(1500.0, 6000.0, 2000.0), P(2500.0, 6000.0, 4500.0), 80.0);
-                    dictionary3["pipe vertical / sloped floor"] = MkPipe(document2, l4, P(15000.0, 3000.0, 1000.0), P(15000.0, 3000.0, 6000.0), 100.0);
-                    dictionary3["pipe vertical / ceiling"] = MkPipe(document2, l4, P(2000.0, 13000.0, 2000.0), P(2000.0, 13000.0, 3400.0), 50.0);
+                    els["pipe vertical / floor"] = MkPipe(doc, ground, P(2000.0, 2000.0, 2000.0), P(2000.0, 2000.0, 4500.0), 100.0);
+                    els["duct round vertical / floor"] = MkDuct(doc, ground, P(4000.0, 2000.0, 2000.0), P(4000.0, 2000.0, 4500.0), round: true, 250.0);
+                    els["duct rect vertical / floor"] = MkDuct(doc, ground, P(6000.0, 2000.0, 2000.0), P(6000.0, 2000.0, 4500.0), round: false, 0.0, 400.0, 200.0);
+                    els["pipe sloped / floor"] = MkPipe(doc, ground, P(1500.0, 6000.0, 2000.0), P(2500.0, 6000.0, 4500.0), 80.0);
+                    els["pipe vertical / sloped floor"] = MkPipe(doc, ground, P(15000.0, 3000.0, 1000.0), P(15000.0, 3000.0, 6000.0), 100.0);
+                    els["pipe vertical / ceiling"] = MkPipe(doc, ground, P(2000.0, 13000.0, 2000.0), P(2000.0, 13000.0, 3400.0), 50.0);
                     // Whether an opening is expected here is not taken from the name. Expect
                     // reports none only when the pipe's line never enters the host's solids.
-                    dictionary3["pipe stops above ceiling (no opening)"] = MkPipe(document2, l4, P(8000.0, 13000.0, 2900.0), P(8000.0, 13000.0, 2980.0), 50.0);
+                    els["pipe stops above ceiling (no opening)"] = MkPipe(doc, ground, P(8000.0, 13000.0, 2900.0), P(8000.0, 13000.0, 2980.0), 50.0);
                     // The five points drop from 2950 to 2450 mm, so the curved flex duct descends
                     // through the ceiling zone. Expect handles it with the bisection branch.
-                    dictionary3["flex duct / ceiling"] = MkFlex(document2, l4, new XYZ[5]
+                    els["flex duct / ceiling"] = MkFlex(doc, ground, new XYZ[5]
                     {
                         P(4000.0, 16000.0, 2950.0),
                         P(4800.0, 16000.0, 2930.0),
@@ -210,160 +209,150 @@ namespace RalreTec
                     }, 200.0);
                     // Runs in Y from 11000 to 13000 mm at height 1500, which crosses the straight
                     // wall lying on y = 12000.
-                    dictionary3["duct round horizontal / wall"] = MkDuct(document2, l4, P(15000.0, 11000.0, 1500.0), P(15000.0, 13000.0, 1500.0), round: true, 300.0);
-                    dictionary3["duct rect horizontal / wall"] = MkDuct(document2, l4, P(18000.0, 11000.0, 2000.0), P(18000.0, 13000.0, 2000.0), round: false, 0.0, 500.0, 300.0);
+                    els["duct round horizontal / wall"] = MkDuct(doc, ground, P(15000.0, 11000.0, 1500.0), P(15000.0, 13000.0, 1500.0), round: true, 300.0);
+                    els["duct rect horizontal / wall"] = MkDuct(doc, ground, P(18000.0, 11000.0, 2000.0), P(18000.0, 13000.0, 2000.0), round: false, 0.0, 500.0, 300.0);
                     // rotated wall: direction (0.866, 0.5), midpoint (16330, 17500); the pipe runs along (-0.5, 0.866), 2000 mm long
-                    XYZ val3 = new XYZ(-0.5, 0.8660254, 0.0);
+                    XYZ across = new XYZ(-0.5, 0.8660254, 0.0);
                     XYZ p = P(16330.0, 17500.0, 1200.0);
-                    // Stepping 1000 mm each way along val3 gives a 2000 mm pipe centred on the
+                    // Stepping 1000 mm each way along across gives a 2000 mm pipe centred on the
                     // wall midpoint. It is perpendicular to the wall, since (−0.5, 0.866)·(0.866,
                     // 0.5) = 0.
-                    dictionary3["pipe horizontal / rotated wall"] = MkPipe(document2, l4, p - val3 * 3.2808398950131235, p + val3 * 3.2808398950131235, 150.0);
+                    els["pipe horizontal / rotated wall"] = MkPipe(doc, ground, p - across * (1000.0 * MM), p + across * (1000.0 * MM), 150.0);
                     // This pipe rises 600 mm over 2000 mm while crossing the straight wall, so
                     // Expect marks it as sloped and only a minimum size is checked.
-                    dictionary3["pipe sloped / wall"] = MkPipe(document2, l4, P(20000.0, 11000.0, 800.0), P(20000.0, 13000.0, 1400.0), 100.0);
-                    transaction4.Commit();
+                    els["pipe sloped / wall"] = MkPipe(doc, ground, P(20000.0, 11000.0, 800.0), P(20000.0, 13000.0, 1400.0), 100.0);
+                    t.Commit();
                 }
-                using (Transaction transaction5 = T(document2, "link"))
+                using (Transaction t = T(doc, "link"))
                 {
                     // A failed load is turned into an exception, which the outer catch reports as
                     // ERROR together with the log so far.
-                    LinkLoadResult val4 = RevitLinkType.Create(document2, ModelPathUtils.ConvertUserVisiblePathToModelPath(path), new RevitLinkOptions(false));
-                    if (val4.ElementId == ElementId.InvalidElementId)
+                    LinkLoadResult load = RevitLinkType.Create(doc, ModelPathUtils.ConvertUserVisiblePathToModelPath(path), new RevitLinkOptions(false));
+                    if (load.ElementId == ElementId.InvalidElementId)
                     {
-                        throw new Exception("link failed: " + val4.LoadResult.ToString());
+                        throw new Exception("link failed: " + load.LoadResult.ToString());
                     }
-                    li = RevitLinkInstance.Create(document2, val4.ElementId);
+                    li = RevitLinkInstance.Create(doc, load.ElementId);
                     // The link is first rotated by π/2 about the vertical axis through the origin
                     // and then moved 40000 mm in X. For example, the linked vertical pipe at
                     // (2000, 2000) goes to (−2000, 2000) and then to (38000, 2000).
-                    ElementTransformUtils.RotateElement(document2, ((Element)li).Id, Line.CreateBound(XYZ.Zero, XYZ.BasisZ), 1.5707963267948966);
-                    ElementTransformUtils.MoveElement(document2, ((Element)li).Id, P(40000.0, 0.0, 0.0));
-                    transaction5.Commit();
+                    ElementTransformUtils.RotateElement(doc, li.Id, Line.CreateBound(XYZ.Zero, XYZ.BasisZ), Math.PI / 2.0);
+                    ElementTransformUtils.MoveElement(doc, li.Id, P(40000.0, 0.0, 0.0));
+                    t.Commit();
                 }
                 // This transform carries linked coordinates into host coordinates. Expect applies
                 // it to linked curves so that every expected centre is in host space.
-                Transform val5 = ((Instance)li).GetTotalTransform();
-                stringBuilder.AppendLine("Link transform origin " + OpeningsSelfTest.Fmt(val5.Origin) + ", X axis " + ((object)val5.BasisX)?.ToString());
+                Transform linkTr = li.GetTotalTransform();
+                log.AppendLine("Link transform origin " + Fmt(linkTr.Origin) + ", X axis " + linkTr.BasisX?.ToString());
                 List<Exp> exps = new List<Exp>();
-                foreach (KeyValuePair<string, Element> item2 in dictionary3)
+                foreach (KeyValuePair<string, Element> kv in els)
                 {
                     // The order of the tests matters. "sloped floor" must be tested before the
                     // plain floor default, and "rotated wall" before "wall", because the later
                     // tests also match those keys. Any key containing "ceiling", including the
                     // "stops above ceiling" pipe, is measured against the ceiling.
-                    Element host = item2.Key.Contains("sloped floor") ? slopedFloor
-                        : item2.Key.Contains("ceiling") ? ceiling
-                        : item2.Key.Contains("rotated wall") ? rotatedWall
-                        : item2.Key.Contains("wall") ? straightWall
-                        : (Element)flatFloor;
-                    exps.Add(Expect(item2.Key, item2.Value, null, host));
+                    Element host = kv.Key.Contains("sloped floor") ? slopedFloor
+                        : kv.Key.Contains("ceiling") ? ceiling
+                        : kv.Key.Contains("rotated wall") ? rotatedWall
+                        : kv.Key.Contains("wall") ? straightWall
+                        : flatFloor;
+                    exps.Add(Expect(kv.Key, kv.Value, null, host));
                 }
                 // GetLinkDocument returns the loaded linked document, in which the stored
                 // UniqueIds resolve to the elements created before the source was closed.
                 Document linkDocument = li.GetLinkDocument();
-                foreach (KeyValuePair<string, string> item3 in dictionary2)
+                foreach (KeyValuePair<string, string> kv in linkedUids)
                 {
-                    exps.Add(Expect(item3.Key, linkDocument.GetElement(item3.Value), val5, linkHostFloor));
+                    exps.Add(Expect(kv.Key, linkDocument.GetElement(kv.Value), linkTr, linkHostFloor));
                 }
                 foreach (Exp exp in exps)
                 {
                     // The expected values are logged in millimetres, with a round size as "Ø" and
                     // a diameter, or otherwise width × height.
-                    stringBuilder.AppendLine("expected " + exp.Name + ": " + (exp.None ? "no opening" : (OpeningsSelfTest.Fmt(exp.C) + (exp.Round ? (" Ø" + OpeningsSelfTest.R(exp.D)) : (" " + OpeningsSelfTest.R(exp.W) + "x" + OpeningsSelfTest.R(exp.H))))));
+                    log.AppendLine("expected " + exp.Name + ": " + (exp.None ? "no opening" : (Fmt(exp.C) + (exp.Round ? (" Ø" + R(exp.D)) : (" " + R(exp.W) + "x" + R(exp.H))))));
                 }
                 JObject cats = new JObject();
-                string[] array = new string[3] { "OST_PipeCurves", "OST_DuctCurves", "OST_FlexDuctCurves" };
-                int num;
                 // Each of the three MEP categories gets an identical settings object.
-                foreach (string text2 in array)
+                foreach (string cat in new[] { "OST_PipeCurves", "OST_DuctCurves", "OST_FlexDuctCurves" })
                 {
-                    cats[text2] = (JToken)new JObject { ["m"] = (JToken)"p", ["s"] = (JToken)"auto", ["off"] = (JToken)0 };
+                    cats[cat] = new JObject { ["m"] = "p", ["s"] = "auto", ["off"] = 0 };
                 }
                 // Builds the tool's run configuration. The only part that changes between calls is
                 // the cut flag, so runs 1 and 2 ask for cutting and run 3 asks for placement only.
-                System.Func<bool, JObject> func = (bool cut) => new JObject
+                Func<bool, JObject> config = cut => new JObject
                 {
-                    ["cats"] = (JToken)cats,
-                    ["hosts"] = (JToken)new JArray("OST_Walls", "OST_Floors", "OST_Ceilings"),
-                    ["links"] = (JToken)new JArray(((Element)li).UniqueId),
-                    ["self"] = (JToken)true,
-                    ["scope"] = (JToken)"model",
-                    ["del"] = (JToken)true,
-                    ["opt"] = (JToken)new JObject { ["cut"] = (JToken)cut, ["ins"] = (JToken)true, ["extra"] = (JToken)0 }
+                    ["cats"] = cats,
+                    ["hosts"] = new JArray("OST_Walls", "OST_Floors", "OST_Ceilings"),
+                    ["links"] = new JArray(li.UniqueId),
+                    ["self"] = true,
+                    ["scope"] = "model",
+                    ["del"] = true,
+                    ["opt"] = new JObject { ["cut"] = cut, ["ins"] = true, ["extra"] = 0 }
                 };
-                // num2 adds up failures from the three Check passes and the final status list;
+                // fails adds up failures from the three Check passes and the final status list;
                 // zero means PASS.
-                int num2 = 0;
+                int fails = 0;
                 string rep;
-                JToken val6;
-                bool flag2 = Openings.RunAll(app, document2, (UIDocument)null, func(true), out rep, out val6);
-                stringBuilder.AppendLine("\n== Run 1 (cut now): " + flag2.ToString() + " - " + rep);
+                JToken data;
+                bool ok = Openings.RunAll(app, doc, null, config(true), out rep, out data);
+                log.AppendLine("\n== Run 1 (cut now): " + ok.ToString() + " - " + rep);
                 // Check reads the voids currently in the document, so each pass sees the result of
                 // the RunAll just before it.
-                num2 += Check(document2, exps, stringBuilder, cut: true);
-                using (Transaction transaction6 = T(document2, "move"))
+                fails += Check(doc, exps, log, cut: true);
+                using (Transaction t = T(doc, "move"))
                 {
-                    MEPCurve mEPCurve = (MEPCurve)dictionary3["pipe vertical / floor"];
-                    ElementTransformUtils.MoveElement(document2, ((Element)mEPCurve).Id, P(300.0, 0.0, 0.0));
-                    ((Element)mEPCurve).get_Parameter((BuiltInParameter)(-1140225)).Set(0.4921259842519685);
+                    MEPCurve pipe = (MEPCurve)els["pipe vertical / floor"];
+                    ElementTransformUtils.MoveElement(doc, pipe.Id, P(300.0, 0.0, 0.0));
+                    pipe.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(150.0 * MM);
                     // diameter 100 → 150 mm
-                    transaction6.Commit();
+                    t.Commit();
                 }
-                // Exp is a reference type, so editing exp2 changes the entry inside exps that run
+                // Exp is a reference type, so editing moved changes the entry inside exps that run
                 // 2's Check reads.
-                Exp exp2 = Enumerable.First<Exp>(exps, (Exp x) => x.Name == "pipe vertical / floor");
-                // 0.984251968503937 ft is the 300 mm X move applied above. Y and Z stay as
-                // measured before the move.
-                exp2.C = new XYZ(exp2.C.X + 0.984251968503937, exp2.C.Y, exp2.C.Z);
+                Exp moved = exps.First(x => x.Name == "pipe vertical / floor");
+                // The X move applied above is 300 mm. Y and Z stay as measured before the
+                // move.
+                moved.C = new XYZ(moved.C.X + 300.0 * MM, moved.C.Y, moved.C.Z);
                 // The expected diameter is read back from the resized pipe rather than hard-coded,
                 // so it follows whatever outer size Revit reports for 150 mm.
-                exp2.D = OpeningsSelfTest.OuterD(dictionary3["pipe vertical / floor"]);
-                flag2 = Openings.RunAll(app, document2, (UIDocument)null, func(true), out rep, out val6);
-                stringBuilder.AppendLine("\n== Run 2 (after moving / resizing a pipe): " + flag2.ToString() + " - " + rep);
-                num2 += Check(document2, exps, stringBuilder, cut: true);
-                using (Transaction transaction7 = T(document2, "clear"))
+                moved.D = OuterD(els["pipe vertical / floor"]);
+                ok = Openings.RunAll(app, doc, null, config(true), out rep, out data);
+                log.AppendLine("\n== Run 2 (after moving / resizing a pipe): " + ok.ToString() + " - " + rep);
+                fails += Check(doc, exps, log, cut: true);
+                using (Transaction t = T(doc, "clear"))
                 {
                     // Remove the voids so that run 3 places them anew without cutting.
-                    document2.Delete((ICollection<ElementId>)Enumerable.ToList<ElementId>(Enumerable.Select<FamilyInstance, ElementId>(Enumerable.Where<FamilyInstance>(Enumerable.Cast<FamilyInstance>(new FilteredElementCollector(document2).OfClass(typeof(FamilyInstance))), (FamilyInstance f) => f.Symbol.FamilyName.StartsWith("RALRETEC Void")), (FamilyInstance f) => ((Element)f).Id)));
-                    transaction7.Commit();
+                    doc.Delete(new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Where(f => f.Symbol.FamilyName.StartsWith("RALRETEC Void")).Select(f => f.Id).ToList());
+                    t.Commit();
                 }
-                flag2 = Openings.RunAll(app, document2, (UIDocument)null, func(false), out rep, out val6);
-                stringBuilder.AppendLine("\n== Run 3 (place only, no cut): " + flag2.ToString() + " - " + rep);
-                num2 += Check(document2, exps, stringBuilder, cut: false);
+                ok = Openings.RunAll(app, doc, null, config(false), out rep, out data);
+                log.AppendLine("\n== Run 3 (place only, no cut): " + ok.ToString() + " - " + rep);
+                fails += Check(doc, exps, log, cut: false);
                 // The status list is fetched after run 3. Each row whose "now" field is anything
                 // other than "ok" counts as one more failure and is listed with its "ref".
-                JArray val7 = (JArray)(object)Openings.List(document2, true);
-                List<JToken> list = Enumerable.ToList<JToken>(Enumerable.Where<JToken>((IEnumerable<JToken>)val7, (JToken r) => ((string)r["now"]) != "ok"));
-                StringBuilder stringBuilder2 = stringBuilder;
-                string[] array2 = new string[6] { "\n== Check status: ", null, null, null, null, null };
-                int num3 = 1;
-                num = val7.Count;
-                array2[num3] = num.ToString();
-                array2[2] = " opening(s), ";
-                array2[3] = list.Count.ToString();
-                array2[4] = " not ok";
-                array2[5] = string.Concat(Enumerable.Select<JToken, string>((IEnumerable<JToken>)list, (JToken r) => "\n   " + ((object)r["ref"])?.ToString() + " -> " + ((object)r["now"])?.ToString()));
-                stringBuilder2.AppendLine(string.Concat(array2));
-                num2 += list.Count;
+                JArray rows = (JArray)Openings.List(doc, true);
+                List<JToken> bad = rows.Where(r => (string)r["now"] != "ok").ToList();
+                log.AppendLine("\n== Check status: " + rows.Count + " opening(s), " + bad.Count + " not ok"
+                    + string.Concat(bad.Select(r => "\n   " + r["ref"]?.ToString() + " -> " + r["now"]?.ToString())));
+                fails += bad.Count;
                 // The verdict is inserted at the front so that it heads the report above all
                 // logged detail.
-                stringBuilder.Insert(0, ((num2 == 0) ? "PASS" : ("FAIL (" + num2 + ")")) + " - RALRETEC openings self-test\n");
-                return stringBuilder.ToString();
+                log.Insert(0, ((fails == 0) ? "PASS" : ("FAIL (" + fails + ")")) + " - RALRETEC openings self-test\n");
+                return log.ToString();
             }
             catch (Exception ex)
             {
                 // Whatever was logged before the exception is appended after the exception text,
                 // which shows how far the test got.
-                return "ERROR " + ex.ToString() + "\n" + stringBuilder.ToString();
+                return "ERROR " + ex.ToString() + "\n" + log.ToString();
             }
             finally
             {
                 // The source document was already closed and set to null after SaveAs, so on a
                 // normal run only the host is closed here. Errors while closing are ignored so
                 // that they cannot hide the report.
-                try { document2?.Close(false); } catch { }
-                try { document?.Close(false); } catch { }
+                try { doc?.Close(false); } catch { }
+                try { src?.Close(false); } catch { }
             }
         }
 
@@ -373,12 +362,12 @@ namespace RalreTec
         /// </summary>
         static string R(double ft)
         {
-            return Math.Round(ft / OpeningsSelfTest.MM, 1).ToString();
+            return Math.Round(ft / MM, 1).ToString();
         }
 
         static string Fmt(XYZ p)
         {
-            return (("(" + OpeningsSelfTest.R(p.X) + ", " + OpeningsSelfTest.R(p.Y)) + ", " + OpeningsSelfTest.R(p.Z)) + ")";
+            return "(" + R(p.X) + ", " + R(p.Y) + ", " + R(p.Z) + ")";
         }
 
         /// <summary>
@@ -387,9 +376,9 @@ namespace RalreTec
         /// </summary>
         static void MkLevels(Document d, out Level l0, out Level l1)
         {
-            List<Level> levels = Enumerable.ToList<Level>(Enumerable.OrderBy<Level, double>(Enumerable.Cast<Level>(new FilteredElementCollector(d).OfClass(typeof(Level))), (Level l) => l.Elevation));
-            l0 = Enumerable.FirstOrDefault<Level>(levels, (Level l) => Math.Abs(l.Elevation) < 1E-06) ?? Level.Create(d, 0.0);
-            l1 = Enumerable.FirstOrDefault<Level>(levels, (Level l) => Math.Abs(l.Elevation - 9.84251968503937) < 1E-06) ?? Level.Create(d, 9.84251968503937);
+            List<Level> levels = new FilteredElementCollector(d).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).ToList();
+            l0 = levels.FirstOrDefault(l => Math.Abs(l.Elevation) < 1E-06) ?? Level.Create(d, 0.0);
+            l1 = levels.FirstOrDefault(l => Math.Abs(l.Elevation - 3000.0 * MM) < 1E-06) ?? Level.Create(d, 3000.0 * MM);
         }
 
         /// <summary>
@@ -398,10 +387,10 @@ namespace RalreTec
         /// </summary>
         static Element MkPipe(Document d, Level l, XYZ a, XYZ b, double dn)
         {
-            ElementId systemTypeId = Enumerable.First<Element>((System.Collections.Generic.IEnumerable<Element>)new FilteredElementCollector(d).OfClass(typeof(PipeSA))).Id;
-            ElementId typeId = Enumerable.First<Element>((System.Collections.Generic.IEnumerable<Element>)new FilteredElementCollector(d).OfClass(typeof(Autodesk.Revit.DB.Plumbing.PipeType))).Id;
-            Autodesk.Revit.DB.Plumbing.Pipe pipe = Autodesk.Revit.DB.Plumbing.Pipe.Create(d, systemTypeId, typeId, ((Element)l).Id, a, b);
-            ((Element)pipe).get_Parameter((BuiltInParameter)(-1140225)).Set(dn * OpeningsSelfTest.MM);
+            ElementId systemTypeId = new FilteredElementCollector(d).OfClass(typeof(PipingSystemType)).First().Id;
+            ElementId typeId = new FilteredElementCollector(d).OfClass(typeof(PipeType)).First().Id;
+            Pipe pipe = Pipe.Create(d, systemTypeId, typeId, l.Id, a, b);
+            pipe.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(dn * MM);
             return pipe;
         }
 
@@ -411,17 +400,17 @@ namespace RalreTec
         /// </summary>
         static Element MkDuct(Document d, Level l, XYZ a, XYZ b, bool round, double dia, double w = 0.0, double h = 0.0)
         {
-            ElementId systemTypeId = Enumerable.First<Element>((System.Collections.Generic.IEnumerable<Element>)new FilteredElementCollector(d).OfClass(typeof(MechSA))).Id;
-            ElementId ductTypeId = ((Element)Enumerable.First<DuctType>(Enumerable.Cast<DuctType>(new FilteredElementCollector(d).OfClass(typeof(DuctType))), (DuctType x) => x.Shape == (round ? ConnectorProfileType.Round : ConnectorProfileType.Rectangular))).Id;
-            Duct duct = Duct.Create(d, systemTypeId, ductTypeId, ((Element)l).Id, a, b);
+            ElementId systemTypeId = new FilteredElementCollector(d).OfClass(typeof(MechanicalSystemType)).First().Id;
+            ElementId ductTypeId = new FilteredElementCollector(d).OfClass(typeof(DuctType)).Cast<DuctType>().First(x => x.Shape == (round ? ConnectorProfileType.Round : ConnectorProfileType.Rectangular)).Id;
+            Duct duct = Duct.Create(d, systemTypeId, ductTypeId, l.Id, a, b);
             if (round)
             {
-                ((Element)duct).get_Parameter((BuiltInParameter)(-1114103)).Set(dia * OpeningsSelfTest.MM);
+                duct.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM).Set(dia * MM);
             }
             else
             {
-                ((Element)duct).get_Parameter((BuiltInParameter)(-1114101)).Set(w * OpeningsSelfTest.MM);
-                ((Element)duct).get_Parameter((BuiltInParameter)(-1114102)).Set(h * OpeningsSelfTest.MM);
+                duct.get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM).Set(w * MM);
+                duct.get_Parameter(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM).Set(h * MM);
             }
             return duct;
         }
@@ -432,10 +421,10 @@ namespace RalreTec
         /// </summary>
         static Element MkFlex(Document d, Level l, IList<XYZ> pts, double dia)
         {
-            ElementId systemTypeId = Enumerable.First<Element>((System.Collections.Generic.IEnumerable<Element>)new FilteredElementCollector(d).OfClass(typeof(MechSA))).Id;
-            ElementId flexTypeId = ((Element)Enumerable.First<FlexDuctType>(Enumerable.Cast<FlexDuctType>(new FilteredElementCollector(d).OfClass(typeof(FlexDuctType))), (FlexDuctType x) => x.Shape == ConnectorProfileType.Round)).Id;
-            FlexDuct flexDuct = FlexDuct.Create(d, systemTypeId, flexTypeId, ((Element)l).Id, pts);
-            ((Element)flexDuct).get_Parameter((BuiltInParameter)(-1114103)).Set(dia * OpeningsSelfTest.MM);
+            ElementId systemTypeId = new FilteredElementCollector(d).OfClass(typeof(MechanicalSystemType)).First().Id;
+            ElementId flexTypeId = new FilteredElementCollector(d).OfClass(typeof(FlexDuctType)).Cast<FlexDuctType>().First(x => x.Shape == ConnectorProfileType.Round).Id;
+            FlexDuct flexDuct = FlexDuct.Create(d, systemTypeId, flexTypeId, l.Id, pts);
+            flexDuct.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM).Set(dia * MM);
             return flexDuct;
         }
 
@@ -445,12 +434,12 @@ namespace RalreTec
         /// </summary>
         static double OuterD(Element e)
         {
-            Parameter parameter = e.get_Parameter((BuiltInParameter)(-1140238));
+            Parameter parameter = e.get_Parameter(BuiltInParameter.RBS_PIPE_OUTER_DIAMETER);
             if (parameter != null && parameter.HasValue && parameter.AsDouble() > 0.0)
             {
                 return parameter.AsDouble();
             }
-            return e.get_Parameter((BuiltInParameter)(-1114103))?.AsDouble() ?? 0.0;
+            return e.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM)?.AsDouble() ?? 0.0;
         }
 
         /// <summary>
@@ -461,20 +450,19 @@ namespace RalreTec
         static List<Solid> HostSolids(Element h)
         {
             List<Solid> list = new List<Solid>();
-            Element obj = h;
-            Autodesk.Revit.DB.Options val = new Options();
-            val.DetailLevel = ViewDetailLevel.Fine;
-            foreach (GeometryObject item in obj.get_Geometry(val))
+            Options opt = new Options();
+            opt.DetailLevel = ViewDetailLevel.Fine;
+            foreach (GeometryObject item in h.get_Geometry(opt))
             {
                 Solid solid = item as Solid;
                 if ((object)solid != null && solid.Volume > 1E-09)
                 {
                     list.Add(solid);
                 }
-                GeometryInstance val2 = item as GeometryInstance;
-                if ((object)val2 != null)
+                GeometryInstance gi = item as GeometryInstance;
+                if ((object)gi != null)
                 {
-                    foreach (GeometryObject item2 in val2.GetInstanceGeometry())
+                    foreach (GeometryObject item2 in gi.GetInstanceGeometry())
                     {
                         Solid solid2 = item2 as Solid;
                         if ((object)solid2 != null && solid2.Volume > 1E-09)
@@ -496,13 +484,13 @@ namespace RalreTec
         {
             foreach (Solid item in hs)
             {
-                SolidCurveIntersection val = item.IntersectWithCurve((Curve)Line.CreateBound(a, b), new SolidCurveIntersectionOptions
+                SolidCurveIntersection hit = item.IntersectWithCurve(Line.CreateBound(a, b), new SolidCurveIntersectionOptions
                 {
                     ResultType = SolidCurveIntersectionMode.CurveSegmentsInside
                 });
-                if (val.SegmentCount > 0)
+                if (hit.SegmentCount > 0)
                 {
-                    Curve curveSegment = val.GetCurveSegment(0);
+                    Curve curveSegment = hit.GetCurveSegment(0);
                     return Tuple.Create(curveSegment.GetEndPoint(0), curveSegment.GetEndPoint(1));
                 }
             }
@@ -515,7 +503,7 @@ namespace RalreTec
         /// element's own section. tr maps linked coordinates into the host; it is null for host
         /// elements.
         /// </summary>
-        static Exp Expect(string name, Element e, Autodesk.Revit.DB.Transform tr, Element host)
+        static Exp Expect(string name, Element e, Transform tr, Element host)
         {
             Exp exp = new Exp
             {
@@ -523,8 +511,8 @@ namespace RalreTec
                 Uid = e.UniqueId,
                 Host = host.UniqueId
             };
-            tr = tr ?? Autodesk.Revit.DB.Transform.Identity;
-            List<Solid> list = OpeningsSelfTest.HostSolids(host);
+            tr = tr ?? Transform.Identity;
+            List<Solid> solids = HostSolids(host);
             Curve curve = ((LocationCurve)e.Location).Curve;
             // Every host that is not a wall, including the ceiling, counts as floor-like, which
             // means a horizontal layer crossed vertically.
@@ -532,13 +520,13 @@ namespace RalreTec
             exp.Floor = floor;
             // An element is treated as round when it has no value for the width parameter. Pipes
             // and flex ducts therefore count as round, and only rectangular ducts read W and H.
-            bool round = e.get_Parameter((BuiltInParameter)(-1114101)) == null || !e.get_Parameter((BuiltInParameter)(-1114101)).HasValue;
-            exp.D = OpeningsSelfTest.OuterD(e);
+            bool round = e.get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM) == null || !e.get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM).HasValue;
+            exp.D = OuterD(e);
             exp.Round = round;
             if (!round)
             {
-                exp.W = e.get_Parameter((BuiltInParameter)(-1114101)).AsDouble();
-                exp.H = e.get_Parameter((BuiltInParameter)(-1114102)).AsDouble();
+                exp.W = e.get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM).AsDouble();
+                exp.H = e.get_Parameter(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM).AsDouble();
             }
             XYZ chord;
             XYZ direction;
@@ -547,37 +535,37 @@ namespace RalreTec
             // mm gives z = 2900.
             if (curve is Line)
             {
-                XYZ xYZ = tr.OfPoint(curve.GetEndPoint(0));
-                XYZ xYZ2 = tr.OfPoint(curve.GetEndPoint(1));
-                Tuple<XYZ, XYZ> tuple = OpeningsSelfTest.Chord(list, xYZ, xYZ2);
-                if (tuple == null)
+                XYZ a = tr.OfPoint(curve.GetEndPoint(0));
+                XYZ b = tr.OfPoint(curve.GetEndPoint(1));
+                Tuple<XYZ, XYZ> hit = Chord(solids, a, b);
+                if (hit == null)
                 {
                     exp.None = true;
                     return exp;
                 }
-                chord = (tuple.Item1 + tuple.Item2) / 2.0;
-                direction = (xYZ2 - xYZ).Normalize();
+                chord = (hit.Item1 + hit.Item2) / 2.0;
+                direction = (b - a).Normalize();
             }
             else
             {
                 // Curved element (flex duct): find by bisection where the curve crosses the host's mid-height.
                 XYZ at = tr.OfPoint(curve.Evaluate(1.0, true));
-                Tuple<XYZ, XYZ> tuple2 = OpeningsSelfTest.Chord(list, at + XYZ.BasisZ * 30.0, at - XYZ.BasisZ * 30.0);
-                if (tuple2 == null)
+                Tuple<XYZ, XYZ> probe = Chord(solids, at + XYZ.BasisZ * 30.0, at - XYZ.BasisZ * 30.0);
+                if (probe == null)
                 {
                     exp.None = true;
                     return exp;
                 }
-                double zm = (tuple2.Item1.Z + tuple2.Item2.Z) / 2.0;
-                double num = 0.0;
-                double n2 = 1.0;
+                double zm = (probe.Item1.Z + probe.Item2.Z) / 2.0;
+                double lo = 0.0;
+                double hi = 1.0;
                 Func<double, double> f = delegate (double u)
                 {
                     return tr.OfPoint(curve.Evaluate(u, true)).Z - zm;
                 };
                 // The bisection needs a sign change of f between u = 0 and u = 1. With no sign
                 // change the curve never reaches mid-height, and no opening is expected.
-                if (f.Invoke(num) * f.Invoke(n2) > 0.0)
+                if (f(lo) * f(hi) > 0.0)
                 {
                     exp.None = true;
                     return exp;
@@ -586,30 +574,30 @@ namespace RalreTec
                 // sign change. The final width is 2^-80, far below model precision.
                 for (int i = 0; i < 80; i++)
                 {
-                    double num2 = (num + n2) / 2.0;
-                    if (f.Invoke(num) * f.Invoke(num2) <= 0.0)
+                    double mid = (lo + hi) / 2.0;
+                    if (f(lo) * f(mid) <= 0.0)
                     {
-                        n2 = num2;
+                        hi = mid;
                     }
                     else
                     {
-                        num = num2;
+                        lo = mid;
                     }
                 }
-                chord = tr.OfPoint(curve.Evaluate((num + n2) / 2.0, true));
+                chord = tr.OfPoint(curve.Evaluate((lo + hi) / 2.0, true));
                 // The flow direction is the curve tangent at the crossing, carried through tr like
                 // the point itself.
-                direction = tr.OfVector(curve.ComputeDerivatives((num + n2) / 2.0, true).BasisX).Normalize();
+                direction = tr.OfVector(curve.ComputeDerivatives((lo + hi) / 2.0, true).BasisX).Normalize();
             }
             if (floor)
             {
                 // For floor-like hosts a vertical probe re-centres Z at the slab's mid-depth under
                 // the chord point. This matters where a sloped element's chord midpoint differs
                 // from the vertical mid-depth.
-                Tuple<XYZ, XYZ> tuple3 = OpeningsSelfTest.Chord(list, chord + XYZ.BasisZ * 30.0, chord - XYZ.BasisZ * 30.0);
-                if (tuple3 != null)
+                Tuple<XYZ, XYZ> depth = Chord(solids, chord + XYZ.BasisZ * 30.0, chord - XYZ.BasisZ * 30.0);
+                if (depth != null)
                 {
-                    chord = new XYZ(chord.X, chord.Y, (tuple3.Item1.Z + tuple3.Item2.Z) / 2.0);
+                    chord = new XYZ(chord.X, chord.Y, (depth.Item1.Z + depth.Item2.Z) / 2.0);
                 }
                 // Any direction that is not within a small angle of vertical is marked as sloped,
                 // so Check relaxes its size test for it.
@@ -620,18 +608,18 @@ namespace RalreTec
                 Wall wall = (Wall)host;
                 // The wall normal is flattened to horizontal before probing. A ±30 ft line along
                 // it finds the wall faces at the chord point.
-                XYZ xYZ3 = new XYZ(wall.Orientation.X, wall.Orientation.Y, 0.0).Normalize();
-                Tuple<XYZ, XYZ> tuple4 = OpeningsSelfTest.Chord(list, chord + xYZ3 * 30.0, chord - xYZ3 * 30.0);
-                if (tuple4 != null)
+                XYZ normal = new XYZ(wall.Orientation.X, wall.Orientation.Y, 0.0).Normalize();
+                Tuple<XYZ, XYZ> faces = Chord(solids, chord + normal * 30.0, chord - normal * 30.0);
+                if (faces != null)
                 {
-                    XYZ xYZ4 = (tuple4.Item1 + tuple4.Item2) / 2.0;
+                    XYZ mid = (faces.Item1 + faces.Item2) / 2.0;
                     // Only the component along the normal is corrected, so the centre moves onto
                     // the wall's mid-plane without sliding along the wall or in height.
-                    chord += xYZ3 * (xYZ4 - chord).DotProduct(xYZ3);
+                    chord += normal * (mid - chord).DotProduct(normal);
                 }
                 // An element counts as sloped when it is not nearly parallel to the wall normal,
                 // whether it is tilted in height or angled in plan.
-                exp.Sloped = Math.Abs(Math.Abs(direction.DotProduct(xYZ3)) - 1.0) > 0.0014;
+                exp.Sloped = Math.Abs(Math.Abs(direction.DotProduct(normal)) - 1.0) > 0.0014;
             }
             exp.C = chord;
             return exp;
@@ -644,37 +632,37 @@ namespace RalreTec
         /// </summary>
         static int Check(Document doc, List<Exp> exps, StringBuilder log, bool cut)
         {
-            int num = 0;
-            List<FamilyInstance> voids = Enumerable.ToList<FamilyInstance>(Enumerable.Where<FamilyInstance>(Enumerable.Cast<FamilyInstance>(new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance))), (FamilyInstance f) => f.Symbol.FamilyName.StartsWith("RALRETEC Void")));
+            int fails = 0;
+            List<FamilyInstance> voids = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Where(f => f.Symbol.FamilyName.StartsWith("RALRETEC Void")).ToList();
             // S and d read instance parameters by name. A missing parameter gives "" or 0, which
             // then fails the matching or the tolerance tests instead of throwing.
             Func<Element, string, string> S = (Element e, string n) => e.LookupParameter(n)?.AsString() ?? "";
             Func<Element, string, double> d = (Element e, string n) => e.LookupParameter(n)?.AsDouble() ?? 0.0;
             foreach (Exp x in exps)
             {
-                List<FamilyInstance> list = Enumerable.ToList<FamilyInstance>(Enumerable.Where<FamilyInstance>((IEnumerable<FamilyInstance>)voids, (FamilyInstance o) => S(o, "MatchKey") == x.Uid));
+                List<FamilyInstance> found = voids.Where(o => S(o, "MatchKey") == x.Uid).ToList();
                 if (x.None)
                 {
-                    bool flag = list.Count == 0;
-                    if (!flag) num++;
-                    log.AppendLine((flag ? "  ok   " : "  FAIL ") + x.Name + ": " + list.Count.ToString() + " opening(s), expected none");
+                    bool ok = found.Count == 0;
+                    if (!ok) fails++;
+                    log.AppendLine((ok ? "  ok   " : "  FAIL ") + x.Name + ": " + found.Count.ToString() + " opening(s), expected none");
                     continue;
                 }
                 // Anything other than exactly one matching void fails, which covers both missing
                 // and duplicate placement.
-                if (list.Count != 1)
+                if (found.Count != 1)
                 {
-                    num++;
-                    log.AppendLine("  FAIL " + x.Name + ": " + list.Count.ToString() + " opening(s), expected 1");
+                    fails++;
+                    log.AppendLine("  FAIL " + x.Name + ": " + found.Count.ToString() + " opening(s), expected 1");
                     continue;
                 }
-                FamilyInstance voidFi = list[0];
-                string name = ((ElementType)voidFi.Symbol).FamilyName;
+                FamilyInstance voidFi = found[0];
+                string name = voidFi.Symbol.FamilyName;
                 // The kind of void is taken from the family name. "Wall" marks a wall void and
                 // "Round" marks a round one.
                 bool wallHold = name.Contains("Wall");
                 bool round = name.Contains("Round");
-                XYZ origin = ((LocationPoint)((Element)voidFi).Location).Point;
+                XYZ origin = ((LocationPoint)voidFi.Location).Point;
                 // Only round wall voids run along the instance's Y axis. All other voids are
                 // measured along vertical Z.
                 XYZ axis = (wallHold ? round ? voidFi.GetTransform().BasisY : XYZ.BasisZ : XYZ.BasisZ);
@@ -682,69 +670,69 @@ namespace RalreTec
                 // The insertion point is treated as lying on one face, so the centre is half the
                 // thickness further along the axis. For example, an origin at z = 2800 mm with a
                 // depth of 200 mm gives a centre at 2900.
-                XYZ xYZ = origin + axis * (thickness / 2.0);
-                double num2 = xYZ.DistanceTo(x.C);
-                List<string> list2 = new List<string>();
+                XYZ centre = origin + axis * (thickness / 2.0);
+                double off = centre.DistanceTo(x.C);
+                List<string> errs = new List<string>();
                 // The tolerance is 1 mm, because MM is one millimetre expressed in feet.
-                if (num2 > OpeningsSelfTest.MM)
+                if (off > MM)
                 {
-                    list2.Add("centre off by " + OpeningsSelfTest.R(num2) + " mm (" + OpeningsSelfTest.Fmt(xYZ) + ")");
+                    errs.Add("centre off by " + R(off) + " mm (" + Fmt(centre) + ")");
                 }
                 {
                     // The family is wrong when a wall void lands on a floor-like host, or a floor
                     // void on a wall.
                     if (wallHold == x.Floor)
                     {
-                        list2.Add("wrong family " + name);
+                        errs.Add("wrong family " + name);
                     }
                     if (!x.Sloped)
                     {
                         if (x.Round && !round)
                         {
-                            list2.Add("expected round");
+                            errs.Add("expected round");
                         }
-                        if (x.Round && Math.Abs(d(voidFi, "Diameter") - x.D) > OpeningsSelfTest.MM)
+                        if (x.Round && Math.Abs(d(voidFi, "Diameter") - x.D) > MM)
                         {
-                            list2.Add("diameter " + OpeningsSelfTest.R(d(voidFi, "Diameter")) + " <> " + OpeningsSelfTest.R(x.D));
+                            errs.Add("diameter " + R(d(voidFi, "Diameter")) + " <> " + R(x.D));
                         }
                         if (!x.Round)
                         {
-                            double num3 = d(voidFi, "Width");
-                            double num4 = d(voidFi, wallHold ? "Height" : "Length");
+                            double w = d(voidFi, "Width");
+                            double h = d(voidFi, wallHold ? "Height" : "Length");
                             // The size is accepted in either orientation, so a 400×200 duct passes
                             // with a 400×200 or a 200×400 void.
-                            if (!((Math.Abs(num3 - x.W) < OpeningsSelfTest.MM && Math.Abs(num4 - x.H) < OpeningsSelfTest.MM) || (Math.Abs(num3 - x.H) < OpeningsSelfTest.MM && Math.Abs(num4 - x.W) < OpeningsSelfTest.MM)))
+                            if (!((Math.Abs(w - x.W) < MM && Math.Abs(h - x.H) < MM) || (Math.Abs(w - x.H) < MM && Math.Abs(h - x.W) < MM)))
                             {
-                                list2.Add("size " + OpeningsSelfTest.R(num3) + "x" + OpeningsSelfTest.R(num4) + " <> " + OpeningsSelfTest.R(x.W) + "x" + OpeningsSelfTest.R(x.H));
+                                errs.Add("size " + R(w) + "x" + R(h) + " <> " + R(x.W) + "x" + R(x.H));
                             }
                         }
                     }
                     else
                     {
-                        double num5 = d(voidFi, round ? "Diameter" : "Width");
-                        double num6 = d(voidFi, round ? "Diameter" : (wallHold ? "Height" : "Length"));
+                        double a = d(voidFi, round ? "Diameter" : "Width");
+                        double b = d(voidFi, round ? "Diameter" : (wallHold ? "Height" : "Length"));
                         // For a sloped element the void's smaller side must be at least the
                         // element's diameter or smaller side, minus 1 mm. The exact size is not
                         // checked.
-                        double num7 = (x.Round ? x.D : Math.Min(x.W, x.H));
-                        if (Math.Min(num5, num6) + OpeningsSelfTest.MM < num7)
+                        double min = (x.Round ? x.D : Math.Min(x.W, x.H));
+                        if (Math.Min(a, b) + MM < min)
                         {
-                            list2.Add("too small for the sloped element " + OpeningsSelfTest.R(num5) + "x" + OpeningsSelfTest.R(num6));
+                            errs.Add("too small for the sloped element " + R(a) + "x" + R(b));
                         }
                     }
                     // In cut mode the void must cut at least one element, and in place-only mode
                     // it must cut none.
-                    if ((InstanceVoidCutUtils.GetElementsBeingCut((Element)voidFi).Count > 0) != cut)
+                    if ((InstanceVoidCutUtils.GetElementsBeingCut(voidFi).Count > 0) != cut)
                     {
-                        list2.Add(cut ? "host not cut" : "host cut although 'place only'");
+                        errs.Add(cut ? "host not cut" : "host cut although 'place only'");
                     }
-                    if (list2.Count > 0) num++;
+                    if (errs.Count > 0) fails++;
                     // The log line shortens the family name by dropping the "RALRETEC Void " prefix
                     // and shows the measured centre with its deviation.
-                    log.AppendLine((list2.Count == 0 ? "  ok   " : "  FAIL ") + x.Name + ": " + name.Replace("RALRETEC Void ", "") + " at " + OpeningsSelfTest.Fmt(xYZ) + " (Δ " + OpeningsSelfTest.R(num2) + " mm)" + ((list2.Count > 0) ? " - " + string.Join("; ", (IEnumerable<string>)list2) : ""));
+                    log.AppendLine((errs.Count == 0 ? "  ok   " : "  FAIL ") + x.Name + ": " + name.Replace("RALRETEC Void ", "") + " at " + Fmt(centre) + " (Δ " + R(off) + " mm)" + ((errs.Count > 0) ? " - " + string.Join("; ", errs) : ""));
                 }
             }
-            return num;
+            return fails;
         }
 
         /// <summary>

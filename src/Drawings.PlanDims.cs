@@ -161,13 +161,13 @@ namespace RalreTec
                 {
                     Reference fl = fi.GetReferences(FamilyInstanceReferenceType.Left).FirstOrDefault();
                     Reference fr = fi.GetReferences(FamilyInstanceReferenceType.Right).FirstOrDefault();
-                    var lp = ((Element)fi).Location as LocationPoint;
+                    var lp = fi.Location as LocationPoint;
                     if (fl == null || fr == null || lp == null) continue;
                     // Looks up the width on the type first, then on the instance, trying the door
                     // parameter before the window one. If none is found the width is 0, so both
                     // cuts fall on the centre.
                     Parameter wp = fi.Symbol.get_Parameter(BuiltInParameter.DOOR_WIDTH) ?? fi.Symbol.get_Parameter(BuiltInParameter.WINDOW_WIDTH)
-                                   ?? ((Element)fi).get_Parameter(BuiltInParameter.DOOR_WIDTH) ?? ((Element)fi).get_Parameter(BuiltInParameter.WINDOW_WIDTH);
+                                   ?? fi.get_Parameter(BuiltInParameter.DOOR_WIDTH) ?? fi.get_Parameter(BuiltInParameter.WINDOW_WIDTH);
                     double wd = wp == null ? 0 : wp.AsDouble(), cp = lp.Point.DotProduct(t);
                     // For a door centred at 10 ft along t with a 3 ft width, the cuts are 8.5 ft
                     // (left reference) and 11.5 ft (right reference).
@@ -207,7 +207,7 @@ namespace RalreTec
             double bz = ceil ? double.MaxValue : double.MinValue;
             foreach (var h in hosts)
             {
-                var box = ((Element)h).get_BoundingBox(null);
+                var box = h.get_BoundingBox(null);
                 // A cheap plan test against the bounding box before the face geometry is read.
                 // Hosts that do not cover the point are skipped.
                 if (box == null || pt.X < box.Min.X || pt.X > box.Max.X || pt.Y < box.Min.Y || pt.Y > box.Max.Y) continue;
@@ -217,7 +217,7 @@ namespace RalreTec
                 try { faces = ceil ? HostObjectUtils.GetBottomFaces(h) : HostObjectUtils.GetTopFaces(h); } catch { continue; }
                 foreach (var fr in faces)
                 {
-                    var pf = ((Element)h).GetGeometryObjectFromReference(fr) as PlanarFace;
+                    var pf = h.GetGeometryObjectFromReference(fr) as PlanarFace;
                     if (pf == null || Math.Abs(pf.FaceNormal.Z) < 0.99) continue;          // horizontal faces only
                     // The point is placed at the face's own height, so a near-zero distance means
                     // it falls within the face's outline. A distance above 0.001 ft means it

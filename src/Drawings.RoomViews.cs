@@ -118,7 +118,7 @@ namespace RalreTec
             double baseZ = room.Level.Elevation + room.BaseOffset;
             // 7.874 ft is 2400 mm; a room with an unbounded height of 2 ft still gets a top 7.874
             // ft above its base.
-            double topZ = baseZ + Math.Max(room.UnboundedHeight, 7.874015748031496);   // at least ~2.4m tall
+            double topZ = baseZ + Math.Max(room.UnboundedHeight, 2400.0 / 304.8);   // at least ~2.4m tall
             var corners = new List<XYZ>();
             // Each footprint point appears at both base and top height, so the box covers the
             // room's full height.

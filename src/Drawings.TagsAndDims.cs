@@ -38,11 +38,11 @@ static partial class Drawings
         if (fs == null) { c.Note(v.Name + ": no tag family for " + string.Join(", ", cats.Select(b => b.ToString().Replace("OST_", "")))); return 0; }
         BuiltInCategory target = Tags.Bic(fs.Category);
         var want = new HashSet<BuiltInCategory>();
-        // When the tag family's category equals this fixed value, every valid picked category
-        // becomes a target, and the set collapses duplicates. Otherwise Tags.Target maps the tag's
+        // When the tag family is a multi-category tag, every valid picked category becomes a
+        // target, and the set collapses duplicates. Otherwise Tags.Target maps the tag's
         // category to a single element category, and the picked list served only to find the
         // family.
-        if (target == (BuiltInCategory)(-2005022))
+        if (target == BuiltInCategory.OST_MultiCategoryTags)
         {   // extra-tag mode: every picked category is a target
             foreach (JToken x in a["cats"] as JArray ?? new JArray())
             {

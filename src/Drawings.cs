@@ -110,13 +110,13 @@ namespace RalreTec
         }
 
         /// <summary>
-        /// An unknown or null category name yields the sentinel -1, and Filterable returns an empty
+        /// An unknown or null category name yields INVALID (-1), and Filterable returns an empty
         /// list for it.
         /// </summary>
         internal static BuiltInCategory Cat(string s)
         {
             BuiltInCategory c;
-            return Enum.TryParse(s ?? "", out c) ? c : (BuiltInCategory)(-1);
+            return Enum.TryParse(s ?? "", out c) ? c : BuiltInCategory.INVALID;
         }
 
         /// <summary>

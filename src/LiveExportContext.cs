@@ -692,10 +692,10 @@ namespace RalreTec
 
 		private static readonly HashSet<BuiltInCategory> Skip = new HashSet<BuiltInCategory>
 		{
-			(BuiltInCategory)(-2000160), (BuiltInCategory)(-2003200), (BuiltInCategory)(-2003600), (BuiltInCategory)(-2000500), (BuiltInCategory)(-2000051),
-			(BuiltInCategory)(-2000240), (BuiltInCategory)(-2000220), (BuiltInCategory)(-2000301), (BuiltInCategory)(-2000066), (BuiltInCategory)(-2000079),
-			(BuiltInCategory)(-2000530), (BuiltInCategory)(-2000278), (BuiltInCategory)(-2001271), (BuiltInCategory)(-2001272), (BuiltInCategory)(-2003400),
-			(BuiltInCategory)(-2003404), (BuiltInCategory)(-2001121), (BuiltInCategory)(-2010001), (BuiltInCategory)(-2000045), (BuiltInCategory)(-2000831),
+			BuiltInCategory.OST_Rooms, BuiltInCategory.OST_Areas, BuiltInCategory.OST_MEPSpaces, BuiltInCategory.OST_Cameras, BuiltInCategory.OST_Lines,
+			BuiltInCategory.OST_Levels, BuiltInCategory.OST_Grids, BuiltInCategory.OST_SectionBox, BuiltInCategory.OST_RoomSeparationLines, BuiltInCategory.OST_AreaSchemeLines,
+			BuiltInCategory.OST_CLines, (BuiltInCategory)(-2000278), BuiltInCategory.OST_ProjectBasePoint, (BuiltInCategory)(-2001272), BuiltInCategory.OST_Mass,
+			BuiltInCategory.OST_MassForm, (BuiltInCategory)(-2001121), (BuiltInCategory)(-2010001), (BuiltInCategory)(-2000045), (BuiltInCategory)(-2000831),
 			(BuiltInCategory)(-2000198), (BuiltInCategory)(-2000111), (BuiltInCategory)(-2006000), (BuiltInCategory)(-2003225), (BuiltInCategory)(-2008107),
 			(BuiltInCategory)(-2009645), (BuiltInCategory)(-2008190),
 		};

@@ -45,8 +45,8 @@ namespace RalreTec
     {
         public string Id, Name, Group, Tile, Desc;
         public TilePatternsBuiltIn Tp;
-        public int N;        // units across
-        public double Th0;   // overall panel thickness
+        public int N;        // corner count of the tile
+        public double Th0;   // angle of corner 0
         /// <summary>
         /// With Tile "Hex" and Name "Wave" this gives "AQ Panel - Hex - Wave".
         /// </summary>

@@ -70,8 +70,8 @@ public static class TagSelfTest
             Assert(((JArray)d["params"]).Count >= 0, "detail: tagged-category parameters listed: " + ((JArray)d["params"]).Count);
             // Passes if any label lists a parameter name other than "?", or if Detail reports
             // labelApi as false.
-            Assert(((JArray)labels).Any(l => (string)l["kind"] == "label" && ((JArray)l["params"] ?? new JArray()).Any(p => (string)p["p"] != "?")) || !(bool)d["labelApi"],
-                "detail: label parameter names read (" + string.Join(", ", ((JArray)labels).SelectMany(l => (JArray)l["params"] ?? new JArray()).Select(p => (string)p["p"])) + ")");
+            Assert(labels.Any(l => (string)l["kind"] == "label" && ((JArray)l["params"] ?? new JArray()).Any(p => (string)p["p"] != "?")) || !(bool)d["labelApi"],
+                "detail: label parameter names read (" + string.Join(", ", labels.SelectMany(l => (JArray)l["params"] ?? new JArray()).Select(p => (string)p["p"])) + ")");
 
             // Edit one type in place.
             var t0 = (JObject)types[0];

@@ -323,7 +323,7 @@ namespace RalreTec
                 Type t = typeof(CoreWebView2EnvironmentOptions);
                 // Constructors are tried from fewest parameters up, and the first one that
                 // constructs successfully is used.
-                foreach (var ctor in System.Linq.Enumerable.OrderBy(t.GetConstructors(), x => x.GetParameters().Length))
+                foreach (var ctor in t.GetConstructors().OrderBy(x => x.GetParameters().Length))
                 {
                     try
                     {
